@@ -1,0 +1,4 @@
+namespace ValnoRen.Board;
+
+/// <summary>Oshxona maydonining manbalari.</summary>
+public enum KdsFeedSource { Cloud, Bridge }

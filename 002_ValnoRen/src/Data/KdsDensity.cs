@@ -1,0 +1,4 @@
+namespace ValnoRen.Data;
+
+/// <summary>Kartochkalar zichligi.</summary>
+public enum KdsDensity { Comfortable, Compact }

@@ -1,0 +1,4 @@
+namespace ValnoRen.Data;
+
+/// <summary>Shrift kattaligi.</summary>
+public enum KdsFontScale { Sm, Md, Lg, Xl }

@@ -1,0 +1,4 @@
+namespace ValnoRen.Data;
+
+/// <summary>Burchaklar shakllari.</summary>
+public enum KdsRadius { None, Sm, Md, Lg }

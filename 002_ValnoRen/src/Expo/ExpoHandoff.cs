@@ -1,0 +1,11 @@
+namespace ValnoRen.Expo;
+
+public enum ExpoHandoff
+{
+    /// <summary>
+    /// StartDelivering is the zero member, so an unset handoff means StartDelivering.
+    /// </summary>
+    StartDelivering,
+    MarkHandedOver,
+    ServeItems,
+}

@@ -1,0 +1,53 @@
+namespace ValnoRen.Station;
+
+public interface IKdsStationSnapshot
+{
+    /// <summary>
+    /// Stores the aggregate together with its etag.
+    /// </summary>
+    Task SaveAsync(string etag, string aggregate);
+
+    /// <summary>
+    /// Null means no snapshot is stored, and TakenAt records when it was taken.
+    /// </summary>
+    Task<(string Etag, string Aggregate, long TakenAt)?> PeekAsync();
+}
+
+public interface IKdsStationStore
+{
+    string? Load();
+
+    void Save(string json);
+
+    void Delete();
+}
+
+public interface IStationClock
+{
+    long WallMs();
+
+    /// <summary>
+    /// Monotonic time is kept apart from wall time.
+    /// </summary>
+    long MonoMs();
+
+    string BootId();
+}
+
+public enum KdsRefreshOutcome
+{
+    Ok,
+
+    /// <summary>
+    /// These outcomes let callers tell the refresh failure cases apart.
+    /// </summary>
+    NotProvisioned,
+
+    KeyLost,
+
+    Revoked,
+
+    Refused,
+
+    Failed,
+}
