@@ -4,7 +4,6 @@ using Garvora.Auth;
 using Garvora.Core.Config;
 using Garvora.Core.Support;
 using ValnoRen.Data;
-using ValnoRen.Orders;
 using Garvora.Sync.Autonomy;
 
 namespace ValnoRen.Station;

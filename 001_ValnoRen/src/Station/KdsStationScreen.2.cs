@@ -31,7 +31,7 @@ public sealed class KdsStationScreen : UiaGrid
 
         foreach (KdsStationLines.Line line in KdsStationLines.Of(view, labels))
             panel.Children.Add(Kit.Box(Kit.Margin(Kit.Text(line.Text,
-                line.Tone switch { KdsStationLines.Tone.Good => c.Fresh, KdsStationLines.Tone.Warn => c.Warn,
+                line.Tone switch { KdsStationLines.Tone.Ok => c.Fresh, KdsStationLines.Tone.Warn => c.Warn,
                     KdsStationLines.Tone.Bad => c.Late, _ => c.TextMuted }, 15, null, wrap: true), 0, 0, 0, 10))
                 .TestId(line.Tag));
         // A server error is shown under the status lines, in the late colour.

@@ -34,7 +34,7 @@ public static class Chrome
         Ellipse dot = new() { Width = 7, Height = 7, Fill = Kit.Brush(color), VerticalAlignment = VerticalAlignment.Center };
         StackPanel inner = Kit.Row(dot, Kit.Gap(6, 8), Kit.Text(label, color, 12, FontWeights.Medium));
         return Kit.Box(inner, KdsPalette.Alpha(color, 0.18), 12,
-            borderColor: null, borderThickness: 1, cornerPad: new Thickness(10, 4, 10, 4)).TestId("kds-connection");
+            border: null, borderWidth: 1, padding: new Thickness(10, 4, 10, 4)).TestId("kds-connection");
     }
 
     // ── Location select ────────────────────────────────────────────────────
@@ -48,8 +48,8 @@ public static class Chrome
         b = Kit.Flat(
             Kit.Text(label + " ▾", c.TextPrimary, 14),
             bg: c.Surface,
-            borderColor: c.Border,
-            cornerRadius: 10,
+            border: c.Border,
+            radius: 10,
             testId: "kds-location-select",
             onClick: () =>
             {
@@ -205,7 +205,7 @@ public static class Chrome
             Kit.Text("📍", c.TextPrimary, 48),
             Kit.Gap(0, 12), noticeText,
             Kit.Gap(0, 16),
-            Kit.Flat(Kit.Text(KdsStrings.Retry, c.TextPrimary, 16, FontWeights.Bold), bg: c.SurfaceAlt, borderColor: c.Border, cornerRadius: 12, testId: retryId, onClick: onRetry, padding: new Thickness(28, 8, 28, 8), minWidth: 160, minHeight: 48));
+            Kit.Flat(Kit.Text(KdsStrings.Retry, c.TextPrimary, 16, FontWeights.Bold), bg: c.SurfaceAlt, border: c.Border, radius: 12, testId: retryId, onClick: onRetry, padding: new Thickness(28, 8, 28, 8), minWidth: 160, minHeight: 48));
     }
 
     public static FrameworkElement Error(KdsPalette c, string error, string testId, string retryId, Action onRetry)
@@ -225,7 +225,7 @@ public static class Chrome
             hint,
             Kit.Gap(0, 4), detail,
             Kit.Gap(0, 16),
-            Kit.Flat(Kit.Text(KdsStrings.Retry, c.TextPrimary, 16, FontWeights.Bold), bg: c.SurfaceAlt, borderColor: c.Border, cornerRadius: 12, testId: retryId, onClick: onRetry, padding: new Thickness(28, 8, 28, 8), minWidth: 160, minHeight: 48)
+            Kit.Flat(Kit.Text(KdsStrings.Retry, c.TextPrimary, 16, FontWeights.Bold), bg: c.SurfaceAlt, border: c.Border, radius: 12, testId: retryId, onClick: onRetry, padding: new Thickness(28, 8, 28, 8), minWidth: 160, minHeight: 48)
         );
     }
 
@@ -255,10 +255,10 @@ public static class Chrome
         buttons.ColumnDefinitions.Add(new ColumnDefinition());
 
         Button cancel = Kit.Flat(Kit.Text(KdsStrings.Cancel, c.TextPrimary, 16, FontWeights.Bold), bg: c.SurfaceAlt,
-            borderColor: null, cornerRadius: 12, testId: testId + "-cancel", onClick: onDismiss, minWidth: 48, minHeight: 48);
+            border: null, radius: 12, testId: testId + "-cancel", onClick: onDismiss, minWidth: 48, minHeight: 48);
         cancel.IsCancel = true;
         Button confirm = Kit.Flat(Kit.Text(confirmLabel, Colors.White, 16, FontWeights.Bold), bg: confirmColor,
-            borderColor: null, cornerRadius: 12, testId: testId + "-confirm", onClick: onConfirm, minWidth: 48, minHeight: 48);
+            border: null, radius: 12, testId: testId + "-confirm", onClick: onConfirm, minWidth: 48, minHeight: 48);
         // Column 1 is the 12-pixel gap, so confirm sits in column 2 and cancel stays in the
         // default column 0.
         Grid.SetColumn(confirm, 2);
@@ -307,7 +307,7 @@ public static class Chrome
 
         body.Children.Add(Kit.Margin(Kit.Text(KdsStrings.WinStationSetHint, c.TextFaint, 12, wrap: true), 0, 10, 0, 0));
         Button cancel = Kit.Flat(Kit.Text(KdsStrings.Cancel, c.TextPrimary, 16, FontWeights.Bold), bg: c.SurfaceAlt,
-            borderColor: null, cornerRadius: 12, testId: "kds-station-set-cancel", onClick: onDismiss, minWidth: 48, minHeight: 48);
+            border: null, radius: 12, testId: "kds-station-set-cancel", onClick: onDismiss, minWidth: 48, minHeight: 48);
         cancel.IsCancel = true;
         cancel.HorizontalAlignment = HorizontalAlignment.Stretch;
         cancel.Margin = new Thickness(0, 16, 0, 0);
@@ -358,7 +358,7 @@ public static class Chrome
 
     public static FrameworkElement Toast(string msg, Color bg, Color fg)
     {
-        Border toast = Kit.Box(Kit.Text(msg, fg, 14, wrap: true), bg, 10, cornerPad: new Thickness(16, 10, 16, 10))
+        Border toast = Kit.Box(Kit.Text(msg, fg, 14, wrap: true), bg, 10, padding: new Thickness(16, 10, 16, 10))
             .TestId("kds-toast");
         toast.HorizontalAlignment = HorizontalAlignment.Center;
         toast.VerticalAlignment = VerticalAlignment.Bottom;

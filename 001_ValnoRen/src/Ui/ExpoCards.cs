@@ -19,13 +19,13 @@ namespace ValnoRen.Ui;
 public static class ExpoCards
 {
     /// <summary>
-    /// Channels with no case here, such as Hall, get an empty label.
+    /// Channels with no case here, such as None, get an empty label.
     /// </summary>
     public static string ChannelLabel(ExpoChannel ch) => ch switch
     {
         ExpoChannel.Glovo => KdsStrings.ChannelGlovo,
         ExpoChannel.Wolt => KdsStrings.ChannelWolt,
-        ExpoChannel.YandextEda => KdsStrings.ChannelYandexeda,
+        ExpoChannel.YandexEda => KdsStrings.ChannelYandexeda,
         ExpoChannel.Deliveroo => "Deliveroo",
         ExpoChannel.OwnCourier => KdsStrings.ChannelOwnCourier,
         ExpoChannel.Own => KdsStrings.ChannelOwn,
@@ -46,28 +46,28 @@ public static class ExpoCards
         ExpoChannel.Qr => "📱",
         ExpoChannel.Phone => "📞",
         ExpoChannel.Marketplace => "🛒",
-        ExpoChannel.Hall => "",
+        ExpoChannel.None => "",
         _ => "🛵",
     };
 
     public static string GroupLabel(ExpoGroup g) => g switch
     {
         ExpoGroup.Pickup => KdsStrings.OrderTypePickup,
-        ExpoGroup.Delivery => KdsStrings.OrderTypeDelivery,
+        ExpoGroup.Courier => KdsStrings.OrderTypeDelivery,
         _ => KdsStrings.OrderTypeDineIn,
     };
 
     public static string GroupIcon(ExpoGroup g) => g switch
     {
         ExpoGroup.Pickup => "🛍",
-        ExpoGroup.Delivery => "🛵",
+        ExpoGroup.Courier => "🛵",
         _ => "🍽",
     };
 
     public static string HandOffLabel(ExpoHandoff h) => h switch
     {
-        ExpoHandoff.Delivery => KdsStrings.HandOffDelivery,
-        ExpoHandoff.Pickup => KdsStrings.HandOffPickup,
+        ExpoHandoff.StartDelivering => KdsStrings.HandOffDelivery,
+        ExpoHandoff.MarkHandedOver => KdsStrings.HandOffPickup,
         _ => KdsStrings.HandOffHall,
     };
 
@@ -75,7 +75,7 @@ public static class ExpoCards
     {
         ExpoChannel.Glovo => c.Warn,
         ExpoChannel.Wolt => c.Sky,
-        ExpoChannel.YandextEda => c.Red,
+        ExpoChannel.YandexEda => c.Red,
         ExpoChannel.Deliveroo or ExpoChannel.OwnCourier => c.Fresh,
         ExpoChannel.Own => c.Violet,
         _ => c.Sky,
@@ -124,7 +124,7 @@ public static class ExpoCards
             c.Sp(11), FontWeights.Bold), KdsPalette.Alpha(cc, 0.18), 12,
             padding: new Thickness(8, 3, 8, 3)).TestId("expo-channel");
         DockPanel.SetDock(ch, Dock.Left);
-        if (e.Channel != ExpoChannel.Hall) band0.Children.Add(ch);   // "hall" empty reads as a glitch
+        if (e.Channel != ExpoChannel.None) band0.Children.Add(ch);   // "hall" empty reads as a glitch
         var num = Kit.Margin<TextBlock>(Kit.Text(e.HeaderNo, c.TextPrimary, c.Sp(20),
             FontWeights.ExtraBold), 8, 0, 0, 0);
         DockPanel.SetDock(num, Dock.Left);
@@ -137,7 +137,7 @@ public static class ExpoCards
         // Band 1 — the customer line. Hall → waiting + table; pickup → guest name.
         ne(e.Group switch
         {
-            ExpoGroup.Delivery => CourierBlock(c, e, nowMs, tickers),
+            ExpoGroup.Courier => CourierBlock(c, e, nowMs, tickers),
             ExpoGroup.Pickup => WaitingLine(c, "🙋", e.CustomerName ?? KdsStrings.OrderTypePickup, "expo-guest"),
             _ => WaitingLine(c, "🍽", string.Join("  ·  ", new[]
                 {
@@ -242,7 +242,7 @@ public static class ExpoCards
 
         // A selected card always gets a sky ring, 3 wide.
         var card = Kit.Box(col, surface, TicketCardView.RadiusOf(ap.CardRadius),
-            border: selected ? c.Sky : border, thickness: selected ? 3 : borderW,
+            border: selected ? c.Sky : border, borderWidth: selected ? 3 : borderW,
             padding: new Thickness(12)).TestId("expo-card-" + e.OrderId);
         // The ticker closes over card, so it is added only after the box exists. With no tickers
         // list, the wait label and border stay fixed at their build-time values. The ticker sets
@@ -327,9 +327,9 @@ public static class ExpoCards
         ExpoReceiveState? state, bool selfReceive,
         Action onReceive, Action onRecheck, Action onDismiss, ConfirmFn confirm)
     {
-        // Busy means a receive is in flight, either pending or aborting. While busy, the dismiss
+        // Busy means a receive is in flight, either sending or waiting. While busy, the dismiss
         // and receive buttons are hidden.
-        bool busy = state is { Phase: ExpoReceivePhase.Pending or ExpoReceivePhase.Aborting };
+        bool busy = state is { Phase: ExpoReceivePhase.Sending or ExpoReceivePhase.Waiting };
         var col = new StackPanel();
 
         var head = new DockPanel();
@@ -349,15 +349,15 @@ public static class ExpoCards
                 c.TextMuted, c.Sp(12), wrap: true), 0, 8, 0, 0));
         if (state is { } st)
         {
-            // Aborting shows the same text as pending. A read error shares the unconfirmed test
+            // Waiting shows the same text as sending. A read error shares the unconfirmed test
             // id. Any other phase shows the rejection text for st.Code.
             var (text, testId) = st.Phase switch
             {
-                ExpoReceivePhase.Pending or ExpoReceivePhase.Aborting =>
+                ExpoReceivePhase.Sending or ExpoReceivePhase.Waiting =>
                     (KdsStrings.LifecycleStatePending, "expo-return-state-" + entry.OrderId),
-                ExpoReceivePhase.IndeterminateTimeout =>
+                ExpoReceivePhase.Unconfirmed =>
                     (KdsStrings.LifecycleStateUnconfirmed, "expo-return-unconfirmed-" + entry.OrderId),
-                ExpoReceivePhase.ReadError =>
+                ExpoReceivePhase.Unknown =>
                     (KdsStrings.LifecycleReadError, "expo-return-unconfirmed-" + entry.OrderId),
                 _ => (Lifecycle.Reject(st.Code), "expo-return-error-" + entry.OrderId),
             };
@@ -369,7 +369,7 @@ public static class ExpoCards
         var row = new WrapPanel { Margin = new Thickness(0, 8, 0, 0) };
         // Recheck is offered only when the outcome of a receive is unknown, after a timeout or a
         // read error.
-        if (state?.Phase is ExpoReceivePhase.IndeterminateTimeout or ExpoReceivePhase.ReadError)
+        if (state?.Phase is ExpoReceivePhase.Unconfirmed or ExpoReceivePhase.Unknown)
             row.Children.Add(Kit.Margin<Button>(Action(c, KdsStrings.LifecycleRecheck, c.SurfaceAlt, c.TextPrimary,
                 "expo-return-recheck-" + entry.OrderId, onRecheck), 0, 0, 8, 0));
         // Dismiss appears only when a state exists and nothing is in flight.
@@ -385,7 +385,7 @@ public static class ExpoCards
         if (selfReceive)
             row.Children.Add(Kit.Text(KdsStrings.LifecycleSelfReceive, c.TextMuted, c.Sp(12),
                 wrap: true).TestId("expo-self-receive-" + entry.OrderId));
-        else if (!busy && state?.Phase is not (ExpoReceivePhase.IndeterminateTimeout or ExpoReceivePhase.ReadError))
+        else if (!busy && state?.Phase is not (ExpoReceivePhase.Unconfirmed or ExpoReceivePhase.Unknown))
         {
             string courier = entry.CourierName ?? entry.HolderSub;
             row.Children.Add(Action(c, "📦 " + KdsStrings.LifecycleBtnReceiveReturn, c.Accent, Colors.White,

@@ -217,7 +217,7 @@ public sealed class ExpoView : Grid
                      active ? c.Sky : count > 0 ? c.TextPrimary : c.TextFaint, 14, FontWeights.Medium),
             active ? KdsPalette.Alpha(c.Sky, 0.2) : c.Surface,
             border: active ? c.Sky : c.Border, radius: 10, testId: testId, onClick,
-            padding: new Thickness(12, 8, 12, 8), minW: 48, minH: 48);
+            padding: new Thickness(12, 8, 12, 8), minWidth: 48, minHeight: 48);
         btn.Margin = new Thickness(0, 0, 8, 0);
         return btn;
     }
@@ -238,8 +238,8 @@ public sealed class ExpoView : Grid
         {
             var e = entry;
             _queue.Children.Add(ExpoCards.Card(_c, e, nowMs, ui.Settings, ui.Appearance,
-                flash: ui.FlashIds.Contains(e.OrderId), selected: e.OrderId == _selected,
-                onHandOff: () => _board.HandOff(e), onReturn: () => _board.ReturnToKitchen(e),
+                flashing: ui.FlashIds.Contains(e.OrderId), selected: e.OrderId == _selected,
+                onHandOff: () => _board.HandOff(e), onReturnConfirmed: () => _board.ReturnToKitchen(e),
                 _shell.Confirm));
         }
     }

@@ -33,6 +33,18 @@ public interface ITicketHost
     void Confirm(string title, string message, string confirmLabel, Color confirmColor,
         string testId, Action onConfirm);
 
+    /// <summary>What the ticket actions may do here; null hides the ⋯ menu and the fire button.</summary>
+    KdsActionContext? Actions { get; }
+    void ExplainBlocked(KdsActionBlock block);
+    void FireCourse(Ticket ticket, int course);
+    void TicketAction(Ticket ticket, KdsTicketAction action);
+    /// <summary>Raised when a cook tries to bump a pinned ticket.</summary>
+    void PinnedBumpBlocked(Ticket ticket);
+    bool CanReadKitchenMsgs { get; }
+    void KitchenMsgRead(Ticket ticket, KitchenMsg m);
+    /// <summary>Ids of kitchen messages whose read mark is still being posted.</summary>
+    IReadOnlySet<string> KitchenMsgPending { get; }
+
     /// <summary>Optional member: serving details for this item.</summary>
     public void ItemServing(TicketItem item) { }
 }

@@ -19,20 +19,20 @@ public sealed record KdsPalette(
     sealed record ThemeVars(Color Bg, Color Card, Color Border,
         Color Text, Color Muted, Color Prep, Color Sky, Color Violet);
 
-    // Base colours per theme. An unknown theme falls back to Classic.
+    // Base colours per theme. An unknown theme falls back to Dark.
     static readonly Dictionary<KdsTheme, ThemeVars> Themes = new()
     {
-        [KdsTheme.Classic] = new(
+        [KdsTheme.Dark] = new(
             C(0xFF09090B), C(0xFF18181B),
             C(0xFF3F3F46), C(0xFFF4F4F5),
             C(0xFFA1A1AA), C(0x7378350F),
             C(0xFF38BDF8), C(0xFFC4B5FD)),
-        [KdsTheme.ClassicPlus] = new(
+        [KdsTheme.Midnight] = new(
             C(0xFF0B1020), C(0xFF131A30),
             C(0xFF29324D), C(0xFFE6ECFF),
             C(0xFF8C97B8), C(0x731E3A8A),
             C(0xFF38BDF8), C(0xFFC4B5FD)),
-        [KdsTheme.Dark] = new(
+        [KdsTheme.Light] = new(
             C(0xFFF4F4F5), C(0xFFFFFFFF),
             C(0xFFE4E4E7), C(0xFF18181B),
             C(0xFF71717A), C(0x38FBBF24),
@@ -45,12 +45,12 @@ public sealed record KdsPalette(
     };
 
     // Fresh / Warn / Late per urgency palette. An unknown palette falls back
-    // to Gentle.
+    // to Classic.
     static readonly Dictionary<KdsUrgencyPalette, (Color Fresh, Color Warn, Color Late)>
         Urgency = new()
         {
-            [KdsUrgencyPalette.Gentle] = (C(0xFF047857), C(0xFFD97706), C(0xFFB91C1C)),
-            [KdsUrgencyPalette.Patterned] = (C(0xFF0072B2), C(0xFFE69F00), C(0xFFD55E00)),
+            [KdsUrgencyPalette.Classic] = (C(0xFF047857), C(0xFFD97706), C(0xFFB91C1C)),
+            [KdsUrgencyPalette.Colorblind] = (C(0xFF0072B2), C(0xFFE69F00), C(0xFFD55E00)),
         };
 
     /// <summary>
@@ -74,32 +74,32 @@ public sealed record KdsPalette(
         Color.FromArgb((byte)Math.Round(255 * a), c.R, c.G, c.B);
 
     /// <summary>
-    /// The factors are multiples of 1/15: 13/15, 18/15 and 22/15. Any value not listed, Normal
+    /// The factors are multiples of 1/15: 13/15, 18/15 and 22/15. Any value not listed, Md
     /// included, maps to 1.0.
     /// </summary>
     public static double ScaleOf(KdsFontScale f) => f switch
     {
-        KdsFontScale.Compact => 0.8666666666666667,
-        KdsFontScale.Large => 1.2,
-        KdsFontScale.Extra => 1.4666666666666666,
+        KdsFontScale.Sm => 0.8666666666666667,
+        KdsFontScale.Lg => 1.2,
+        KdsFontScale.Xl => 1.4666666666666666,
         _ => 1.00,
     };
 
     /// <summary>
-    /// Falls back per lookup: an unknown theme takes Classic's base colours, and an unknown urgency
-    /// palette separately takes Gentle's. Accent is the only colour taken straight from the
+    /// Falls back per lookup: an unknown theme takes Dark's base colours, and an unknown urgency
+    /// palette separately takes Classic's. Accent is the only colour taken straight from the
     /// settings, so its packed ARGB value reaches the screen unchanged, alpha included.
     /// </summary>
     public static KdsPalette Of(KdsAppearance ap)
     {
         var (bg, card, border, text, muted, prep, sky, violet) =
-            Themes.GetValueOrDefault(ap.Theme) ?? Themes[KdsTheme.Classic];
+            Themes.GetValueOrDefault(ap.Theme) ?? Themes[KdsTheme.Dark];
         var (fresh, warn, late) =
             Urgency.TryGetValue(ap.UrgencyPalette, out var u) ? u
-            : Urgency[KdsUrgencyPalette.Gentle];
+            : Urgency[KdsUrgencyPalette.Classic];
         // SurfaceAlt and NoteBg are derived from the card colour, and TextFaint from the muted
         // colour, so each theme stays consistent without listing extra entries. For example,
-        // Classic's card 0x18 blended 10% toward text 0xF4 gives a channel of 0x24.
+        // Dark's card 0x18 blended 10% toward text 0xF4 gives a channel of 0x24.
         return new KdsPalette(
             Bg: bg,
             Surface: card,

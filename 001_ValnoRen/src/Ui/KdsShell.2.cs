@@ -287,7 +287,8 @@ public static class Kit
         return b;
     }
 
-    public static TextBlock Text(string text, Color color, double size, FontWeight? weight = null, bool wrap = false, bool ellipsis = false)
+    public static TextBlock Text(string text, Color color, double size = 14, FontWeight? weight = null, bool wrap = false, bool ellipsis = false,
+        bool italic = false)
     {
         var t = new TextBlock
         {
@@ -295,6 +296,7 @@ public static class Kit
             Foreground = Brush(color),
             FontSize = size,
             FontWeight = weight ?? FontWeights.Normal,
+            FontStyle = italic ? FontStyles.Italic : FontStyles.Normal,
             VerticalAlignment = VerticalAlignment.Center,
         };
         if (wrap)
@@ -310,7 +312,7 @@ public static class Kit
         return t;
     }
 
-    public static Border Box(UIElement child, Color bg, double radius = 0, Color? border = null, double borderWidth = 1, Thickness? padding = null) =>
+    public static Border Box(UIElement child, Color bg = default, double radius = 0, Color? border = null, double borderWidth = 1, Thickness? padding = null) =>
         new UiaBorder
         {
             Child = child,
@@ -350,7 +352,7 @@ public static class Kit
             """);
 
     /// <summary>Sized flat button ≥ 48dp with testId automation id.</summary>
-    public static Button Flat(UIElement content, Color bg, Color? border, double radius, string? testId, Action onClick,
+    public static Button Flat(UIElement content, Color bg, Color? border = null, double radius = 0, string? testId = null, Action? onClick = null,
         Thickness? padding = null, double minWidth = MinTouch, double minHeight = MinTouch, string? a11y = null,
         double borderWidth = 1)
     {
@@ -392,7 +394,7 @@ public static class Kit
             System.Windows.Automation.AutomationProperties.SetName(b, tb.Text);
         }
 
-        b.Click += (_, _) => onClick();
+        b.Click += (_, _) => onClick?.Invoke();
         return b;
     }
 
@@ -409,11 +411,12 @@ public static class Kit
             a11y: a11y);
 
     /// <summary>Filter chip (48dp floor).</summary>
-    public static Button Chip(KdsPalette c, string label, bool selected, string testId, Action onClick, bool enabled = true)
+    public static Button Chip(KdsPalette c, string label, bool selected = false, string? testId = null, Action? onClick = null, bool enabled = true,
+        bool dark = false)
     {
         var b = Flat(
             Text(label, c.TextPrimary, 13),
-            selected ? KdsPalette.Alpha(c.Sky, 0.35) : c.SurfaceAlt,
+            selected ? KdsPalette.Alpha(c.Sky, 0.35) : dark ? c.Bg : c.SurfaceAlt,
             border: selected ? c.Sky : c.Border,
             radius: 24,
             testId,
@@ -554,10 +557,10 @@ public static class Kit
         new Border { Width = w, Height = h };
 
     /// <summary>Fluent margin setter.</summary>
-    public static T Margin<T>(this T el, double l, double t, double r, double b)
+    public static T Margin<T>(this T el, double left = 0, double top = 0, double right = 0, double bottom = 0)
         where T : FrameworkElement
     {
-        el.Margin = new Thickness(l, t, r, b);
+        el.Margin = new Thickness(left, top, right, bottom);
         return el;
     }
 }

@@ -4,7 +4,6 @@ using System.Windows.Media;
 using ValnoRen.Board;
 using ValnoRen.Data;
 using ValnoRen.Kitchen;
-using ValnoRen.Networking;
 using ValnoRen.Repo;
 using ValnoRen.Strings;
 using Garvora.UI.Controls;
@@ -313,6 +312,53 @@ public sealed class KitchenView : Grid, ITicketHost
     public void Bump(Ticket ticket) => _board.BumpTicket(ticket);
     public void Confirm(string title, string message, string confirmLabel, MediaColor confirmColor, string testId, Action onConfirm)
         => _shell.Confirm(title, message, confirmLabel, confirmColor, testId, onConfirm);
+    public KdsActionContext? Actions => _board.Ui.ActionContext;
+    public void ExplainBlocked(KdsActionBlock block) => _board.ExplainBlocked(block);
+    public void FireCourse(Ticket ticket, int course) => _board.FireCourse(ticket, course);
+    public void TicketAction(Ticket ticket, KdsTicketAction action) => _board.TicketAction(ticket, action);
+    public void PinnedBumpBlocked(Ticket ticket) => _board.PinnedBumpBlocked(ticket);
+    /// <summary>The board gates the read mark itself (station mode asks the cook gate).</summary>
+    public bool CanReadKitchenMsgs => true;
+    public void KitchenMsgRead(Ticket ticket, KitchenMsg m) => _board.MarkKitchenMsgRead(ticket, m);
+    public IReadOnlySet<string> KitchenMsgPending => _board.Ui.KitchenMsgPending;
+
+    // MARK: - Keyboard
+
+    /// <summary>
+    /// Keyboard for the rail: the key resolves through <see cref="KdsKeymap"/> against the cards in
+    /// display order and this view's selection, then runs the board action it names.
+    /// </summary>
+    public bool HandleKey(System.Windows.Input.Key key)
+    {
+        var cards = _rail.Children.OfType<TicketCardView>().ToList();
+        var sel = cards.FindIndex(card => card.Ticket?.OrderId == _selected);
+        var cols = RailPanel.ColumnsFor(_rail.ActualWidth, _rail.Columns, _rail.MinColumnWidth);
+        if (KdsKeymap.Resolve(KdsKeymap.CodeFromKeyName(key.ToString()), cards.Count, sel, cols, _panel is not null) is not { } a)
+            return false;
+        // Ticket actions resolve only with a valid selection, so sel is in range below.
+        var ticket = sel >= 0 ? cards[sel].Ticket : null;
+        switch (a.Kind)
+        {
+            case KdsKeyKind.Select: Select(cards, a.Index); break;
+            case KdsKeyKind.Clear:
+                foreach (var card in cards) card.Selected = false;
+                _selected = null;
+                break;
+            case KdsKeyKind.Close: ClosePanel(); break;
+            case KdsKeyKind.Panel: TogglePanel(a.Panel == "recall" ? PanelKind.Recall : PanelKind.AllDay); break;
+            case KdsKeyKind.Bump:
+                // Once the bumped ticket leaves the rail, selection moves to its right-hand
+                // neighbour, or to the left one for the last card.
+                _bumpNeighbour = cards.Count > 1 ? cards[sel + 1 < cards.Count ? sel + 1 : sel - 1].Ticket?.OrderId : null;
+                cards[sel].RequestBump();
+                break;
+            case KdsKeyKind.Start when ticket is not null: _board.StartAll(ticket); break;
+            case KdsKeyKind.Rush when ticket is not null: _board.TicketAction(ticket, KdsTicketAction.Rush); break;
+            case KdsKeyKind.Priority when ticket is not null: _board.TicketAction(ticket, KdsTicketAction.Priority); break;
+            case KdsKeyKind.Pin when ticket is not null: _board.TicketAction(ticket, KdsTicketAction.Pin); break;
+        }
+        return true;
+    }
 
     private void Select(List<TicketCardView> ordered, int n)
     {

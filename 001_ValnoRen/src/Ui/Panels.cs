@@ -150,7 +150,7 @@ public static class Panels
             var stateText = line.State switch
             {
                 KitchenState.Ready => KdsStrings.ItemReady,
-                KitchenState.Served => labels.LineServed,
+                KitchenState.Done => labels.LineServed,
                 KitchenState.Preparing => KdsStrings.ItemPreparing,
                 _ => KdsStrings.ItemQueued,
             };
@@ -191,7 +191,7 @@ public static class Panels
                     ? Kit.Margin(Kit.Text(labels.RailAt.Replace("{time}", KitchenTiming.FormatKitchenClock(releaseAt)), c.TextFaint, 11), 8, 0, 0, 0)
                     : null;
                 UIElement items = Kit.Margin(Kit.Text(
-                    LineFlags.FormatLineQtySuffixed(t.Items.Where(i => i.State != KitchenState.Voided).Sum(i => i.Quantity), false),
+                    LineFlags.FormatLineQtySuffixed(t.Items.Where(i => i.State != KitchenState.Cancelled).Sum(i => i.Quantity), false),
                     c.TextFaint, 11), 8, 0, 0, 0);
                 // The badge needs at least one code or any non-null note. An empty code list with
                 // a null note shows nothing.

@@ -115,11 +115,11 @@ public sealed partial class TicketCardView : UiaBorder
         ClipToBounds = true;
         var c = palette;
         // Only pending, non-held items count toward the start-all button.
-        var actionable = ticket.Items.Count(i => i.State == KitchenState.Pending && !i.Held);
+        var actionable = ticket.Items.Count(i => i.State == KitchenState.Queued && !i.Held);
         var cookingNow = ticket.Items.Count(KitchenLogic.IsCookingNow);
         // Hide-done removes Ready and Served lines only; Cancelled lines stay visible.
         var lines = KitchenLogic.EffectiveHideDone(settings, ap)
-            ? ticket.Items.Where(i => i.State is not (KitchenState.Ready or KitchenState.Served)).ToList()
+            ? ticket.Items.Where(i => i.State is not (KitchenState.Ready or KitchenState.Done)).ToList()
             : [.. ticket.Items];
         var (headPadX, headPadY) = HeaderPad(ap.Density);
         var stack = new StackPanel();
@@ -178,7 +178,7 @@ public sealed partial class TicketCardView : UiaBorder
         ApplyHotkey();
         left.Children.Add(_hotkeyBox);
         left.Children.Add(_headerNo);
-        if (model.Secondary is { Kind: KdsHeaderSecondaryKind.TicketNo } ticketNo)
+        if (model.Secondary is { Kind: KdsHeaderSecondaryKind.Number } ticketNo)
         {
             var noText = Kit.Text(ticketNo.Text ?? "", c.TextPrimary, c.Sp(12), FontWeights.SemiBold)
                 .TestId("kds-ticket-no-" + ticket.OrderId);
@@ -318,7 +318,7 @@ public sealed partial class TicketCardView : UiaBorder
                 // Only held groups get a fold row; it is foldable only in the Folded view.
                 if (group.Held)
                     stack.Children.Add(CourseFoldRow(ticket, group.Course, group.Count,
-                        group.Collapsed, ap.HeldCoursesView == KdsHeldCoursesView.Folded));
+                        group.Collapsed, ap.HeldCoursesView == KdsHeldCoursesView.Collapsed));
                 foreach (var item in group.Items)
                     stack.Children.Add(ItemRow(ticket, item));
             }
@@ -379,6 +379,32 @@ public sealed partial class TicketCardView : UiaBorder
         Tick(nowMs);
     }
 
+    /// <summary>The ticket as the shared header model reads it; the QR name rides in TableName.</summary>
+    private static KdsHeaderTicket HeaderTicket(Ticket ticket, long nowMs) => new()
+    {
+        OrderType = ticket.OrderType,
+        HeaderNo = ticket.HeaderNo,
+        TableLabel = ticket.TableLabel,
+        QrCodeName = ticket.TableName,
+        TabName = ticket.TabName,
+        Source = ticket.Source,
+        CreatedVia = ticket.CreatedVia,
+        Channel = ticket.Channel,
+        HasDeadline = ticket.DeadlineMs is not null,
+        GuestAllergy = ticket.GuestAllergy,
+        Priority = ticket.Priority,
+        Rush = ticket.Rush,
+        Pinned = ticket.Pinned,
+        Reprint = KitchenTiming.IsKitchenReprintFresh(ticket.ReprintAtMs, nowMs),
+        AddOnLive = ticket.Items.Any(i => i.AddOn && KitchenLogic.IsCookingNow(i)),
+        PendingCount = ticket.Items.Count(KitchenLogic.IsCookingNow),
+        Cutlery = ticket.Handoff.Cutlery,
+        PickupShelf = ticket.Handoff.PickupShelf,
+        Curbside = ticket.Handoff.Curbside is not null,
+        VirtualBrand = ticket.VirtualBrand is not null,
+        WaiterName = ticket.WaiterName,
+    };
+
     /// <summary>Header primary label: `name · tab`.</summary>
     private static string PrimaryText(KdsHeaderPrimary p)
     {
@@ -386,7 +412,7 @@ public sealed partial class TicketCardView : UiaBorder
         {
             KdsHeaderPrimaryKind.Table => KdsStrings.InfoTableWord + " " + p.TableLabel,
             KdsHeaderPrimaryKind.Qr => p.QrCodeName,
-            KdsHeaderPrimaryKind.None => null,
+            KdsHeaderPrimaryKind.Tab => null,
             _ => p.Text,
         };
         // With no primary label the tab name alone is shown, or an empty string when there is
@@ -402,7 +428,7 @@ public sealed partial class TicketCardView : UiaBorder
         var pad = new Thickness(6, 2, 6, 2);
         switch (b)
         {
-            case KdsHeaderBadge.Alert:
+            case KdsHeaderBadge.GuestAllergy:
                 var alert = Kit.Box(Kit.Text("⚠", Colors.White, c.Sp(13), FontWeights.ExtraBold), c.Late, 4, padding: pad)
                     .TestId("kds-guest-allergy-badge-" + ticket.OrderId);
                 alert.ToolTip = KdsStrings.InfoAllergyBadge;
@@ -429,7 +455,7 @@ public sealed partial class TicketCardView : UiaBorder
                 return Kit.Box(Kit.Text(KdsStrings.AddOnBadge.ToUpper(System.Globalization.CultureInfo.CurrentCulture), c.Accent, c.Sp(10), FontWeights.ExtraBold),
                     Colors.White, 4, padding: pad)
                     .TestId("kds-addon-ticket-" + ticket.OrderId);
-            case KdsHeaderBadge.Progress:
+            case KdsHeaderBadge.ItemCount:
                 return Kit.Box(Kit.Text(pendingCount.ToString(System.Globalization.CultureInfo.InvariantCulture), Colors.White, c.Sp(10), FontWeights.Bold),
                     c.Accent, 10, padding: pad)
                     .TestId("kds-item-count-" + ticket.OrderId);
@@ -458,11 +484,11 @@ public sealed partial class TicketCardView : UiaBorder
                 _headerTexts.Add(waiter);
                 return Kit.Box(waiter, Colors.Transparent, 0, padding: new(0, 1, 0, 1))
                     .TestId("kds-waiter-" + ticket.OrderId);
-            case KdsHeaderContext.HandoffExtrasCutlery:
-            case KdsHeaderContext.HandoffExtrasPickupShelf:
-            case KdsHeaderContext.HandoffExtrasCurbside:
+            case KdsHeaderContext.Cutlery:
+            case KdsHeaderContext.Shelf:
+            case KdsHeaderContext.Curbside:
                 return HandoffChip(c, ticket.Handoff, ticket.OrderId, k);
-            case KdsHeaderContext.VirtualBrand:
+            case KdsHeaderContext.Brand:
                 var brand = Kit.Text("🏷️ " + ticket.VirtualBrand, c.TextPrimary, c.Sp(11), FontWeights.Bold, italic: true);
                 brand.MaxWidth = 200;
                 _headerTexts.Add(brand);
@@ -481,8 +507,8 @@ public sealed partial class TicketCardView : UiaBorder
         // chip. Any other context value falls to the cutlery arm.
         var only = k switch
         {
-            KdsHeaderContext.HandoffExtrasPickupShelf => new OrderHandoffExtras(null, null, x.PickupShelf),
-            KdsHeaderContext.HandoffExtrasCurbside => new OrderHandoffExtras(null, x.Curbside, null),
+            KdsHeaderContext.Shelf => new OrderHandoffExtras(null, null, x.PickupShelf),
+            KdsHeaderContext.Curbside => new OrderHandoffExtras(null, x.Curbside, null),
             _ => new OrderHandoffExtras(x.Cutlery, null, null),
         };
         // Lift the first chip out of its container and drop its margin
@@ -504,10 +530,10 @@ public sealed partial class TicketCardView : UiaBorder
     /// </summary>
     public static string? ChannelLabel(KdsOrderChannel ch) => ch.Class switch
     {
-        KdsOrderChannelClass.InHouse => null,
+        KdsOrderChannelClass.Pos => null,
         KdsOrderChannelClass.Kiosk => KdsStrings.InfoChannelKiosk,
-        KdsOrderChannelClass.Online => KdsStrings.InfoChannelWeb,
-        KdsOrderChannelClass.Qr => KdsStrings.InfoChannelQr,
+        KdsOrderChannelClass.Web => KdsStrings.InfoChannelWeb,
+        KdsOrderChannelClass.Table or KdsOrderChannelClass.Quick => KdsStrings.InfoChannelQr,
         KdsOrderChannelClass.Phone => KdsStrings.InfoChannelPhone,
         _ => ch.Label is { } label && label.StartsWith("source:", StringComparison.Ordinal)
             ? label["source:".Length..].ToUpperInvariant()
@@ -703,12 +729,12 @@ public sealed partial class TicketCardView : UiaBorder
         Background = Kit.Brush(tint);
         BorderBrush = Kit.Brush(border);
         BorderThickness = new(thickness);
-        var header = _ap.UrgencyTint == KdsUrgencyTint.Solid ? uc : KdsPalette.Lerp(tint, uc, 0.22);
-        var onHeader = _ap.UrgencyTint == KdsUrgencyTint.Solid ? Colors.White : c.TextPrimary;
+        var header = _ap.UrgencyTint == KdsUrgencyTint.Header ? uc : KdsPalette.Lerp(tint, uc, 0.22);
+        var onHeader = _ap.UrgencyTint == KdsUrgencyTint.Header ? Colors.White : c.TextPrimary;
         _header.Background = Kit.Brush(header);
         foreach (var tb in _headerTexts) tb.Foreground = Kit.Brush(onHeader);
         var pulse = level == Urgency.Late && _ap.PulseLate;
-        var target = _ap.UrgencyTint == KdsUrgencyTint.Solid ? (UIElement)_header : this;
+        var target = _ap.UrgencyTint == KdsUrgencyTint.Header ? (UIElement)_header : this;
         // Both possible targets are cleared before any new pulse starts. The target switches
         // between header and card with the tint mode, so an old pulse would otherwise keep running
         // on the element no longer chosen.
@@ -735,19 +761,19 @@ public sealed partial class TicketCardView : UiaBorder
         var ap = _ap;
         // Only non-held lines in Pending, Preparing or Ready become tappable buttons; the rest are
         // plain boxes.
-        var actionable = !item.Held && item.State is KitchenState.Pending or KitchenState.Preparing or KitchenState.Ready;
+        var actionable = !item.Held && item.State is KitchenState.Queued or KitchenState.Preparing or KitchenState.Ready;
         // Strike-through for cancelled lines and, when enabled, done lines
         var strikeDone = item.State == KitchenState.Cancelled
-                         || (ap.StrikeCompleted && item.State is KitchenState.Ready or KitchenState.Served);
+                         || (ap.StrikeCompleted && item.State is KitchenState.Ready or KitchenState.Done);
         // The first match wins: Served gives 0.4 even if held, a held pending line gives 0.45, and
         // Ready or Cancelled gives 0.6.
-        var opacity = item.State == KitchenState.Served ? 0.4
+        var opacity = item.State == KitchenState.Done ? 0.4
             : KitchenLogic.IsHeldPending(item) ? 0.45
             : item.State is KitchenState.Ready or KitchenState.Cancelled ? 0.6 : 1;
         var (stateBg, stateFg) = item.State switch
         {
             KitchenState.Preparing => (c.Warn, Colors.Black),
-            KitchenState.Ready or KitchenState.Served => (c.Fresh, Colors.White),
+            KitchenState.Ready or KitchenState.Done => (c.Fresh, Colors.White),
             KitchenState.Cancelled => (KdsPalette.Alpha(c.Late, 0.35), c.Late),
             _ => (c.SurfaceAlt, c.TextPrimary),
         };
@@ -762,7 +788,7 @@ public sealed partial class TicketCardView : UiaBorder
             item.State == KitchenState.Cancelled ? c.Late : c.TextPrimary, c.Sp(15), FontWeights.Medium, wrap: true);
         if (strikeDone) name.TextDecorations = TextDecorations.Strikethrough;
         stack.Children.Add(name);
-        if (item.AddOn && item.State is not (KitchenState.Served or KitchenState.Cancelled))
+        if (item.AddOn && item.State is not (KitchenState.Done or KitchenState.Cancelled))
         {
             var addOn = Kit.Box(Kit.Text("➕ " + KdsStrings.AddOnBadge, Colors.Black, c.Sp(11), FontWeights.Bold), c.Warn, 4,
                 padding: new(6, 1, 6, 1)).TestId("kds-addon-" + ticket.OrderId + "-" + item.Key);
@@ -771,7 +797,7 @@ public sealed partial class TicketCardView : UiaBorder
             stack.Children.Add(addOn);
         }
         // Prep-ahead badge, hidden once Served/Cancelled.
-        if (item.PrepAhead && item.State is not (KitchenState.Served or KitchenState.Cancelled))
+        if (item.PrepAhead && item.State is not (KitchenState.Done or KitchenState.Cancelled))
         {
             var prepAhead = Kit.Box(Kit.Text("⏩ " + KdsStrings.PrepAhead, Colors.White, c.Sp(11), FontWeights.Bold),
                 Color.FromRgb(0x7C, 0x3A, 0xED), 4, padding: new(6, 1, 6, 1)).TestId("kds-item-prep-" + ticket.OrderId + "-" + item.Key);
@@ -803,7 +829,7 @@ public sealed partial class TicketCardView : UiaBorder
             match.Margin = new(0, 3, 0, 0);
             stack.Children.Add(match);
         }
-        if (allergy.DishPlate == DishPlate.Dim)
+        if (allergy.DishPlate == DishPlate.Neutral)
         {
             var dish = Kit.Box(Kit.Text(
                     KdsGuestAllergy.Names(allergy.DishCodes, locale), c.TextMuted, c.Sp(11), FontWeights.SemiBold, wrap: true),
@@ -887,7 +913,7 @@ public sealed partial class TicketCardView : UiaBorder
             var stateColor = item.State switch
             {
                 KitchenState.Preparing => c.Warn,
-                KitchenState.Ready or KitchenState.Served => c.Fresh,
+                KitchenState.Ready or KitchenState.Done => c.Fresh,
                 KitchenState.Cancelled => c.Late,
                 _ => c.TextMuted,
             };
@@ -940,7 +966,7 @@ public sealed partial class TicketCardView : UiaBorder
 
     private static string StateLabel(KitchenState s) => s switch
     {
-        KitchenState.Pending => KdsStrings.ItemQueued,
+        KitchenState.Queued => KdsStrings.ItemQueued,
         KitchenState.Preparing => KdsStrings.ItemPreparing,
         KitchenState.Cancelled => KdsStrings.ItemCancelled,
         _ => KdsStrings.ItemReady,
@@ -959,9 +985,9 @@ public sealed partial class TicketCardView : UiaBorder
     /// </summary>
     public static double RadiusOf(KdsRadius r) => r switch
     {
-        KdsRadius.Sharp => 0,
-        KdsRadius.Soft => 6,
-        KdsRadius.Round => 8,
+        KdsRadius.None => 0,
+        KdsRadius.Sm => 6,
+        KdsRadius.Md => 8,
         _ => 12,
     };
 

@@ -82,7 +82,7 @@ public sealed partial class KdsBoard : IAsyncDisposable
         {
             // Catch-up state is reset before connecting, so the socket's first events start from
             // scratch.
-            _catchUp = new CatchUpState(Backfilling: false, Loaded: false);
+            _catchUp = new CatchUpState(false, false);
             socket.Connect();
             _wsCoalescer = Guard(() => WsCoalescerAsync(ct));
         }

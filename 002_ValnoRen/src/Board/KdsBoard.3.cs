@@ -40,8 +40,8 @@ public sealed partial class KdsBoard
                 {
                     _orders = agedPeek.Orders;
                     // Штамп снимка: «открыто N … назад» корректно с холодного старта — даже без сети.
-                    if (_ui.LastSyncAt is null && agedPeek.AsOfMs > 0)
-                        Set(_ui with { LastSyncAt = agedPeek.AsOfMs });
+                    if (_ui.LastSyncAt is null && agedPeek.FetchedAtMs > 0)
+                        Set(_ui with { LastSyncAt = agedPeek.FetchedAtMs });
                     EnsureDetails();
                     PublishUnconfirmed();
                     Rebuild();
@@ -450,7 +450,7 @@ public sealed partial class KdsBoard
         // same instances. Each fetch assigns a new products list, which invalidates every cached
         // card.
         if (_builtCards.TryGetValue(itemId, out var b)
-            && ReferenceEquals(b.Meta, meta) && ReferenceEquals(b.Products, _kitchenProducts)) return b.Card;
+            && ReferenceEquals(b.Source, meta) && ReferenceEquals(b.Products, _kitchenProducts)) return b.Card;
         var card = KitchenCards.BuildCard(itemId, meta, _kitchenProducts);
         _builtCards[itemId] = (meta, _kitchenProducts, card);
         return card;

@@ -215,7 +215,7 @@ public sealed partial class KdsBoard
                 Allergens = AllergenNames(r), AllergenCodes = r?.Allergens ?? Array.Empty<string>(),
                 AnchorMs = anchor,
                 AddOn = addOn,
-                AddonIds = i.Addons ?? Array.Empty<string>(),
+                AddonIds = i.Addons ?? [],
                 PrepAhead = prepAhead,
             });
         }

@@ -242,7 +242,7 @@ public sealed partial class KdsBoard : IAsyncDisposable
         // The index is the line's position in detail.Items and is sent together with its LineId.
         var changes = detail.Items
             .Select((item, index) => (item, index))
-            .Where(p => p.item.ToKitchenState() == KitchenState.Ready)
+            .Where(p => KitchenLogic.ToKitchenState(p.item) == KitchenState.Ready)
             .Select(p => new ItemChange(p.item.LineId!, p.index, "served"))
             .ToList();
         // No ready lines counts as success, so the caller shows the handed-over toast and reloads.
@@ -256,7 +256,7 @@ public sealed partial class KdsBoard : IAsyncDisposable
         if (!_details.TryGetValue(entry.OrderId, out var detail)) return;
         var changes = detail.Items
             .Select((item, index) => (item, index))
-            .Where(p => p.item.ToKitchenState() == KitchenState.Ready)
+            .Where(p => KitchenLogic.ToKitchenState(p.item) == KitchenState.Ready)
             .Select(p => new ItemChange(p.item.LineId!, p.index, "preparing"))
             .ToList();
         // Return silently when nothing is ready, before anything is hidden.
@@ -347,7 +347,7 @@ public sealed partial class KdsBoard : IAsyncDisposable
         _actionOverlay.PutFlags(ticket.OrderId, patch, now);
         Rebuild();
         var payload = KdsTicketActions.FlagsPayload(patch, now);
-        Launch(async () => await ConfirmActionAsync(ticket, f => KdsTicketActions.FlagsConfirmed(f, payload, now), () => _actionOverlay.DropFlags(ticket.OrderId, payload), "приёмка озвучкой"));
+        Launch(async () => { await PostPatch(ticket.OrderId, payload); await ConfirmActionAsync(ticket, f => KdsTicketActions.FlagsConfirmed(patch, f), () => _actionOverlay.DropFlags(ticket.OrderId, patch), "приёмка озвучкой"); });
     }
 
     /// <summary>Пуск курса: проверка блокировки, оптимистичный оверлей, сверка каноном.</summary>
@@ -365,7 +365,7 @@ public sealed partial class KdsBoard : IAsyncDisposable
         var now = _d.Now();
         _actionOverlay.PutFired(ticket.OrderId, course, now);
         Rebuild();
-        Launch(async () => await ConfirmActionAsync(ticket, f => KdsTicketActions.FireConfirmed(f, payload, now), () => _actionOverlay.DropFired(ticket.OrderId, course), "пуск блюду"));
+        Launch(async () => { await PostPatch(ticket.OrderId, payload); await ConfirmActionAsync(ticket, f => KdsTicketActions.FireConfirmed(course, f), () => _actionOverlay.DropFired(ticket.OrderId, course), "пуск блюду"); });
     }
 
     /// <summary>Сверка оптимистичного действия с каноном: при отзыве — ничего не трогаем; иначе свежая
@@ -408,7 +408,7 @@ public sealed partial class KdsBoard : IAsyncDisposable
     /// <summary>Приготовить все новые позиции чека (тап по «… / N» итогу).</summary>
     public void StartAll(Ticket ticket)
         => SendTransitions(ticket, ticket.Items
-            .Where(i => i.State == KitchenState.New && !i.Held)
+            .Where(i => i.State == KitchenState.Queued && !i.Held)
             .Select(i => (i, "preparing")).ToList());
 
     /// <summary>Закрыть чек целиком: всё «готовится» → готово одним пакетом.</summary>

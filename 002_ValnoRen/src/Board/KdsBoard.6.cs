@@ -327,11 +327,11 @@ public sealed partial class KdsBoard : IAsyncDisposable
         var transitions = changes
             .Select(c =>
             {
-                // The previous kitchen state comes from the pre-send snapshot. It is None when the
+                // The previous kitchen state comes from the pre-send snapshot. It is Queued when the
                 // index is out of range.
                 var prev = c.Item.Index >= 0 && c.Item.Index < previous.Items.Count
                     ? KitchenLogic.KitchenStateOf(previous.Items[c.Item.Index], c.Item.MemberKey)
-                    : KitchenState.None;
+                    : KitchenState.Queued;
                 return new LineTransition(c.Item.LineId, c.Item.Index, prev,
                     KitchenLogic.ToKitchenState(c.State), c.Item.MemberKey);
             })

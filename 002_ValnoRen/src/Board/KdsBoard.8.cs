@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
+using ValnoRen.Data;
 using ValnoRen.Kitchen;
+using ValnoRen.Repo;
 
 namespace ValnoRen.Board;
 
@@ -11,11 +13,11 @@ public sealed partial class KdsBoard : IAsyncDisposable
     // server has accepted but not yet delivered waits in the unconfirmed set for the result stream.
     // Any other write is confirmed directly.
     private async Task WriteMoveAsync(
-        KitchenOrderDetail ticket,
+        Ticket ticket,
         List<(TicketItem Item, string NextStatus)> changes,
-        (string ItemId, string Status)[] itemChanges,
+        IReadOnlyList<ItemChange> itemChanges,
         string? nextStatus,
-        KitchenOrderDetail? previous,
+        OrderFile previous,
         string? previousSummaryStatus)
     {
         var result = await _actions.UpdateItemsBatchAsync(ticket.Domain, ticket.OrderId, itemChanges, nextStatus, default);

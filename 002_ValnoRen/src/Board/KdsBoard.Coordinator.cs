@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Garvora.Core.Signal;
 using ValnoRen.Data;
 using ValnoRen.Expo;
 using ValnoRen.Repo;
@@ -309,7 +310,7 @@ public sealed partial class KdsBoard : System.IAsyncDisposable
         // rebuilds.
         var fresh = _kitchenMsgWatcher.Fresh(tickets.Select(t => (t.OrderId, t.KitchenMsgs)));
         if (fresh.Count == 0) return;
-        Flash(fresh.Select(f => f.OrderId).ToHashSet());
+        Flash(fresh.Select(f => f.Group).ToHashSet());
         // Every fresh order flashes, but only the last fresh entry becomes the toast.
         var (orderId, m) = fresh[^1];
         var ticket = tickets.FirstOrDefault(t => t.OrderId == orderId);
@@ -332,7 +333,7 @@ public sealed partial class KdsBoard : System.IAsyncDisposable
         if (_ui.StationMode && _d.CookGate(() =>
         {
             Rebuild();
-            Flash([ticket.OrderId]);
+            Flash(new HashSet<string> { ticket.OrderId });
             ShowToast("⏳ " + ticket.TableName + ": " + KitchenMsgTexts.ShareClosed);
         })) return;
         // Instant echo (4.34D): «read it» reads instantly on this screen too —
@@ -358,6 +359,16 @@ public sealed partial class KdsBoard : System.IAsyncDisposable
             try { await PostPatch(ticket.OrderId, payload); }
             finally { _ui = _ui with { KitchenMsgPending = _ui.KitchenMsgPending.Where(id => id != m.Id).ToHashSet() }; Rebuild(); }
         });
+    }
+
+    /// <summary>Posts an order patch (a read receipt, ticket flags, a course fire) as the same
+    /// <c>order.update</c> signal every board write sends, to the domain of the order's ticket.</summary>
+    private async Task PostPatch(string orderId, System.Text.Json.Nodes.JsonObject payload)
+    {
+        if (_ui.Tickets.FirstOrDefault(t => t.OrderId == orderId)?.Domain is not { } domain) return;
+        var r = await _d.Sink.SubmitAsync(new SignalCommand(new SignalTarget.Order(domain, orderId, "update"),
+            "order.update", payload, null, LocationOfDomain(domain)), default);
+        if (!r.Success) _d.Log?.Warn("kds", $"order.update {orderId}: {r.Error}");
     }
 
     /// <summary>M6: the first four item names of an order, with each line's

@@ -44,7 +44,7 @@ public sealed partial class KdsBoard : IAsyncDisposable
     private readonly Dictionary<string, OrderFile> _details = new();
     private readonly Dictionary<string, ItemKitchenMeta> _itemMeta = new();
     private readonly List<string> _firedNow = [];
-    private (bool Have, IReadOnlySet<string> NonStation, IReadOnlySet<string> Station) _recallStation
+    private (bool Active, IReadOnlySet<string> Ids, IReadOnlySet<string> KnownIds) _recallStation
         = (false, new HashSet<string>(), new HashSet<string>());
     private MenuIndex _menuIndex = MenuIndex.Empty;
     private readonly HashSet<string> _detailFetching = new();
@@ -53,8 +53,8 @@ public sealed partial class KdsBoard : IAsyncDisposable
         = new Dictionary<string, KcProduct>();
     private long _kitchenProductsAt;
     private bool _kitchenProductsLoading;
-    private readonly Dictionary<string, (KitchenCard Card, string Etag, long FetchedAt)> _stationCards = new(StringComparer.Ordinal);
-    private readonly Dictionary<string, (string Kind, long Deadline)> _pending = new();
+    private readonly Dictionary<string, (KitchenCard? Card, string Etag, long At)> _stationCards = new(StringComparer.Ordinal);
+    private readonly Dictionary<string, (string Status, long At)> _pending = new();
     private IReadOnlyDictionary<string, Patch> _journalPatches = new Dictionary<string, Patch>();
     private IReadOnlySet<string>? _knownOpenIds;
     private readonly HashSet<string> _hiddenExpoIds = new();
@@ -62,10 +62,10 @@ public sealed partial class KdsBoard : IAsyncDisposable
     private IReadOnlySet<string>? _knownExpoIds;
     private bool _expoAlarmArmed;
     private bool _menuLoaded;
-    private Dictionary<string, (bool Outside, long At)> _stopOverrides = new(StringComparer.Ordinal);
+    private Dictionary<string, (bool Unavailable, long At)> _stopOverrides = new(StringComparer.Ordinal);
     private CancellationTokenSource? _stopRefresh;
     private CancellationTokenSource? _bumpUndoTimer;
-    private Dictionary<string, VoidSnapTicket> _voidSnapshot = new(StringComparer.Ordinal);
+    private Dictionary<string, VoidSnapTicket>? _voidSnapshot;
     private string? _voidSnapshotScope;
     private bool _settingsLoaded;
     private bool _presetsLoaded;
@@ -96,7 +96,7 @@ public sealed partial class KdsBoard : IAsyncDisposable
     public const int StationTickMs = 10_000;
     private string? _stationFeedEtag;
     private readonly Dictionary<string, string> _stationDocEtags = new(StringComparer.Ordinal);
-    private KdsStationFeed.Cloud _stationCloud = KdsStationFeed.Cloud.Unknown;
+    private KdsStationFeed.Cloud _stationCloud;
     private long _stationCloudRetryAt;
     private bool _stationTicking;
     private bool _settingsApplied;
@@ -104,7 +104,7 @@ public sealed partial class KdsBoard : IAsyncDisposable
     private string? _stationSettingsEtag;
     private IReadOnlyDictionary<string, StationOffReason> _stationOff
         = new Dictionary<string, StationOffReason>();
-    private (string Set, string MyLock)? _setOverride;
+    private (string LocationId, string? SetId)? _setOverride;
     private bool _setSwitchBusy;
     public const long StationClockMs = 60_000;
     public const long KitchenCardsTtlMs = 300_000;
@@ -341,8 +341,8 @@ public sealed partial class KdsBoard : IAsyncDisposable
                     var aged = await _d.Orders.PeekOrdersAgedAsync();
                     if (aged is { } old)
                     {
-                        _orders = old.List;
-                        if (old.FetchedAt > 0) Set(_ui with { LastSyncAt = old.FetchedAt });
+                        _orders = old.Orders;
+                        if (old.FetchedAtMs > 0) Set(_ui with { LastSyncAt = old.FetchedAtMs });
                     }
                 }
             }

@@ -41,6 +41,14 @@ public sealed class KdsBoardDeps
     public Func<bool>          CloudWsEnabled { get; init; } = () => true;
     public Func<string, string, JsonObject, string, Task<LocationCanonResult>>? WriteLocationCanon { get; init; }
     public Action Beep { get; init; } = () => { };
+    /// <summary>
+    /// Host sound hooks: ApplySound takes the chosen prefs (volume) at start and on every change;
+    /// RepeatBeep and VoidBeep fall back to Beep when null, and a null LateBeep stays silent.
+    /// </summary>
+    public Action<ValnoRen.Kitchen.KitchenSoundPrefs>? ApplySound { get; init; }
+    public Action? RepeatBeep { get; init; }
+    public Action? LateBeep { get; init; }
+    public Action? VoidBeep { get; init; }
     public Func<string> Locale { get; init; } = () => "en";
     public KdsTexts Texts { get; init; } = new();
 

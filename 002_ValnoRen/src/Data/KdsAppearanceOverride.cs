@@ -9,4 +9,5 @@ public sealed record KdsAppearanceOverride(
     KdsFontScale? FontScale = null,
     KdsDensity? Density = null,
     int? WarnMin = null,
-    int? LateMin = null);
+    int? LateMin = null,
+    KdsInfoProfile? InfoProfile = null);

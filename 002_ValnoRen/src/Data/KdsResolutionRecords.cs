@@ -84,6 +84,24 @@ public sealed record ItemRef(
 {
     /// <summary>Allergen codes from the item row, empty when none.</summary>
     public IReadOnlyList<string> Allergens => AllergenCodes ?? [];
+
+    /// <summary>Global stop flag (<c>stoplist</c>).</summary>
+    public bool Stoplist { get; init; }
+
+    /// <summary>End date of the global stop (<c>stoplistUntil</c>); null = open-ended.</summary>
+    public string? StoplistUntil { get; init; }
+
+    /// <summary>Local stops: location id to the stop's end date (null = open-ended).</summary>
+    public IReadOnlyDictionary<string, string?> StoplistByLocation { get; init; } = new Dictionary<string, string?>();
+
+    /// <summary>Locations the item belongs to; empty = every location.</summary>
+    public IReadOnlyList<string> LocationIds { get; init; } = [];
+
+    /// <summary>Archived itself or through its category.</summary>
+    public bool Archived { get; init; }
+
+    /// <summary>Name of the item's category; empty when no category matches.</summary>
+    public string CategoryName { get; init; } = "";
 }
 
 /// <summary>

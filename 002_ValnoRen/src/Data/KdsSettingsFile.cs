@@ -49,4 +49,6 @@ public sealed record KdsSettingsFile(KdsAppearance Appearance,
     public static readonly KdsSettingsFile Empty = new(KdsAppearance.Default, []);
     /// <summary>Named station sets (combinations). Empty until one is defined; then exactly one set is active.</summary>
     public IReadOnlyList<KdsStationSet> StationSets { get; init; } = [];
+    /// <summary>Locations with a reprint-capable KDS printer (<c>stationPrinters</c>); the empty key stands for a row without a location.</summary>
+    public IReadOnlySet<string> KdsPrinterLocations { get; init; } = new HashSet<string>();
 }

@@ -71,6 +71,16 @@ public sealed record OrderFile : WireModel
     public string? Source { get; set; }
 
     /// <summary>
+    /// The app that created the order (<c>kiosk</c>, <c>client</c>, <c>glovo</c>, …); read by the channel badge.
+    /// </summary>
+    public string? CreatedVia { get; set; }
+
+    /// <summary>
+    /// Sales channel token (<c>marketplace</c>, <c>embed</c>, …); read by the channel badge.
+    /// </summary>
+    public string? Channel { get; set; }
+
+    /// <summary>
     /// Marketplace refs. Null on non-marketplace orders.
     /// </summary>
     public GlovoRef? Glovo { get; set; }
@@ -154,6 +164,26 @@ public sealed record OrderFile : WireModel
     /// order JSON. Absent = no shelf instruction, so V1 peers ignore it.
     /// </summary>
     public JsonNode? PickupShelf { get; set; }
+
+    /// <summary>
+    /// Staff note for the kitchen, kept raw (read through <c>KdsOrderFlags.Text</c>).
+    /// </summary>
+    public JsonNode? StaffNote { get; set; }
+
+    /// <summary>
+    /// "No alcohol" service directive, kept raw (read through <c>KdsOrderFlags.True</c>).
+    /// </summary>
+    public JsonNode? NoAlcohol { get; set; }
+
+    /// <summary>
+    /// Virtual brand the order was sold under, kept raw (read through <c>KdsOrderFlags.BrandName</c>).
+    /// </summary>
+    public JsonNode? VirtualBrand { get; set; }
+
+    /// <summary>
+    /// Kitchen ↔ waiter messages of the order's chain, kept raw (read through <c>KitchenMsgs.Of</c>).
+    /// </summary>
+    public JsonNode? KitchenMsgs { get; set; }
 
     /// <summary>
     /// Handoff extras combined from <see cref="Cutlery"/>, <see cref="Pickup"/> and <see cref="PickupShelf"/>;

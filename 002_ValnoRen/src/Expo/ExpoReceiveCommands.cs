@@ -115,7 +115,7 @@ public sealed class ExpoReceiveCommands
         if (e is null) return Outcome.Stale;
         // Only the two inconclusive phases can be rechecked; the command id stays the same so a
         // late confirm still matches.
-        if (e.State.Phase is not (ExpoReceivePhase.Unconfirmed or ExpoReceivePhase.Unavailable))
+        if (e.State.Phase is not (ExpoReceivePhase.Unconfirmed or ExpoReceivePhase.Unknown))
             return Outcome.Stale;
         if (!Set(orderId, e, ExpoReceivePhase.Waiting)) return Outcome.Stale;
         return await ConfirmAsync(orderId, e, delaysMs ?? RecheckDelays).ConfigureAwait(false);
@@ -183,9 +183,9 @@ public sealed class ExpoReceiveCommands
                     return Outcome.Rejected;
             }
         }
-        // Unconfirmed when the canon was read but showed nothing yet; Unavailable when no read
+        // Unconfirmed when the canon was read but showed nothing yet; Unknown when no read
         // ever succeeded.
-        Set(orderId, e, anyRead ? ExpoReceivePhase.Unconfirmed : ExpoReceivePhase.Unavailable);
+        Set(orderId, e, anyRead ? ExpoReceivePhase.Unconfirmed : ExpoReceivePhase.Unknown);
         return anyRead ? Outcome.Unconfirmed : Outcome.Unknown;
     }
 

@@ -18,6 +18,9 @@ namespace ValnoRen.Kitchen
     // "no guest allergy", never a rejection.
     public enum GuestAllergyOutcome { Absent, Clear, Set, Drop }
 
+    /// <summary>The normalized declaration: known codes in AllergenCodes order, and the collapsed note (at most NoteMax runes) or null.</summary>
+    public sealed record GuestAllergy(IReadOnlyList<string> Codes, string? Note);
+
     public sealed record AllergyLineView(IReadOnlyList<string> Match, DishPlate DishPlate, IReadOnlyList<string> DishCodes)
     {
         public static readonly AllergyLineView Empty = new AllergyLineView(Array.Empty<string>(), DishPlate.None, Array.Empty<string>());
@@ -98,9 +101,9 @@ namespace ValnoRen.Kitchen
 
         public static bool Has(GuestAllergy? ga) => ga is not null && (ga.Codes.Count > 0 || !string.IsNullOrWhiteSpace(ga.Note));
         /// <summary>
-        /// A null state counts as live; only Expo and Picked suppress highlights.
+        /// A null state counts as live; only Done (served or paid) suppresses highlights.
         /// </summary>
-        private static bool Live(KitchenState? state) => state is not (KitchenState.Expo or KitchenState.Picked);
+        private static bool Live(KitchenState? state) => state is not KitchenState.Done;
         public static AllergyLineView LineView(KitchenState? state, IReadOnlyList<string>? allergenCodes, GuestAllergy? ga, ValnoRen.Data.KdsDishAllergensMode mode)
         {
             if (!Live(state)) return AllergyLineView.Empty;
@@ -114,9 +117,9 @@ namespace ValnoRen.Kitchen
             // Matched codes are excluded so none shows twice: line {a, b} with declared {a} gives
             // match [a], dish [b].
             var dishSrc = (mode == ValnoRen.Data.KdsDishAllergensMode.Always || declared) ? lineSet.Where(c => !match.Contains(c)).ToList() : new List<string>();
-            return new AllergyLineView(match, dishSrc.Count > 0 ? DishPlate.Show : DishPlate.None, dishSrc);
+            return new AllergyLineView(match, dishSrc.Count > 0 ? DishPlate.Neutral : DishPlate.None, dishSrc);
         }
-        public static AllergyView View(GuestAllergy? ga, ValnoRen.Data.KdsDishAllergensMode mode, IReadOnlyList<(string Line, KitchenState? State, IReadOnlyList<string>? Codes)> items)
+        public static AllergyView View(GuestAllergy? ga, ValnoRen.Data.KdsDishAllergensMode mode, IReadOnlyList<(string Line, KitchenState? State, IReadOnlyList<string>? Codes)>? items = null)
         {
             var declared = Has(ga);
             var declSet = declared ? ga!.Codes.ToHashSet(StringComparer.Ordinal) : new HashSet<string>();
@@ -128,7 +131,7 @@ namespace ValnoRen.Kitchen
                 declared ? AllergenCodes.Where(declSet.Contains).ToList() : new List<string>(),
                 note,
                 declared,
-                items.Select(i => (i.Line, LineView(i.State, i.Codes, ga, mode))).ToList());
+                (items ?? []).Select(i => (i.Line, LineView(i.State, i.Codes, ga, mode))).ToList());
         }
 
         // Short name per AllergenNames; falls back to the English short name,

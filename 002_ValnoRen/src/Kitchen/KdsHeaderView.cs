@@ -55,8 +55,8 @@ public sealed record KdsHeaderView(
             KdsHeaderPrimaryKind kind = tableLabel is not null
                 ? KdsHeaderPrimaryKind.Table
                 : qrName is not null
-                    ? KdsHeaderPrimaryKind.QrName
-                    : KdsHeaderPrimaryKind.TabName;
+                    ? KdsHeaderPrimaryKind.Qr
+                    : KdsHeaderPrimaryKind.Tab;
             // A table label suppresses the QR name, but the tab name always passes through; the
             // order number stays null in this branch.
             primary = new KdsHeaderPrimary(kind,

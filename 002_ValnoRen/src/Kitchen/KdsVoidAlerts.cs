@@ -269,3 +269,20 @@ public sealed class KitchenRingScheduler
         return true;
     }
 }
+
+/// <summary>
+/// Edge detector for late tickets: <see cref="Update"/> is true only when a ticket id turned late
+/// since the previous update, so the late signal sounds once per ticket, not on every tick.
+/// </summary>
+public sealed class LateAlertTracker
+{
+    private HashSet<string> _late = new(StringComparer.Ordinal);
+
+    public bool Update(IReadOnlyCollection<string> lateIds)
+    {
+        var fresh = lateIds.Any(id => !_late.Contains(id));
+        // Ids that stopped being late drop out, so a ticket that turns late again alerts again.
+        _late = new HashSet<string>(lateIds, StringComparer.Ordinal);
+        return fresh;
+    }
+}

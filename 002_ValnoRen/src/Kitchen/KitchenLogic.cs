@@ -19,6 +19,8 @@ public static class KitchenLogic
     public const float BrightnessSystem = -1f;
     public const int KdsEtaWarnLeadMin = 5;
     public const long KitchenAttentionWindowMs = 12L * 60 * 60 * 1000;
+    /// <summary>The smallest tap target on the kitchen screens, in device-independent pixels.</summary>
+    public const double MinHitTargetDip = 48;
 
     private static readonly HashSet<string> GuestCartStatuses = new() { "", "new" };
 

@@ -44,7 +44,7 @@ public static class KitchenTiming
     }
 
     /// Kitchen has started the course — a station marked it ready or served it.
-    public static bool KitchenStarted(IReadOnlyList<TicketItem> items) => items.Any(i => i.State is KitchenState.Ready or KitchenState.Delivering or KitchenState.Delivered);
+    public static bool KitchenStarted(IReadOnlyList<TicketItem> items) => items.Any(i => i.State is KitchenState.Ready or KitchenState.Done);
 
     /// <summary>
     /// A ticket stops being held once release time passes or any line has been started, whichever

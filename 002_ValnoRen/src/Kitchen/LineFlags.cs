@@ -45,7 +45,7 @@ public static class LineFlags
     }
 
     public static IReadOnlyList<string> RowAllergens(KitchenState state, IReadOnlyList<string> allergens) =>
-        state is KitchenState.Cancelled or KitchenState.Refunded ? new List<string>() : allergens.Where(a => !string.IsNullOrWhiteSpace(a)).ToList();
+        state is KitchenState.Cancelled ? new List<string>() : allergens.Where(a => !string.IsNullOrWhiteSpace(a)).ToList();
 
     /// Allergen-flag codes keep just the recognised flags.
     public static IReadOnlyList<string> AllergenFlagCodes(IEnumerable<string> tags) =>
@@ -96,6 +96,13 @@ public static class LineFlags
         // return null.
         return orderAnchor is { } anchor && a <= anchor + LineAddedGraceMs ? null : a;
     }
+
+    /// <summary>
+    /// A line added after the order: its addedAt lies past the grace, or, without a readable
+    /// addedAt, it was first seen after the order's first sighting (seenAt 0 = an opening line).
+    /// </summary>
+    public static bool LineIsAddOn(long? orderAnchor, long seenAt, string? addedAt) =>
+        KitchenLogic.ParseIsoMillis(addedAt) is not null ? LineAddedLateMs(orderAnchor, addedAt) is not null : seenAt > 0;
 
     /// Raw absolute clock arithmetic on wall ms.
     public static long? LineAnchorMs(long? orderAnchor, string? firedAt, long seenAt, string? addedAt)

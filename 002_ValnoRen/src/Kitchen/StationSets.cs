@@ -96,7 +96,7 @@ public static class StationSets {
     public static KdsAppearance ApplyOverride(KdsAppearance b, KdsAppearanceOverride? ov) {
         // No override means the look is returned as is, with no clamp applied.
         if (ov is null) return b;
-        var a = b with {
+        var a = KdsInfoProfiles.ApplyOverride(b, ov.InfoProfile) with {
             Theme = ov.Theme ?? b.Theme,
             Columns = ov.Columns ?? b.Columns,
             FontScale = ov.FontScale ?? b.FontScale,

@@ -103,6 +103,12 @@ public sealed record TicketItem
     public IReadOnlyList<string> Allergens { get; init; } = Array.Empty<string>();
 
     /// <summary>
+    /// The raw allergen codes behind <see cref="Allergens"/> (which holds display names); the
+    /// guest-allergy match reads these.
+    /// </summary>
+    public IReadOnlyList<string> AllergenCodes { get; init; } = Array.Empty<string>();
+
+    /// <summary>
     /// When this line was sent, Unix epoch milliseconds, relayed byte-for-byte from the
     /// Back-Office order-line <c>updatedAt</c>. Null when the Back-Office carried none.
     /// Drives the card timer anchor, <c>catprod.xml</c> <c>&lt;SEND_TIME&gt;</c>, and the

@@ -2,7 +2,6 @@ using Garvora.Core.Config;
 using Garvora.Core.Net;
 using Garvora.Core.Session;
 using Garvora.Core.Support;
-using ValnoRen.Kitchen;
 using Garvora.Sync;
 
 namespace ValnoRen.Repo;
@@ -132,24 +131,4 @@ public sealed class KdsLiveSocket : IAsyncDisposable
         _network?.Dispose();
         _gate.Dispose();
     }
-}
-
-/// <summary>
-/// 장치 설정 — KDS 설정 + 소리 + 위치 + 구역 + 프리셋.
-/// <c>StationIds</c> = 이 기기가 표시하는 구역(비어 있으면 전부).
-/// <c>StationKnown</c> = 이미 알려진 구역 선택지.
-/// </summary>
-public sealed record DevicePrefs
-{
-    public KdsSettings Settings { get; init; } = new();
-    /// <summary>소리. 기본 = 켜짐.</summary>
-    public bool SoundOn { get; init; } = true;
-    /// <summary>위치 필터(넓은 가게) — 빈 값 = 전체.</summary>
-    public string? LocationFilter { get; init; }
-    /// <summary>구역 필터(주방 안의 구역) — 아무것도 없음 = 전부 표시.</summary>
-    public IReadOnlySet<string> StationIds { get; init; } = new HashSet<string>();
-    public IReadOnlySet<string> StationKnown { get; init; } = new HashSet<string>();
-    /// <summary>켠 프리셋(이름+설정). 안 켬 = 빈 값.</summary>
-    public string? PresetId { get; init; }
-    public string? PresetName { get; init; }
 }

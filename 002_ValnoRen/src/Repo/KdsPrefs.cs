@@ -128,7 +128,7 @@ public sealed class KdsPrefs(string filePath)
 
     /// <summary>Preset <paramref name="id"/> named <paramref name="name"/> becomes the terminal's lock; a null
     /// value removes its key.</summary>
-    public void SaveStationLock(string id, string name) => Edit(o =>
+    public void SaveStationLock(string? id, string? name) => Edit(o =>
     {
         SetOrRemove(o, PresetId, id);
         SetOrRemove(o, PresetName, name);

@@ -108,8 +108,8 @@ public sealed class LocationsRepository
         var domain = lp?.DomainName ?? meta?.DomainName ?? id;
         return new LocationInfo(
             Id: id,
-            Name: name,
-            DomainName: domain.ToUpperInvariant(),
+            DisplayName: name,
+            S3Prefix: domain.ToUpperInvariant(),
             Currency: lp?.Settings?.Currency ?? DefaultCurrency,
             GuestOrdersBeforeAcceptance: KdsSettingsReaders.GuestOrdersBeforeAcceptance(lp?.Settings?.GuestOrdersBeforeAcceptance));
     }

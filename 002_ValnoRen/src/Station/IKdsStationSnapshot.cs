@@ -3,14 +3,14 @@ namespace ValnoRen.Station;
 public interface IKdsStationSnapshot
 {
     /// <summary>
-    /// Stores the aggregate together with its etag.
+    /// Stores the aggregate together with its etag (null when the aggregate came without one).
     /// </summary>
-    Task SaveAsync(string etag, string aggregate);
+    Task SaveAsync(string? etag, string aggregate);
 
     /// <summary>
-    /// Null means no snapshot is stored, and TakenAt records when it was taken.
+    /// Null means no snapshot is stored, and FetchedAt records when it was taken.
     /// </summary>
-    Task<(string Etag, string Aggregate, long TakenAt)?> PeekAsync();
+    Task<(string Json, string? Etag, long FetchedAt)?> PeekAsync();
 }
 
 public interface IKdsStationStore
@@ -50,4 +50,9 @@ public enum KdsRefreshOutcome
     Refused,
 
     Failed,
+
+    /// <summary>
+    /// Another refresh round is already running, so this one did nothing.
+    /// </summary>
+    NotDue,
 }

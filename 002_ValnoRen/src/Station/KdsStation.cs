@@ -33,7 +33,7 @@ public sealed partial class KdsStation : ILanStation
     /// <summary>the cook roster is checked against the live trust and binding each
     /// time; while either is missing it gets null.</summary>
     public KdsStation(IKdsStationStore store, IStationKeyStore keys, IStationClock? clock = null,
-        IKdsStationStore? cooksStore = null)
+        IKdsStationStore? cooks = null)
     {
         _store = store;
         _keys = keys;
@@ -41,7 +41,7 @@ public sealed partial class KdsStation : ILanStation
         // A missing or unparsable record starts a blank, unprovisioned state rather than failing
         // construction.
         _st = Read(store) ?? new KdsStationState();
-        Cooks = new KdsCooks(cooksStore ?? new MemoryKdsStationStore(), _clock, () =>
+        Cooks = new KdsCooks(cooks ?? new MemoryKdsStationStore(), _clock, () =>
         {
             var b = Binding;
             var t = Trust;

@@ -147,18 +147,18 @@ public sealed class KdsStationAccount : IKdsAccount
         _stationMode = stationMode;
         _session = KdsAccount.Of(sessions);
     }
-    public Task<string?> OwnerIdAsync(CancellationToken ct = default)
+    public Task<string> OwnerIdAsync(CancellationToken ct = default)
     {
         return Binding() is { } b
-            ? Task.FromResult<string?>(b.OwnerId)
+            ? Task.FromResult(b.OwnerId)
             : _session.OwnerIdAsync(ct);
     }
-    public Task<BrandInfo?> BrandAsync(CancellationToken ct = default)
+    public Task<BrandInfo> BrandAsync(CancellationToken ct = default)
     {
         // A station brand domain that Brands.ByDomain does not resolve falls through to the
         // session's brand rather than returning null.
         return Binding() is { } b && Brands.ByDomain(b.Brand) is { } brand
-            ? Task.FromResult<BrandInfo?>(brand)
+            ? Task.FromResult(brand)
             : _session.BrandAsync(ct);
     }
     /// <summary>
@@ -177,6 +177,21 @@ public sealed class KdsStationSigner : IStationCommandSigner
     {
         _station = station;
         _humanSignedIn = humanSignedIn;
+    }
+    /// <summary>
+    /// The command signed as this station; null (left to the human path) while a human is signed
+    /// in, without an active station, or when the payload is no kitchen gesture. The station's
+    /// refusals (revoked, key_lost, no_right, cook_required, …) surface as StationRefusedException.
+    /// </summary>
+    public StationSigned? Sign(string type, string targetKind, string targetId, string payloadJson, long seq,
+        string operationId, IReadOnlyList<string>? deps = null, string? baseVersion = null)
+    {
+        if (_humanSignedIn?.Invoke() == true || _station() is not { Active: true } s
+            || KdsKitchenFields.DocOf(payloadJson) is not { } doc)
+        {
+            return null;
+        }
+        return s.Sign(new KdsKitchenCommand(type, targetKind, targetId, doc, seq, operationId, deps, baseVersion));
     }
 }
 /// <summary>
@@ -203,7 +218,7 @@ public sealed class FileKdsStationSnapshot : IKdsStationSnapshot
     {
         _path = path;
         _key = key;
-        // Times are Unix milliseconds, so the saved "at" field and Savedms share that unit, e.g.
+        // Times are Unix milliseconds, so the saved "at" field and FetchedAt share that unit, e.g.
         // 1000 for one second after the epoch.
         _now = now ?? (() => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
     }
@@ -213,7 +228,7 @@ public sealed class FileKdsStationSnapshot : IKdsStationSnapshot
     /// Temp + rename under the lock; failures escape only to the bridge's fire-
     /// and-forget caller, which logs and leaves the previous file intact.
     /// </summary>
-    public async Task SaveAsync(string etag, string aggregate)
+    public async Task SaveAsync(string? etag, string aggregate)
     {
         // With no current key there is nothing to bind the snapshot to, so the save is dropped
         // instead of writing an entry no later peek could match.
@@ -245,7 +260,7 @@ public sealed class FileKdsStationSnapshot : IKdsStationSnapshot
             _io.Release();
         }
     }
-    public async Task<(string Json, string? Etag, long Savedms)?> PeekAsync()
+    public async Task<(string Json, string? Etag, long FetchedAt)?> PeekAsync()
     {
         if (_key() is not { } k)
         {

@@ -124,7 +124,7 @@ public static class KdsVoiceLogic {
     /// </summary>
     public static IReadOnlyList<TicketItem> SelectItems(IReadOnlyList<TicketItem> items, string? value, bool cookableOnly) {
         bool Usable(TicketItem i) => !i.Held
-            && i.State is KitchenState.Waiting or KitchenState.Preparing;
+            && i.State is KitchenState.Queued or KitchenState.Preparing;
         var v = value?.Trim() ?? "";
         if (v.Length == 0) return Array.Empty<TicketItem>();
         // Positions count only non-cancelled items in board order, so the same index picks the
