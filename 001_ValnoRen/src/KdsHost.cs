@@ -207,6 +207,7 @@ public sealed class KdsHost : IAsyncDisposable
     {
         // The board is reset first, then LAN stops, then the gateway signs out; the local copy is
         // purged only after sign-out, and sync hears about the identity change last.
+        HumanSignedIn = false;
         await Board.OnSignedOutAsync();
         // revoke: false stops LAN without revoking the offline grant.
         if (Lan is not null) await Lan.StopAsync(revoke: false);

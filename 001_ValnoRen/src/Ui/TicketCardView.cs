@@ -533,7 +533,7 @@ public sealed partial class TicketCardView : UiaBorder
         KdsOrderChannelClass.Pos => null,
         KdsOrderChannelClass.Kiosk => KdsStrings.InfoChannelKiosk,
         KdsOrderChannelClass.Web => KdsStrings.InfoChannelWeb,
-        KdsOrderChannelClass.Table or KdsOrderChannelClass.Quick => KdsStrings.InfoChannelQr,
+        KdsOrderChannelClass.Qr => KdsStrings.InfoChannelQr,
         KdsOrderChannelClass.Phone => KdsStrings.InfoChannelPhone,
         _ => ch.Label is { } label && label.StartsWith("source:", StringComparison.Ordinal)
             ? label["source:".Length..].ToUpperInvariant()

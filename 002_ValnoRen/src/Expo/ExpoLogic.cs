@@ -116,7 +116,7 @@ public static class ExpoLogic
         {
             Kitchen.KdsOrderChannelClass.Web => ExpoChannel.Own,
             Kitchen.KdsOrderChannelClass.Kiosk => ExpoChannel.Kiosk,
-            Kitchen.KdsOrderChannelClass.Table or Kitchen.KdsOrderChannelClass.Quick => ExpoChannel.Qr,
+            Kitchen.KdsOrderChannelClass.Qr => ExpoChannel.Qr,
             Kitchen.KdsOrderChannelClass.Phone => ExpoChannel.Phone,
             Kitchen.KdsOrderChannelClass.Aggregator => ExpoChannel.Marketplace,
             _ => ExpoChannel.None,

@@ -15,6 +15,7 @@ namespace ValnoRen.Kitchen
         Phone,
         Aggregator,
         Quick,
+        Qr,
         Web,
     }
 

@@ -30,6 +30,7 @@ public sealed class SignalTransport(IS3Storing storage, SessionManager sessions)
         }
         catch (NotSignedInException) { return new SendResult.Unauthorized("not_signed_in"); }
         catch (IOException e) { return new SendResult.Retryable(e.Message, null); }
+        catch (System.Text.Json.JsonException) { return new SendResult.Answered(new ServerOutcome.Rejected("order_unreadable", null)); }
     }
 
     /// <summary>Signals are applied on send, so no receipt is ever left to read.</summary>
@@ -73,10 +74,10 @@ internal static class LocalServer
 
             // The orders list entry follows the document: status, hand-over, custody.
             var key = $"users/{owner}/orders.user.json";
-            string text;
-            try { text = await s3.DownloadTextAsync(brand.DataBucket, key, ct).ConfigureAwait(false); }
+            JsonNode? node;
+            try { node = JsonNode.Parse(await s3.DownloadTextAsync(brand.DataBucket, key, ct).ConfigureAwait(false)); }
             catch (Exception e) when (e is not OperationCanceledException) { return null; }
-            if (JsonNode.Parse(text) is not JsonObject list) return null;
+            if (node is not JsonObject list) return null;
             if (list.FirstOrDefault(kv => string.Equals(kv.Key, orderId, StringComparison.OrdinalIgnoreCase)).Value is not JsonObject entry) return null;
             foreach (var k in new[] { "status", "handedOver", "handedOverAt" })
                 if (payload.ContainsKey(k)) entry[k] = payload[k]?.DeepClone();

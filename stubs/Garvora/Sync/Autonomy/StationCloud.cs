@@ -11,6 +11,8 @@ public interface IStationCloud
     long ServerTimeSec { get; }
     Task<StationChallenge> RegisterChallengeAsync(string locationId, string installationId, CancellationToken ct = default);
     Task<StationDocs> RegisterAsync(string pop, string label, string role, CancellationToken ct = default);
+    /// <summary>Fresh docs for an enrolled station, against a pop of its key.</summary>
+    Task<StationDocs> RefreshAsync(string pop, CancellationToken ct = default);
 }
 
 public sealed class StationCloudClient : IStationCloud
@@ -23,5 +25,8 @@ public sealed class StationCloudClient : IStationCloud
         Task.FromException<StationChallenge>(new StationCloudException(0, "offline"));
 
     public Task<StationDocs> RegisterAsync(string pop, string label, string role, CancellationToken ct = default) =>
+        Task.FromException<StationDocs>(new StationCloudException(0, "offline"));
+
+    public Task<StationDocs> RefreshAsync(string pop, CancellationToken ct = default) =>
         Task.FromException<StationDocs>(new StationCloudException(0, "offline"));
 }
