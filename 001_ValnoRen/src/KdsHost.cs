@@ -196,6 +196,7 @@ public sealed class KdsHost : IAsyncDisposable
         StationSetOff = KdsStrings.WinStationSetOff,
         StationSetForbidden = KdsStrings.WinStationSetForbidden,
         StationSetFailed = KdsStrings.WinStationSetFailed,
+        PinnedBump = KdsStrings.WinPinnedBump,
     };
 
     /// <summary>Версия приложения для метаданных.</summary>

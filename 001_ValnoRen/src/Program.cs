@@ -42,17 +42,17 @@ public static class Program
 
         async Task ShowStartAsync()
         {
+            // A session kept from the last run goes straight to the board.
+            if (host.Auth.Sessions.IsSignedIn)
+            {
+                await SignedInAsync();
+                return;
+            }
             // Without a person the board runs on station trust when this machine's station can hold it.
             if (host.Station.CanHoldBoard && host.Station.Place is { } place)
             {
                 await host.Board.OnStationModeAsync(place.ToLocation());
                 ShowBoard();
-                return;
-            }
-            // A session kept from the last run goes straight to the board.
-            if (host.Auth.Sessions.IsSignedIn)
-            {
-                await SignedInAsync();
                 return;
             }
             window.Content = SignInView(async (email, password) =>

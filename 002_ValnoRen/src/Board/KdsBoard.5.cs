@@ -411,6 +411,9 @@ public sealed partial class KdsBoard : IAsyncDisposable
             .Where(i => i.State == KitchenState.Queued && !i.Held)
             .Select(i => (i, "preparing")).ToList());
 
+    /// <summary>A bump refused because the ticket is pinned is told on a toast.</summary>
+    public void PinnedBumpBlocked(Ticket ticket) => ShowToast(_d.Texts.PinnedBump);
+
     /// <summary>Закрыть чек целиком: всё «готовится» → готово одним пакетом.</summary>
     public void BumpTicket(Ticket ticket)
     {

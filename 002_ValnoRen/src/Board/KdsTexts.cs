@@ -30,6 +30,7 @@ public sealed record KdsTexts
     public string StationSetOff { get; init; } = "Set off — all stations work";
     public string StationSetForbidden { get; init; } = "No permission to change the station set";
     public string StationSetFailed { get; init; } = "Couldn't change the set";
+    public string PinnedBump { get; init; } = "Pinned — unpin to bump";
     public string StopListFailed { get; init; } = "Couldn't change the stop list";
     public string ActionStationSignIn { get; init; } = "Without sign-in the kitchen screen can only bump and return dishes. Sign in for this action.";
     public string ActionReprintNoKdsPrinter { get; init; } = "No kitchen screen prints tickets at this location — reprint from the POS: “Repeat to kitchen”.";
