@@ -1,0 +1,115 @@
+using System.Text.Json.Nodes;
+using Garvora.Core.Platform;
+using Garvora.Core.Support;
+using ValnoRen.Board;
+
+namespace ValnoRen.Tests;
+
+/// <summary>Tests that start a whole <see cref="KdsHost"/> share the process-wide data folder (VALNOREN_DATA), so they run one at a time.</summary>
+[CollectionDefinition("host", DisableParallelization = true)]
+public sealed class HostCollection;
+
+/// <summary>
+/// A <see cref="KdsHost"/> on a temp data folder, joined as Program joins it: the account's documents are written
+/// first, then the host is created, the user signs in through the stand-in and the board starts.
+/// </summary>
+public sealed class KdsHostHarness : IAsyncDisposable
+{
+    public const string Email = "chef@cafe.test", Loc = "loc1", Domain = "CAFE";
+
+    private KdsHostHarness(string root) => Root = root;
+
+    public string Root { get; }
+    public KdsHost Host { get; private set; } = null!;
+    public KdsBoard Board => Host.Board;
+    public KdsUi Ui => Host.Board.Ui;
+
+    /// <summary>A data folder with one location; <paramref name="seed"/> writes more before the host starts.</summary>
+    public static async Task<KdsHostHarness> StartAsync(Action<KdsHostHarness>? seed = null, bool signIn = true)
+    {
+        var h = new KdsHostHarness(Directory.CreateTempSubdirectory("kds-host-").FullName);
+        Environment.SetEnvironmentVariable("VALNOREN_DATA", h.Root);
+        h.PutData("userprofile.json", new JsonObject { ["locations"] = new JsonObject { [Loc] = new JsonObject { ["name"] = "Cafe" } } });
+        h.PutData($"locations/{Loc}/profile.location.json", new JsonObject { ["name"] = "Cafe", ["domainName"] = Domain });
+        h.PutData("orders.user.json", new JsonObject());
+        seed?.Invoke(h);
+        var layout = new AppDataLayout(h.Root);
+        h.Host = KdsHost.Create(layout, new FileCoreLog(Path.Combine(h.Root, "kds.log")));
+        if (signIn) await h.SignInAsync();
+        return h;
+    }
+
+    /// <summary>The steps Program runs after the sign-in button.</summary>
+    public async Task SignInAsync()
+    {
+        await Host.Auth.Gateway.SignInAsync(Email, "any password");
+        await Host.OnSignedInAsync();
+        Host.HumanSignedIn = true;
+        await Host.Board.OnSignedInAsync();
+        await Until(ui => !ui.Loading);
+    }
+
+    /// <summary>Writes a document of the signed-in account (data/users/{e-mail}/...).</summary>
+    public void PutData(string rel, JsonNode doc) => Write(Path.Combine(Root, "data", "users", Email, rel), doc.ToJsonString());
+
+    public JsonObject ReadData(string rel) => JsonNode.Parse(File.ReadAllText(Path.Combine(Root, "data", "users", Email, rel)))!.AsObject();
+
+    public string OrderPath(string id) => Path.Combine(Root, "orders", Domain, id.ToUpperInvariant() + ".order.json");
+
+    public JsonObject ReadOrder(string id) => JsonNode.Parse(File.ReadAllText(OrderPath(id)))!.AsObject();
+
+    /// <summary>An order in the orders list and its document; each line is (lineId, itemName, workflowStatus).</summary>
+    public void PutOrder(string id, string status, params (string Line, string Name, string State)[] lines) =>
+        PutOrder(id, status, null, lines);
+
+    public void PutOrder(string id, string status, Action<JsonObject>? edit, params (string Line, string Name, string State)[] lines)
+    {
+        var now = DateTimeOffset.UtcNow.AddMinutes(-1).ToString("O");
+        var list = File.Exists(Path.Combine(Root, "data", "users", Email, "orders.user.json")) ? ReadData("orders.user.json") : new JsonObject();
+        var items = new JsonArray();
+        var ids = new JsonArray();
+        foreach (var (line, name, state) in lines)
+        {
+            items.Add(new JsonObject { ["lineId"] = line, ["itemId"] = "item-" + line, ["itemName"] = name, ["quantity"] = 1, ["workflowStatus"] = state });
+            ids.Add(new JsonObject { ["id"] = "item-" + line, ["qty"] = 1 });
+        }
+        list[id] = new JsonObject
+        {
+            ["orderNumber"] = list.Count + 1, ["locationId"] = Loc, ["status"] = status, ["createdAt"] = now,
+            ["updatedAt"] = now, ["itemIds"] = ids, ["orderType"] = "dine-in",
+        };
+        PutData("orders.user.json", list);
+        var doc = new JsonObject
+        {
+            ["orderId"] = id, ["orderNumber"] = list.Count, ["locationId"] = Loc, ["status"] = status, ["createdAt"] = now,
+            ["updatedAt"] = now, ["placedAt"] = now, ["orderType"] = "dine-in", ["items"] = items,
+        };
+        edit?.Invoke(doc);
+        Write(OrderPath(id), doc.ToJsonString());
+    }
+
+    /// <summary>Waits until the board's state meets <paramref name="done"/>; fails after five seconds.</summary>
+    public async Task<KdsUi> Until(Func<KdsUi, bool> done, int timeoutMs = 5000)
+    {
+        var until = Environment.TickCount64 + timeoutMs;
+        while (!done(Ui))
+        {
+            if (Environment.TickCount64 > until) throw new TimeoutException("board never reached the expected state");
+            await Task.Delay(20);
+        }
+        return Ui;
+    }
+
+    private static void Write(string path, string text)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        File.WriteAllText(path, text);
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        await Host.DisposeAsync();
+        Environment.SetEnvironmentVariable("VALNOREN_DATA", null);
+        try { Directory.Delete(Root, true); } catch (IOException) { }
+    }
+}
