@@ -131,6 +131,8 @@ public sealed class KdsHost : IAsyncDisposable
         var liveList = OrdersRepository.CreateLiveList(storage, account, new SessionOrdersListAuth(auth.Sessions), auth.Cache, auth.Http, log);
         var socket = KdsLiveSocket.ForSession(auth.Sessions, null, log);
         var prefs = new KdsPrefs(Path.Combine(layout.Root, "kds-prefs.json"));
+        // One sound for every board alert: the volume the board applies is the one each tone plays at.
+        var sound = new KitchenSound();
 
         var board = new KdsBoard(new KdsBoardDeps
         {
@@ -145,7 +147,10 @@ public sealed class KdsHost : IAsyncDisposable
             Socket = socket,
             MySub = async () => await auth.Sessions.CurrentUserSubAsync(),
             CloudWsEnabled = () => auth.Sessions.CloudWsEnabled,
-            Beep = new KitchenSound().Beep,
+            Beep = sound.Beep,
+            LateBeep = sound.LateAlert,
+            VoidBeep = sound.VoidAlert,
+            ApplySound = p => sound.Volume = p.Volume,
             Locale = () => GarvoraLanguage.Current,
             Texts = Texts(),
             Log = log,

@@ -3,7 +3,10 @@ using System.Windows.Controls;
 using Garvora.Auth;
 using Garvora.Core.Platform;
 using Garvora.Core.Support;
+using Garvora.UI.Localization;
+using ValnoRen.Data;
 using ValnoRen.Platform;
+using ValnoRen.Station;
 using ValnoRen.Strings;
 using ValnoRen.Ui;
 using ValnoRen.Voice;
@@ -25,17 +28,25 @@ public static class Program
         var app = new Application();
         var window = new Window { Title = KdsStrings.AppTitle, Width = 1280, Height = 800 };
         KdsVoiceHost? voice = null;
+        Action? showStation = null;
 
         void ShowBoard()
         {
             voice ??= new KdsVoiceHost(host.Board, host.Auth.Sessions, log);
-            var shell = new KdsShell(host.Board, SignOutAsync, voice);
+            var shell = new KdsShell(host.Board, SignOutAsync, voice, host.Cooks);
             shell.SettingsChanged += s => ScreenPlatform.ApplyKiosk(window, s.KioskMode);
             window.Content = shell;
         }
 
         async Task SignOutAsync()
         {
+            // In station mode nobody is signed in: the button leads to the sign-in view, and the board runs on
+            // station trust until a human signs in.
+            if (host.Board.Ui.StationMode)
+            {
+                ShowSignIn();
+                return;
+            }
             await host.SignOutAsync();
             await ShowStartAsync();
         }
@@ -55,11 +66,54 @@ public static class Program
                 ShowBoard();
                 return;
             }
-            window.Content = SignInView(async (email, password) =>
+            ShowSignIn();
+        }
+
+        // The sign-in view; the station chip in its corner opens the station screen over it.
+        void ShowSignIn()
+        {
+            var palette = KdsPalette.Of(KdsAppearance.Default);
+            var labels = KdsStationLabels.Of(GarvoraLanguage.Current);
+            var layer = new ContentControl();
+            void StationScreen(bool busy = false, string? error = null)
+            {
+                showStation = () => StationScreen(busy, error);
+                layer.Content = new KdsStationScreen(palette, labels,
+                    new KdsStationView(host.Station.Status()!, host.Station.Place?.DisplayName ?? "", true, busy, error),
+                    async () => await PrepareAsync(), null, () => (showStation, layer.Content) = (null, null));
+            }
+            // Prepare runs with nobody signed in, for the station's own place or the location this screen was last set to.
+            async Task PrepareAsync()
+            {
+                var location = host.Station.Place?.ToLocation()
+                    ?? (host.Prefs.Load().LocationFilter is { } id ? new KdsStationPlace(id).ToLocation() : null);
+                if (location is null)
+                {
+                    StationScreen(error: KdsStationLines.ChooseLocation);
+                    return;
+                }
+                StationScreen(busy: true);
+                try
+                {
+                    await host.Station.RegisterAsync(location, host.Sync.InstallationId, Environment.MachineName);
+                    StationScreen();
+                    await ShowStartAsync();
+                }
+                catch (Exception e) { StationScreen(error: KdsStationRuntime.ErrorCode(e)); }
+            }
+            var chip = KdsStationScreen.Chip(palette, labels, host.Station.Status(), () => StationScreen());
+            chip.HorizontalAlignment = HorizontalAlignment.Right;
+            chip.VerticalAlignment = VerticalAlignment.Top;
+            chip.Margin = new Thickness(12);
+            var root = new Grid();
+            root.Children.Add(SignInView(async (email, password) =>
             {
                 await host.Auth.Gateway.SignInAsync(email, password);
                 await SignedInAsync();
-            });
+            }));
+            root.Children.Add(chip);
+            root.Children.Add(layer);
+            window.Content = root;
         }
 
         async Task SignedInAsync()
@@ -71,6 +125,12 @@ public static class Program
         }
 
         host.Station.Start();
+        // Station changes (refresh, revocation, kitchen roster) reach the cook view and an open station screen.
+        host.Station.Changed += () => window.Dispatcher.BeginInvoke(() =>
+        {
+            host.Cooks.Publish();
+            showStation?.Invoke();
+        });
         ScreenPlatform.KeepScreenOn(true);
         window.Loaded += async (_, _) => await ShowStartAsync();
         window.Closed += (_, _) =>

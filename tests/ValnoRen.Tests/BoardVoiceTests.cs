@@ -19,7 +19,7 @@ namespace ValnoRen.Tests;
 /// Voice intents on a live board (wired as the host wires it, over the data folder), the
 /// <c>order.update</c> bodies the board sends, and pending journal rows laid over ticket lines.
 /// </summary>
-[Collection("data-folder")]
+[Collection("host")]
 public sealed class BoardVoiceTests : IAsyncLifetime
 {
     private const string Owner = "chef@kitchen.test";

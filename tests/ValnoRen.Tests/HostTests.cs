@@ -9,7 +9,7 @@ namespace ValnoRen.Tests;
 public sealed class HostTests
 {
     [Fact]
-    public async Task SignIn_StartsABoardThatHoldsTheSignedInUser_SignOutClearsIt()
+    public Task SignIn_StartsABoardThatHoldsTheSignedInUser_SignOutClearsIt() => KdsHostHarness.OnUiThread(async () =>
     {
         await using var h = await KdsHostHarness.StartAsync(signIn: false);
         Assert.False(h.Host.Auth.Sessions.IsSignedIn);
@@ -22,7 +22,7 @@ public sealed class HostTests
         Assert.False(h.Host.HumanSignedIn);
         Assert.False(h.Host.Auth.Sessions.IsSignedIn);
         Assert.Null(h.Ui.MySub);
-    }
+    });
 
     [Fact]
     public void StringTable_HasTextForEveryKey()
@@ -34,7 +34,7 @@ public sealed class HostTests
     }
 
     [Fact]
-    public async Task OpenOrderInTheFolder_IsATicket_AClosedOneIsNot()
+    public Task OpenOrderInTheFolder_IsATicket_AClosedOneIsNot() => KdsHostHarness.OnUiThread(async () =>
     {
         await using var h = await KdsHostHarness.StartAsync(h =>
         {
@@ -43,10 +43,10 @@ public sealed class HostTests
         });
         var ticket = Assert.Single((await h.Until(ui => ui.Tickets.Count > 0)).Tickets);
         Assert.Equal(("o1", "Soup"), (ticket.OrderId, Assert.Single(ticket.Items).Name));
-    }
+    });
 
     [Fact]
-    public async Task Bump_LeavesTheStoredItemsReady_AndTheTicketStaysBumpedAfterAReload()
+    public Task Bump_LeavesTheStoredItemsReady_AndTheTicketStaysBumpedAfterAReload() => KdsHostHarness.OnUiThread(async () =>
     {
         await using var h = await KdsHostHarness.StartAsync(h => h.PutOrder("o1", "in_progress", ("l1", "Steak", "preparing"), ("l2", "Fries", "preparing")));
         h.Board.BumpTicket(Assert.Single((await h.Until(ui => ui.Tickets.Count > 0)).Tickets));
@@ -60,5 +60,5 @@ public sealed class HostTests
         Assert.Empty(h.Ui.Tickets);
         Assert.Null(h.Ui.Toast);
         Assert.Equal("o1", Assert.Single(h.Ui.Recall).OrderId);
-    }
+    });
 }

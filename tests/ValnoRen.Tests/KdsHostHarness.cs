@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Text.Json.Nodes;
 using Garvora.Core.Platform;
 using Garvora.Core.Support;
@@ -47,6 +48,24 @@ public sealed class KdsHostHarness : IAsyncDisposable
         Host.HumanSignedIn = true;
         await Host.Board.OnSignedInAsync();
         await Until(ui => !ui.Loading);
+        await Settled();
+    }
+
+    /// <summary>
+    /// Waits until the board has been quiet for a moment, so its start-up loads (each order's peek, then its fetch)
+    /// have landed, as they have before a person's first tap.
+    /// </summary>
+    public async Task Settled(int quietMs = 250)
+    {
+        var last = Environment.TickCount64;
+        void Seen(KdsUi _) => last = Environment.TickCount64;
+        Board.Changed += Seen;
+        try
+        {
+            for (var until = last + 5000; Environment.TickCount64 - last < quietMs && Environment.TickCount64 < until;)
+                await Task.Delay(20);
+        }
+        finally { Board.Changed -= Seen; }
     }
 
     /// <summary>Writes a document of the signed-in account (data/users/{e-mail}/...).</summary>
@@ -98,6 +117,39 @@ public sealed class KdsHostHarness : IAsyncDisposable
             await Task.Delay(20);
         }
         return Ui;
+    }
+
+    /// <summary>
+    /// Runs a test as Program runs the board: on one UI thread, so the board's continuations come back to it one at
+    /// a time (the board keeps its state unlocked, as on the WPF dispatcher).
+    /// </summary>
+    public static Task OnUiThread(Func<Task> test)
+    {
+        var done = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        var ui = new UiThread();
+        ui.Post(async _ =>
+        {
+            try { await test(); done.SetResult(); }
+            catch (Exception e) { done.SetException(e); }
+            finally { ui.Complete(); }
+        }, null);
+        return done.Task;
+    }
+
+    private sealed class UiThread : SynchronizationContext
+    {
+        private readonly BlockingCollection<(SendOrPostCallback Work, object? State)> _queue = [];
+
+        public UiThread() => new Thread(() =>
+        {
+            SetSynchronizationContext(this);
+            foreach (var (work, state) in _queue.GetConsumingEnumerable()) work(state);
+        }) { IsBackground = true }.Start();
+
+        public override void Post(SendOrPostCallback d, object? state)
+        { try { _queue.Add((d, state)); } catch (InvalidOperationException) { /* the test is over */ } }
+
+        public void Complete() => _queue.CompleteAdding();
     }
 
     private static void Write(string path, string text)

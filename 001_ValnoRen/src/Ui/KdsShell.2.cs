@@ -9,6 +9,7 @@ using ValnoRen.Board;
 using ValnoRen.Data;
 using ValnoRen.Kitchen;
 using ValnoRen.Repo;
+using ValnoRen.Station;
 using ValnoRen.Strings;
 using ValnoRen.Voice;
 using Garvora.UI.Controls;
@@ -28,6 +29,8 @@ public sealed class KdsShell : Grid
     private readonly ContentControl _screen = new() { Focusable = false };
     private readonly ContentControl _toast = new() { Focusable = false, IsHitTestVisible = false };
     private readonly ContentControl _dialog = new() { Focusable = false };
+    /// <summary>The cook picker / PIN pad while the cook gate holds an action (station mode).</summary>
+    private readonly ContentControl _cook = new() { Focusable = false };
     private readonly Rectangle _dim = new() { Fill = Brushes.Black, IsHitTestVisible = false, Opacity = 0 };
     private readonly DispatcherTimer _clock;
     private KitchenView? _kitchen;
@@ -42,23 +45,33 @@ public sealed class KdsShell : Grid
 
     private KdsPalette _palette = KdsPalette.Of(KdsAppearance.Default);
     private KdsSettings? _lastSettings;
-    public bool DialogOpen => _dialog.Content != null;
+    public bool DialogOpen => _dialog.Content != null || _cook.Content != null;
 
-    public KdsShell(KdsBoard board, Func<Task> signOut, KdsVoiceHost? voice = null)
+    public KdsShell(KdsBoard board, Func<Task> signOut, KdsVoiceHost? voice = null, KdsCookController? cooks = null)
     {
         _board = board;
         _signOut = signOut;
         _voice = voice;
+        Cooks = cooks;
         // The voice host wraps the screen (on top of the view); overlays
         // (toast/dialog/dim) stay above it.
         Children.Add(voice?.Attach(_screen) ?? _screen);
         Children.Add(_toast);
         Children.Add(_dialog);
+        Children.Add(_cook);
         Children.Add(_dim);
         Focusable = true;
         FocusVisualStyle = null;
         _board.Changed += _ => QueueRender();
         _board.SocketStateChanged += _ => QueueRender();
+        // The cook gate opens its picker from any thread; the overlay and the toolbar chip follow on the UI thread.
+        if (cooks is not null) cooks.Changed += () => Dispatcher.BeginInvoke(() =>
+        {
+            _cook.Content = cooks.Prompt is { } prompt
+                ? new KdsCookOverlay(_palette, KdsCookLabels.Of(Garvora.UI.Localization.GarvoraLanguage.Current), cooks.View, prompt, cooks)
+                : null;
+            QueueRender();
+        });
         // Background priority keeps the once-per-second tick from delaying input or rendering. The
         // timer is bound to this control's dispatcher, so Tick runs on the UI thread.
         _clock = new DispatcherTimer(TimeSpan.FromSeconds(1), DispatcherPriority.Background, (_, _) => Tick(), Dispatcher);
@@ -100,6 +113,9 @@ public sealed class KdsShell : Grid
 
     /// <summary>Current clock in Unix milliseconds.</summary>
     public long NowMs => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+
+    /// <summary>Who cooks on this station (the toolbar chip); null without a station.</summary>
+    public KdsCookController? Cooks { get; }
 
     /// <summary>Websocket state of the board.</summary>
     public WsState SocketState => _board.SocketState;
@@ -154,9 +170,20 @@ public sealed class KdsShell : Grid
         }
 
         var now = NowMs;
+        // The cook view follows the board (station mode in/out) and the idle lock; a change raises Cooks.Changed.
+        Cooks?.Publish();
         // The voice host is usable only outside expo mode.
         _voice?.SetAvailable(ui.Mode != KdsMode.Expo);
-        if (ui.Mode == KdsMode.Expo)
+        // First run: no mode saved on this device yet, so the screen asks Kitchen or Expo first.
+        if (ui.Mode is null)
+        {
+            (_kitchen, _expo) = (null, null);
+            if (_screen.Content is not ModePickerView)
+            {
+                _screen.Content = new ModePickerView(pal, _board.SetMode);
+            }
+        }
+        else if (ui.Mode == KdsMode.Expo)
         {
             // Only one view is kept alive at a time. Switching mode drops the other view, so
             // returning to a mode builds a fresh instance and loses its prior state.
@@ -241,7 +268,8 @@ public sealed class KdsShell : Grid
         // the views.
         if (DialogOpen)
         {
-            if (e.Key == Key.Escape)
+            // The cook overlay takes its own keys (digits, Backspace, Esc).
+            if (e.Key == Key.Escape && _cook.Content == null)
             {
                 CloseDialog();
                 e.Handled = true;

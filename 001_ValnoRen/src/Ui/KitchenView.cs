@@ -50,6 +50,8 @@ public sealed class KitchenView : Grid, ITicketHost
     /// once used.
     /// </summary>
     private string? _bumpNeighbour;
+    /// <summary>Set by the first key that resolves; from then on the first nine cards show their digit.</summary>
+    private bool _keyboardSeen;
     private KdsUi? _ui;
     private KdsPalette _c = KdsPalette.Of(KdsAppearance.Default);
 
@@ -101,14 +103,15 @@ public sealed class KitchenView : Grid, ITicketHost
         Children.Add(_serving);
     }
 
-    /// Banner + the in-kitchen prep band (ready withdrawals + live counters).
+    /// Void alerts above the banner + the in-kitchen prep band (ready withdrawals + live counters).
     private FrameworkElement BannerWithPrep(KdsUi ui, long nowMs)
     {
         var banner = Chrome.BoardBanner(_c, ui, ui.Tickets.Count > 0, nowMs);
         var prep = ServingView.Band(_c, ui.PrepCounters, ServingLabels);
         var drafts = LiveDraftStrip.Band(_c, ui.LiveDrafts, KdsDraftLabels.Of(GarvoraLanguage.Current));
-        if (prep is null && drafts is null) return banner;
-        return Kit.Column(banner, prep, drafts);
+        var voids = Panels.VoidAlerts(_c, ui.VoidAlerts, _board.AckVoidAlert);
+        if (prep is null && drafts is null && voids is null) return banner;
+        return Kit.Column(voids, banner, prep, drafts);
     }
 
     /// The full-screen serving-window overlay, shown over everything while it stays open.
@@ -161,6 +164,9 @@ public sealed class KitchenView : Grid, ITicketHost
         // whose rows show elapsed time, are rebuilt each tick.
         foreach (var card in _cards.Values) card.Tick(nowMs);
         if (_ui is not { } ui) return;
+        // The cards just painted their urgency: the board rings for unstarted lines and alerts on newly late tickets.
+        _board.SoundTick(nowMs, ui.Tickets.Any(t => t.Items.Any(i => i.State == KitchenState.Queued && !i.Held)),
+            _cards.Where(kv => kv.Value.IsLate).Select(kv => kv.Key).ToList());
         _banner.Content = BannerWithPrep(ui, nowMs);
         if (_panel == PanelKind.Recall) RenderPanel(ui, nowMs);
     }
@@ -173,6 +179,12 @@ public sealed class KitchenView : Grid, ITicketHost
             Kit.Text(KdsStrings.AppTitle, c.TextPrimary, 20, FontWeights.Bold),
             Kit.Gap(8),
             Chrome.ConnectionChip(c, _shell.SocketState));
+        // Station mode: who cooks here; the chip opens the cook picker.
+        if (_shell.Cooks is { View.Enabled: true } cooks)
+        {
+            left.Children.Add(Kit.Gap(8));
+            left.Children.Add(ValnoRen.Station.KdsCookOverlay.Chip(c, ValnoRen.Station.KdsCookLabels.Of(GarvoraLanguage.Current), cooks.View, cooks.OpenPicker));
+        }
         // Active set switcher / status — hidden when there's a single full-access set.
         var sw = ui.SetSwitch;
         if (sw is not null)
@@ -254,6 +266,7 @@ public sealed class KitchenView : Grid, ITicketHost
             card.Bind(t, ui.Settings, appearance, _c, ui.FlashIds.Contains(t.OrderId),
                 ui.UnconfirmedOrderIds.Contains(t.OrderId), nowMs);
             card.Selected = t.OrderId == _selected;
+            card.HotkeyNo = TicketCardView.HotkeyNoFor(_rail.Children.Count, _keyboardSeen);
             _rail.Children.Add(card);
         }
     }
@@ -293,7 +306,8 @@ public sealed class KitchenView : Grid, ITicketHost
         {
             PanelKind.Stations => Panels.Stations(_c, ui, _board),
             PanelKind.AllDay => Panels.AllDay(_c, ui),
-            PanelKind.Recall => Panels.Recall(_c, ui, nowMs, e => _board.RecallTicket(e)),
+            PanelKind.Recall => Panels.Recall(_c, ui, nowMs, e => _board.RecallTicket(e), e => _board.ToggleRecallView(e),
+                (e, key) => _board.RecallLine(e, key, FutureRecallLabels.Current.RecallNothing)),
             _ => Panels.Settings(_c, ui, _board, mode => { _panel = null; _board.SetMode(mode); }),
         };
         panel.TestId("kds-panel");
@@ -330,11 +344,14 @@ public sealed class KitchenView : Grid, ITicketHost
     /// </summary>
     public bool HandleKey(System.Windows.Input.Key key)
     {
+        // An open dish card keeps its own keys (Esc closes it) and the rail behind it stays still.
+        if (_serving.Content is not null) return false;
         var cards = _rail.Children.OfType<TicketCardView>().ToList();
         var sel = cards.FindIndex(card => card.Ticket?.OrderId == _selected);
         var cols = RailPanel.ColumnsFor(_rail.ActualWidth, _rail.Columns, _rail.MinColumnWidth);
         if (KdsKeymap.Resolve(KdsKeymap.CodeFromKeyName(key.ToString()), cards.Count, sel, cols, _panel is not null) is not { } a)
             return false;
+        for (var i = 0; i < cards.Count; i++) cards[i].HotkeyNo = TicketCardView.HotkeyNoFor(i, _keyboardSeen = true);
         // Ticket actions resolve only with a valid selection, so sel is in range below.
         var ticket = sel >= 0 ? cards[sel].Ticket : null;
         switch (a.Kind)

@@ -347,7 +347,7 @@ public sealed partial class KdsBoard : IAsyncDisposable
         _actionOverlay.PutFlags(ticket.OrderId, patch, now);
         Rebuild();
         var payload = KdsTicketActions.FlagsPayload(patch, now);
-        Launch(async () => { await PostPatch(ticket.OrderId, payload); await ConfirmActionAsync(ticket, f => KdsTicketActions.FlagsConfirmed(patch, f), () => _actionOverlay.DropFlags(ticket.OrderId, patch), "приёмка озвучкой"); });
+        Launch(async () => { await PostPatch(ticket.OrderId, payload); await ConfirmActionAsync(ticket, f => KdsTicketActions.FlagsConfirmed(patch, f), () => _actionOverlay.DropFlags(ticket.OrderId, patch), "действие по чеку"); });
     }
 
     /// <summary>Пуск курса: проверка блокировки, оптимистичный оверлей, сверка каноном.</summary>

@@ -1,4 +1,5 @@
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using Garvora.Sync.Autonomy;
 
 namespace Garvora.Sync;
@@ -74,16 +75,30 @@ public sealed class CommandJournal
         lock (_lock)
         {
             if (_rows.FirstOrDefault(r => r.Id == req.OperationId) is { } had) return Task.FromResult(had);
-            rec = new CommandRecord
+            rec = Signed(new CommandRecord
             {
                 Id = req.OperationId, Route = req.Route, Type = req.Type, EnvelopeJson = req.EnvelopeJson,
                 LocationId = req.LocationId, CreatedAtMs = nowMs,
-            };
+            }, nowMs);
             _rows.Add(rec);
             SaveLocked();
         }
         Raise();
         return Task.FromResult(rec);
+    }
+
+    /// <summary>The station signer takes a command no human acts on: its v2 envelope replaces the v1 one. A station refusal
+    /// leaves the row rejected with the refusal code.</summary>
+    private CommandRecord Signed(CommandRecord rec, long seq)
+    {
+        if (StationSigner is not { } signer || JsonNode.Parse(rec.EnvelopeJson) is not JsonObject env) return rec;
+        try
+        {
+            var signed = signer.Sign(rec.Type, (string?)env["target"]?["kind"] ?? "", (string?)env["target"]?["orderId"] ?? "",
+                env["payload"]?.ToJsonString() ?? "{}", seq, rec.Id);
+            return signed is null ? rec : rec with { EnvelopeJson = signed.Envelope };
+        }
+        catch (StationRefusedException e) { return rec with { State = CommandState.Rejected, Code = e.Code }; }
     }
 
     public Task AcknowledgeAsync(string id) { Remove(id, r => r.State == CommandState.Rejected); return Task.CompletedTask; }

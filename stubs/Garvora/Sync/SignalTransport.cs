@@ -50,7 +50,7 @@ public sealed class SignalTransport(IS3Storing storage, SessionManager sessions)
 internal static class LocalServer
 {
     private static readonly SemaphoreSlim Gate = new(1, 1);
-    private static readonly HashSet<string> Handled = ["itemChanges", "courierLifecycleCmd", "courier"];
+    private static readonly HashSet<string> Handled = ["itemChanges", "courierLifecycleCmd", "courier", "kitchenMsgOp"];
 
     private static string NowIso() => DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'", CultureInfo.InvariantCulture);
 
@@ -81,6 +81,7 @@ internal static class LocalServer
             if (list.FirstOrDefault(kv => string.Equals(kv.Key, orderId, StringComparison.OrdinalIgnoreCase)).Value is not JsonObject entry) return null;
             foreach (var k in new[] { "status", "handedOver", "handedOverAt" })
                 if (payload.ContainsKey(k)) entry[k] = payload[k]?.DeepClone();
+            if ((payload["courier"] as JsonObject)?["pickedUpAt"] is { } pickedUp) entry["courierPickedUpAt"] = pickedUp.DeepClone();
             if (payload.ContainsKey("courierLifecycleCmd")) entry.Remove("courierCustody");
             entry["updatedAt"] = now;
             await s3.UploadTextAsync(brand.DataBucket, key, list.ToJsonString(), ct).ConfigureAwait(false);
@@ -116,7 +117,7 @@ internal static class LocalServer
                 continue;
             }
             SetStatus(line, Str(change["workflowStatus"]), now);
-            foreach (var k in new[] { "locked", "completed" })
+            foreach (var k in new[] { "locked", "completed", "held" })
                 if (change.ContainsKey(k)) line[k] = change[k]?.DeepClone();
         }
         if (payload["courierLifecycleCmd"] is JsonObject cmd && ReceiveReturn(doc, cmd, now) is { } refused) return refused;
@@ -124,6 +125,13 @@ internal static class LocalServer
         {
             if (doc["courier"] is not JsonObject c) doc["courier"] = c = new JsonObject();
             foreach (var (k, v) in courier) c[k] = v?.DeepClone();
+        }
+        // A read op stamps that message of the order's kitchenMsgs read.
+        if (payload["kitchenMsgOp"] is JsonObject op && Str(op["op"]) == "read"
+            && (doc["kitchenMsgs"] as JsonObject)?[Str(op["id"]) ?? ""] is JsonObject msg)
+        {
+            msg["readAt"] = Str(op["at"]) ?? now;
+            msg["readBy"] = Str(op["byName"]) ?? Str(op["by"]);
         }
         foreach (var (k, v) in payload)
             if (!Handled.Contains(k)) doc[k] = v?.DeepClone();

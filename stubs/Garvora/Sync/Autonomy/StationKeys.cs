@@ -38,5 +38,10 @@ public sealed class CngStationKeys : IStationKeyStore
     public void Delete(string name) { }
 }
 
-/// <summary>Signs journal commands as the station; the journal only holds it.</summary>
-public interface IStationCommandSigner;
+/// <summary>Signs journal commands as the station: null leaves a command as it is (the human path); a refusal throws
+/// <see cref="StationRefusedException"/>.</summary>
+public interface IStationCommandSigner
+{
+    StationSigned? Sign(string type, string targetKind, string targetId, string payloadJson, long seq, string operationId,
+        IReadOnlyList<string>? deps = null, string? baseVersion = null);
+}
