@@ -202,6 +202,10 @@ public sealed class KdsHost : IAsyncDisposable
         StationSetForbidden = KdsStrings.WinStationSetForbidden,
         StationSetFailed = KdsStrings.WinStationSetFailed,
         PinnedBump = KdsStrings.WinPinnedBump,
+        StopListFailed = KdsStrings.StopListFailed,
+        ActionStationSignIn = KdsStrings.ReasonStationSignIn,
+        ActionReprintNoKdsPrinter = KdsStrings.ReasonReprintNoKdsPrinter,
+        ReprintNothing = KdsStrings.InfoReprintNothing,
     };
 
     /// <summary>Версия приложения для метаданных.</summary>

@@ -77,6 +77,24 @@ public sealed class KdsHostHarness : IAsyncDisposable
 
     public JsonObject ReadOrder(string id) => JsonNode.Parse(File.ReadAllText(OrderPath(id)))!.AsObject();
 
+    public string PrefsPath => Path.Combine(Root, "kds-prefs.json");
+
+    public JsonObject ReadPrefs() => JsonNode.Parse(File.ReadAllText(PrefsPath))!.AsObject();
+
+    /// <summary>Edits a stored order and its orders-list entry, stamped newer so the board reads it again.</summary>
+    public void EditOrder(string id, Action<JsonObject> doc, Action<JsonObject>? entry = null)
+    {
+        var now = DateTimeOffset.UtcNow.ToString("O");
+        var order = ReadOrder(id);
+        doc(order);
+        order["updatedAt"] = now;
+        File.WriteAllText(OrderPath(id), order.ToJsonString());
+        var list = ReadData("orders.user.json");
+        entry?.Invoke(list[id]!.AsObject());
+        list[id]!["updatedAt"] = now;
+        PutData("orders.user.json", list);
+    }
+
     /// <summary>An order in the orders list and its document; each line is (lineId, itemName, workflowStatus).</summary>
     public void PutOrder(string id, string status, params (string Line, string Name, string State)[] lines) =>
         PutOrder(id, status, null, lines);

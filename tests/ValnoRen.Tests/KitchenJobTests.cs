@@ -43,7 +43,7 @@ public sealed class KitchenJobTests
         Assert.Equal(("Dough", 0.25), (prep.Name, prep.Qty));
 
         // A waiter's note arriving on an order shows as the toast.
-        Edit(h, "warn", d => d["kitchenMsgs"] = new JsonObject { ["m1"] = new JsonObject { ["text"] = "No onions", ["at"] = DateTimeOffset.UtcNow.ToString("O") } });
+        h.EditOrder("warn", d => d["kitchenMsgs"] = new JsonObject { ["m1"] = new JsonObject { ["text"] = "No onions", ["at"] = DateTimeOffset.UtcNow.ToString("O") } });
         h.Board.RefreshOrders();
         await h.Until(ui => ui.Toast == "💬 #2: No onions");
     });
@@ -212,19 +212,6 @@ public sealed class KitchenJobTests
 
     private static void WriteList(KdsHostHarness h, string text) =>
         File.WriteAllText(Path.Combine(h.Root, "data", "users", KdsHostHarness.Email, "orders.user.json"), text);
-
-    /// <summary>Edits a stored order and marks it newer in the list, so the board reads it again.</summary>
-    private static void Edit(KdsHostHarness h, string id, Action<JsonObject> edit)
-    {
-        var now = DateTimeOffset.UtcNow.ToString("O");
-        var doc = h.ReadOrder(id);
-        edit(doc);
-        doc["updatedAt"] = now;
-        File.WriteAllText(h.OrderPath(id), doc.ToJsonString());
-        var list = h.ReadData("orders.user.json");
-        list[id]!["updatedAt"] = now;
-        h.PutData("orders.user.json", list);
-    }
 
     /// <summary>
     /// Lets the first canon check of the writes run (it would roll back what it does not find stored),

@@ -122,22 +122,22 @@ public sealed class KitchenPanelJobTests
 
         h.Board.SetLocationFilter("loc2");
         Assert.Equal("o2", Assert.Single(h.Ui.Tickets).OrderId);
-        Assert.Equal("loc2", (string?)Prefs(h)["location_filter"]);
+        Assert.Equal("loc2", (string?)h.ReadPrefs()["location_filter"]);
         h.Board.SetLocationFilter(null);
         Assert.Equal(2, h.Ui.Tickets.Count);
 
         h.Board.ToggleStation("cat-bar");
         Assert.Equal("Tea", Assert.Single(Assert.Single(h.Ui.Tickets).Items).Name);
-        Assert.Equal("cat-bar", (string?)Prefs(h)["station_ids"]);
+        Assert.Equal("cat-bar", (string?)h.ReadPrefs()["station_ids"]);
         h.Board.ClearStations();
         Assert.Equal(2, h.Ui.Tickets.Count);
-        Assert.Equal("", (string?)Prefs(h)["station_ids"]);
+        Assert.Equal("", (string?)h.ReadPrefs()["station_ids"]);
 
         h.Board.LockToPreset(ui.Presets[0]);
         h.Board.ToggleStation("cat-grill");   // station chips are off while a preset is locked
         Assert.Equal(("bar", KdsHostHarness.Loc), (h.Ui.LockedPresetId, h.Ui.LocationFilter));
         Assert.Equal(["cat-bar"], h.Ui.StationIds);
-        Assert.Equal("bar", (string?)Prefs(h)["station_preset_id"]);
+        Assert.Equal("bar", (string?)h.ReadPrefs()["station_preset_id"]);
 
         // The next start on the same folder comes up locked to the same preset.
         await h.Host.DisposeAsync();
@@ -146,7 +146,7 @@ public sealed class KitchenPanelJobTests
         Assert.Equal(("bar", "Bar", KdsHostHarness.Loc), (restored.LockedPresetId, restored.LockedPresetName, restored.LocationFilter));
         next.Board.UnlockPreset();
         Assert.Null(next.Board.Ui.LockedPresetId);
-        Assert.False(Prefs(h).ContainsKey("station_preset_id"));
+        Assert.False(h.ReadPrefs().ContainsKey("station_preset_id"));
     });
 
     [Fact]
@@ -228,8 +228,6 @@ public sealed class KitchenPanelJobTests
 
     private static IEnumerable<string?> Lines(KdsHostHarness h, string id) =>
         h.ReadOrder(id)["items"]!.AsArray().Select(i => (string?)i!["workflowStatus"]).ToList();
-
-    private static JsonObject Prefs(KdsHostHarness h) => JsonNode.Parse(File.ReadAllText(Path.Combine(h.Root, "kds-prefs.json")))!.AsObject();
 
     /// <summary>Edits an order's entry in the orders list.</summary>
     private static void EditListed(KdsHostHarness h, string id, Action<JsonObject> edit)

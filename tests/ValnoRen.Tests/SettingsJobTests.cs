@@ -12,24 +12,6 @@ namespace ValnoRen.Tests;
 [Collection("host")]
 public sealed class SettingsJobTests
 {
-    private static string PrefsPath(KdsHostHarness h) => Path.Combine(h.Root, "kds-prefs.json");
-
-    private static JsonObject Prefs(KdsHostHarness h) => JsonNode.Parse(File.ReadAllText(PrefsPath(h)))!.AsObject();
-
-    /// <summary>Edits a stored order and its orders-list entry, stamped newer so the board re-reads it.</summary>
-    private static void EditOrder(KdsHostHarness h, string id, Action<JsonObject> doc, Action<JsonObject>? entry = null)
-    {
-        var now = DateTimeOffset.UtcNow.ToString("O");
-        var order = h.ReadOrder(id);
-        doc(order);
-        order["updatedAt"] = now;
-        File.WriteAllText(h.OrderPath(id), order.ToJsonString());
-        var list = h.ReadData("orders.user.json");
-        entry?.Invoke(list[id]!.AsObject());
-        list[id]!["updatedAt"] = now;
-        h.PutData("orders.user.json", list);
-    }
-
     /// <summary>The stored stop flag of the soup: its own document and its node of the menu profile.</summary>
     private static (bool?, bool?) Stopped(KdsHostHarness h) =>
         ((bool?)h.ReadData("menu-items/soup.menu-item.json")["stoplist"], (bool?)h.ReadData("menu-items.json")["menu-items"]?["soup"]?["stoplist"]);
@@ -44,11 +26,11 @@ public sealed class SettingsJobTests
         Assert.Null(h.Ui.Mode);
         h.Board.SetMode(KdsMode.Expo);
         Assert.Equal(KdsMode.Expo, h.Ui.Mode);
-        Assert.Equal(KdsMode.Expo, new KdsPrefs(PrefsPath(h)).Mode);
+        Assert.Equal(KdsMode.Expo, new KdsPrefs(h.PrefsPath).Mode);
 
-        File.Delete(PrefsPath(h));
+        File.Delete(h.PrefsPath);
         h.Board.SetMode(KdsMode.Expo);
-        Assert.False(File.Exists(PrefsPath(h)));
+        Assert.False(File.Exists(h.PrefsPath));
     });
 
     [Fact]
@@ -60,7 +42,7 @@ public sealed class SettingsJobTests
         var s = h.Ui.Settings;
         Assert.Equal((null, 25, true, true, 0.5f), (s.WarnMinOverride, s.LateMinOverride, s.HideDoneOverride, s.KioskMode, s.Brightness));
         Assert.Equal(h.Ui.Appearance.WarnMin, KitchenLogic.EffectiveWarnMin(s, h.Ui.Appearance));
-        var p = Prefs(h);
+        var p = h.ReadPrefs();
         Assert.False(p.ContainsKey("warn_min_override"));
         Assert.Equal((25, true, true, 0.5), ((int)p["late_min_override"]!, (bool)p["hide_done_override"]!, (bool)p["kiosk_mode"]!, (double)p["brightness"]!));
     });
@@ -82,7 +64,7 @@ public sealed class SettingsJobTests
         h.Board.DismissSchemeNotice();
         h.Board.DismissSchemeNotice();
         Assert.False(h.Ui.SchemeNotice);
-        Assert.True((bool)Prefs(h)["info_scheme_notice_dismissed_v1"]!);
+        Assert.True((bool)h.ReadPrefs()["info_scheme_notice_dismissed_v1"]!);
     });
 
     [Fact]
@@ -92,12 +74,12 @@ public sealed class SettingsJobTests
         await Loaded(h, "o1");
         h.Board.ToggleSound();
         Assert.False(h.Ui.SoundOn);
-        Assert.False((bool)Prefs(h)["sound_on"]!);
+        Assert.False((bool)h.ReadPrefs()["sound_on"]!);
         h.Board.ToggleSound();
 
         h.Board.SetSoundPrefs(h.Ui.Sound with { Volume = 130, LateAlert = true, RingMode = KitchenRingMode.Continuous });
         Assert.Equal(100, h.Ui.Sound.Volume);
-        Assert.Equal((100, "continuous"), ((int)Prefs(h)["sound_volume"]!, (string)Prefs(h)["sound_ring_mode"]!));
+        Assert.Equal((100, "continuous"), ((int)h.ReadPrefs()["sound_volume"]!, (string)h.ReadPrefs()["sound_ring_mode"]!));
         h.Board.SetSoundPrefs(h.Ui.Sound with { Volume = 40 });
         h.Board.PreviewBeep();
         var deps = (KdsBoardDeps)typeof(KdsBoard).GetField("_d", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(h.Board)!;
@@ -116,7 +98,7 @@ public sealed class SettingsJobTests
     {
         await using var h = await KdsHostHarness.StartAsync(h => h.PutOrder("o1", "new", ("l1", "Soup", "queued")));
         await Loaded(h, "o1");
-        EditOrder(h, "o1", d => d["status"] = "cancelled", e => e["status"] = "cancelled");
+        h.EditOrder("o1", d => d["status"] = "cancelled", e => e["status"] = "cancelled");
         h.Board.RefreshOrders();
         var alert = Assert.Single((await h.Until(ui => ui.VoidAlerts.Count > 0)).VoidAlerts);
         Assert.True(alert.WholeOrder);
@@ -135,7 +117,7 @@ public sealed class SettingsJobTests
             d => d["kitchenMsgs"] = new JsonObject { ["m1"] = new JsonObject { ["text"] = "Old note", ["at"] = "2026-01-01T10:00:00Z", ["readAt"] = "2026-01-01T10:01:00Z", ["readBy"] = "Ann" } },
             ("l1", "Soup", "queued")));
         await Loaded(h, "o1");
-        EditOrder(h, "o1", d => d["kitchenMsgs"]!["m2"] = new JsonObject { ["text"] = "No onions", ["at"] = "2026-01-01T11:00:00Z", ["byName"] = "Bob" });
+        h.EditOrder("o1", d => d["kitchenMsgs"]!["m2"] = new JsonObject { ["text"] = "No onions", ["at"] = "2026-01-01T11:00:00Z", ["byName"] = "Bob" });
         h.Board.RefreshOrders();
         var ui = await h.Until(ui => ui.Toast?.Contains("No onions") == true);
         Assert.Contains("o1", ui.FlashIds);
