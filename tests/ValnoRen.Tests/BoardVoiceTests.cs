@@ -1,4 +1,3 @@
-using System.Collections.Concurrent;
 using System.Text.Json.Nodes;
 using Garvora.Auth;
 using Garvora.Auth.Orders;
@@ -26,7 +25,7 @@ public sealed class BoardVoiceTests : IAsyncLifetime
     private readonly DateTimeOffset _now = DateTimeOffset.UtcNow;
     private readonly string _root = Path.Combine(Path.GetTempPath(), "kds-bv-" + Guid.NewGuid().ToString("N"));
     private readonly string? _dataWas = Environment.GetEnvironmentVariable("VALNOREN_DATA");
-    private readonly WindowThread _window = new();
+    private readonly KdsHostHarness.UiThread _window = new();
     private readonly List<string> _spoken = [];
     private SyncRuntime _sync = null!;
     private KdsBoard _board = null!;
@@ -328,32 +327,6 @@ public sealed class BoardVoiceTests : IAsyncLifetime
     {
         for (var i = 0; i < 200 && !done(); i++) await Task.Delay(50);
         Assert.True(done(), what);
-    }
-
-    /// <summary>The app's window thread: one thread runs the board and every continuation it posts, in order.</summary>
-    private sealed class WindowThread : SynchronizationContext, IDisposable
-    {
-        private readonly BlockingCollection<(SendOrPostCallback Work, object? State)> _queue = new();
-
-        public WindowThread() => new Thread(() =>
-        {
-            SetSynchronizationContext(this);
-            foreach (var (work, state) in _queue.GetConsumingEnumerable()) work(state);
-        }) { IsBackground = true }.Start();
-
-        public override void Post(SendOrPostCallback d, object? state)
-        { try { _queue.Add((d, state)); } catch (InvalidOperationException) { /* closed: the board is gone */ } }
-
-        public Task<T> Run<T>(Func<Task<T>> work)
-        {
-            var done = new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);
-            Post(async _ => { try { done.SetResult(await work()); } catch (Exception e) { done.SetException(e); } }, null);
-            return done.Task;
-        }
-
-        public Task Run(Action work) => Run(() => { work(); return Task.FromResult(0); });
-
-        public void Dispose() => _queue.CompleteAdding();
     }
 
     private sealed class SentSignals : ISignalCommandSink

@@ -141,20 +141,14 @@ public sealed class KdsHostHarness : IAsyncDisposable
     /// Runs a test as Program runs the board: on one UI thread, so the board's continuations come back to it one at
     /// a time (the board keeps its state unlocked, as on the WPF dispatcher).
     /// </summary>
-    public static Task OnUiThread(Func<Task> test)
+    public static async Task OnUiThread(Func<Task> test)
     {
-        var done = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
-        var ui = new UiThread();
-        ui.Post(async _ =>
-        {
-            try { await test(); done.SetResult(); }
-            catch (Exception e) { done.SetException(e); }
-            finally { ui.Complete(); }
-        }, null);
-        return done.Task;
+        using var ui = new UiThread();
+        await ui.Run(async () => { await test(); return 0; });
     }
 
-    private sealed class UiThread : SynchronizationContext
+    /// <summary>The app's window thread: one thread runs the board and every continuation it posts, in order.</summary>
+    public sealed class UiThread : SynchronizationContext, IDisposable
     {
         private readonly BlockingCollection<(SendOrPostCallback Work, object? State)> _queue = [];
 
@@ -165,9 +159,18 @@ public sealed class KdsHostHarness : IAsyncDisposable
         }) { IsBackground = true }.Start();
 
         public override void Post(SendOrPostCallback d, object? state)
-        { try { _queue.Add((d, state)); } catch (InvalidOperationException) { /* the test is over */ } }
+        { try { _queue.Add((d, state)); } catch (InvalidOperationException) { /* closed: the test is over */ } }
 
-        public void Complete() => _queue.CompleteAdding();
+        public Task<T> Run<T>(Func<Task<T>> work)
+        {
+            var done = new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);
+            Post(async _ => { try { done.SetResult(await work()); } catch (Exception e) { done.SetException(e); } }, null);
+            return done.Task;
+        }
+
+        public Task Run(Action work) => Run(() => { work(); return Task.FromResult(0); });
+
+        public void Dispose() => _queue.CompleteAdding();
     }
 
     private static void Write(string path, string text)
