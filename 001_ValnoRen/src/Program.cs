@@ -24,17 +24,24 @@ public static class Program
     {
         var layout = AppDataLayout.Default();
         var log = new FileCoreLog(Path.Combine(layout.Root, "kds.log"));
+        // The board takes the current context when it is created: the window thread's, so its events run there.
+        SynchronizationContext.SetSynchronizationContext(new System.Windows.Threading.DispatcherSynchronizationContext());
         var host = KdsHost.Create(layout, log);
-        var app = new Application();
+        var app = new Application { ShutdownMode = ShutdownMode.OnExplicitShutdown };
         var window = new Window { Title = KdsStrings.AppTitle, Width = 1280, Height = 800 };
         KdsVoiceHost? voice = null;
+        KdsShell? shell = null;
         Action? showStation = null;
 
+        // One shell for the whole run: after a sign-out and sign-in the same shell is shown again.
         void ShowBoard()
         {
-            voice ??= new KdsVoiceHost(host.Board, host.Auth.Sessions, log);
-            var shell = new KdsShell(host.Board, SignOutAsync, voice, host.Cooks);
-            shell.SettingsChanged += s => ScreenPlatform.ApplyKiosk(window, s.KioskMode);
+            if (shell is null)
+            {
+                voice = new KdsVoiceHost(host.Board, host.Auth.Sessions, log);
+                shell = new KdsShell(host.Board, SignOutAsync, voice, host.Cooks);
+                shell.SettingsChanged += s => ScreenPlatform.ApplyKiosk(window, s.KioskMode);
+            }
             window.Content = shell;
         }
 
@@ -125,6 +132,9 @@ public static class Program
         }
 
         host.Station.Start();
+        // The station's stored place follows the account's locations each time the board loads a new list.
+        IReadOnlyList<LocationInfo>? placeLocations = null;
+        host.Board.Changed += ui => { if (ui.Locations != placeLocations) host.Station.RememberPlace(placeLocations = ui.Locations); };
         // Station changes (refresh, revocation, kitchen roster) reach the cook view and an open station screen.
         host.Station.Changed += () => window.Dispatcher.BeginInvoke(() =>
         {
@@ -133,10 +143,21 @@ public static class Program
         });
         ScreenPlatform.KeepScreenOn(true);
         window.Loaded += async (_, _) => await ShowStartAsync();
-        window.Closed += (_, _) =>
+        // A minimised window hides the screen; when it comes back the board refreshes the orders.
+        window.StateChanged += (_, _) =>
         {
-            voice?.DisposeAsync();
-            host.DisposeAsync().AsTask().GetAwaiter().GetResult();
+            if (window.WindowState == WindowState.Minimized) host.Board.OnScreenHidden();
+            else host.Board.OnScreenVisible();
+        };
+        // The dispose awaits on this thread's context, so it runs without blocking it; the app ends after it.
+        window.Closed += async (_, _) =>
+        {
+            try
+            {
+                if (voice is not null) await voice.DisposeAsync();
+                await host.DisposeAsync();
+            }
+            finally { app.Shutdown(); }
         };
         app.Run(window);
     }
