@@ -356,13 +356,13 @@ public static class Chrome
         return backdrop;
     }
 
-    public static FrameworkElement Toast(string msg, Color bg, Color fg)
+    public static FrameworkElement Toast(string msg, Color bg, Color fg, double bottom = 24)
     {
         Border toast = Kit.Box(Kit.Text(msg, fg, 14, wrap: true), bg, 10, padding: new Thickness(16, 10, 16, 10))
             .TestId("kds-toast");
         toast.HorizontalAlignment = HorizontalAlignment.Center;
         toast.VerticalAlignment = VerticalAlignment.Bottom;
-        toast.Margin = new Thickness(24, 0, 24, 24);
+        toast.Margin = new Thickness(24, 0, 24, bottom);
         toast.MaxWidth = 640;
         // The toast lets clicks pass through to the board underneath, so it never blocks touches.
         toast.IsHitTestVisible = false;

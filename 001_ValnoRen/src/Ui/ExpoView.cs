@@ -40,7 +40,7 @@ public sealed class ExpoView : Grid
     private string? _selected;                 // keyboard cursor (station-local)
     private KdsUi? _ui;                        // for the settings overlay + tick
     private KdsPalette _c = KdsPalette.Of(KdsAppearance.Default);
-    private (KdsSettings, KdsAppearance, KdsMode?)? _settingsSig;
+    private (KdsSettings, KdsAppearance, KdsMode?, KitchenSoundPrefs)? _settingsSig;
 
     public ExpoView(KdsShell shell, KdsBoard board)
     {
@@ -250,9 +250,9 @@ public sealed class ExpoView : Grid
 
     private void RenderSettings(KdsUi ui)
     {
-        var sig = (ui.Settings, ui.Appearance, ui.Mode);
-        // The overlay is left alone while it is open and settings, appearance and mode compare
-        // equal, so ticks and re-renders do not rebuild the panel under the user's finger. The
+        var sig = (ui.Settings, ui.Appearance, ui.Mode, ui.Sound);
+        // The overlay is left alone while it is open and settings, appearance, mode and sound
+        // compare equal, so ticks and re-renders do not rebuild the panel under the user's finger. The
         // child-count check forces a build the first time it opens.
         if (_settingsOpen && _settingsSig == sig && _overlay.Children.Count > 0) return;
         _settingsSig = sig;
@@ -263,9 +263,8 @@ public sealed class ExpoView : Grid
 
         var panel = Panels.Settings(_c, ui, _board, mode =>
         {
-            // The flag is cleared before SetMode so that any render SetMode causes hides the
-            // overlay.
-            _settingsOpen = false;
+            // The drawer closes (and renders) before SetMode, so it closes even when the mode is unchanged.
+            CloseSettings();
             _board.SetMode(mode);
         }).TestId("kds-panel");
         panel.VerticalAlignment = VerticalAlignment.Top;

@@ -28,6 +28,8 @@ public sealed class KdsShell : Grid
     private readonly KdsVoiceHost? _voice;
     private readonly ContentControl _screen = new() { Focusable = false };
     private readonly ContentControl _toast = new() { Focusable = false, IsHitTestVisible = false };
+    /// <summary>The bump-undo bar at the bottom of the kitchen screen; clickable, unlike the toast.</summary>
+    private readonly ContentControl _undo = new() { Focusable = false, VerticalAlignment = VerticalAlignment.Bottom };
     private readonly ContentControl _dialog = new() { Focusable = false };
     /// <summary>The cook picker / PIN pad while the cook gate holds an action (station mode).</summary>
     private readonly ContentControl _cook = new() { Focusable = false };
@@ -56,6 +58,7 @@ public sealed class KdsShell : Grid
         // The voice host wraps the screen (on top of the view); overlays
         // (toast/dialog/dim) stay above it.
         Children.Add(voice?.Attach(_screen) ?? _screen);
+        Children.Add(_undo);
         Children.Add(_toast);
         Children.Add(_dialog);
         Children.Add(_cook);
@@ -210,12 +213,15 @@ public sealed class KdsShell : Grid
             _kitchen.Render(ui, pal, now);
         }
 
+        // While a bump can be undone the kitchen screen shows the undo bar at the bottom.
+        var undo = ui.Mode == KdsMode.Kitchen ? ui.BumpUndo : null;
+        _undo.Content = undo is null ? null : Panels.BumpUndo(pal, undo, _board.UndoBump);
         // Kitchen toasts use red with white text, while expo toasts use the neutral alternate
-        // surface. A null Toast clears the overlay.
+        // surface; above a pending bump undo the kitchen toast rises to 24 + 24 + 48. A null Toast clears the overlay.
         _toast.Content = ui.Toast is { } t
             ? (ui.Mode == KdsMode.Expo
                 ? Chrome.Toast(t, pal.SurfaceAlt, pal.TextPrimary)
-                : Chrome.Toast(t, pal.Red, Colors.White))
+                : Chrome.Toast(t, pal.Red, Colors.White, undo is not null ? 24 + 24 + 48 : 24))
             : null;
     }
 

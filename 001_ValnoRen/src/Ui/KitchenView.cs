@@ -21,6 +21,8 @@ public sealed class KitchenView : Grid, ITicketHost
     private readonly KdsBoard _board;
     private readonly ContentControl _toolbar = new() { Focusable = false };
     private readonly ContentControl _banner = new() { Focusable = false };
+    /// <summary>Void alerts above the banner; rebuilt on render only, so the acknowledge button outlives the tick.</summary>
+    private readonly ContentControl _voids = new() { Focusable = false };
     private readonly ContentControl _content = new() { Focusable = false };
     /// <summary>
     /// Stays collapsed until a drawer opens, so clicks reach the rail underneath.
@@ -76,12 +78,13 @@ public sealed class KitchenView : Grid, ITicketHost
             Focusable = false,
         }.TestId("kds-rail");
 
-        SetRow(_banner, 1);
+        var bannerRow = Kit.Column(_voids, _banner);
+        SetRow(bannerRow, 1);
         SetRow(_content, 2);
-        _banner.Margin = new Thickness(0, 12, 0, 0);
+        bannerRow.Margin = new Thickness(0, 12, 0, 0);
         _content.Margin = new Thickness(0, 12, 0, 0);
         Children.Add(_toolbar);
-        Children.Add(_banner);
+        Children.Add(bannerRow);
         Children.Add(_content);
 
         // Covers the banner and content rows but not the toolbar, so the toolbar toggles stay
@@ -103,15 +106,14 @@ public sealed class KitchenView : Grid, ITicketHost
         Children.Add(_serving);
     }
 
-    /// Void alerts above the banner + the in-kitchen prep band (ready withdrawals + live counters).
+    /// Banner + the in-kitchen prep band (ready withdrawals + live counters).
     private FrameworkElement BannerWithPrep(KdsUi ui, long nowMs)
     {
         var banner = Chrome.BoardBanner(_c, ui, ui.Tickets.Count > 0, nowMs);
         var prep = ServingView.Band(_c, ui.PrepCounters, ServingLabels);
         var drafts = LiveDraftStrip.Band(_c, ui.LiveDrafts, KdsDraftLabels.Of(GarvoraLanguage.Current));
-        var voids = Panels.VoidAlerts(_c, ui.VoidAlerts, _board.AckVoidAlert);
-        if (prep is null && drafts is null && voids is null) return banner;
-        return Kit.Column(voids, banner, prep, drafts);
+        if (prep is null && drafts is null) return banner;
+        return Kit.Column(banner, prep, drafts);
     }
 
     /// The full-screen serving-window overlay, shown over everything while it stays open.
@@ -136,6 +138,7 @@ public sealed class KitchenView : Grid, ITicketHost
         _c = palette;
 
         _toolbar.Content = Toolbar(ui);
+        _voids.Content = Panels.VoidAlerts(_c, ui.VoidAlerts, _board.AckVoidAlert);
         _banner.Content = BannerWithPrep(ui, nowMs);
 
         // The spinner shows only while loading with nothing on screen; tickets already there stay
@@ -285,14 +288,14 @@ public sealed class KitchenView : Grid, ITicketHost
         if (_ui is { } ui) Render(ui, _c, _shell.NowMs);
     }
 
-    private (PanelKind? Panel, KdsSettings? Draft, KdsAppearance Appearance, KdsMode? Mode)? _panelSig;
+    private (PanelKind? Panel, KdsSettings? Draft, KdsAppearance Appearance, KdsMode? Mode, KitchenSoundPrefs Sound)? _panelSig;
 
     private void RenderPanel(KdsUi ui, long nowMs)
     {
         // Settings keeps its own live draft inside (its state must not reset on
         // unrelated refreshes), so an open Settings drawer with a matching
         // signature is left untouched.
-        var sig = (_panel, ui.Settings, ui.Appearance, ui.Mode);
+        var sig = (_panel, ui.Settings, ui.Appearance, ui.Mode, ui.Sound);
         // Children.Count guards the first open, when the signature may match but nothing is built
         // yet.
         if (_panel == PanelKind.Settings && _panelSig == sig && _overlay.Children.Count > 0) return;
@@ -308,7 +311,7 @@ public sealed class KitchenView : Grid, ITicketHost
             PanelKind.AllDay => Panels.AllDay(_c, ui),
             PanelKind.Recall => Panels.Recall(_c, ui, nowMs, e => _board.RecallTicket(e), e => _board.ToggleRecallView(e),
                 (e, key) => _board.RecallLine(e, key, FutureRecallLabels.Current.RecallNothing)),
-            _ => Panels.Settings(_c, ui, _board, mode => { _panel = null; _board.SetMode(mode); }),
+            _ => Panels.Settings(_c, ui, _board, mode => { ClosePanel(); _board.SetMode(mode); }),
         };
         panel.TestId("kds-panel");
         panel.VerticalAlignment = VerticalAlignment.Top;
