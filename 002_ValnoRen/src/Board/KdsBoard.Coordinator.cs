@@ -328,14 +328,8 @@ public sealed partial class KdsBoard : System.IAsyncDisposable
     {
         // An already read message, or one whose post is still in flight, is never posted twice.
         if (!m.Unread || _ui.KitchenMsgPending.Contains(m.Id)) return;
-        // In station mode the gate may refuse. Its callback rebuilds, flashes the order and toasts
-        // that sharing is closed, and nothing is posted.
-        if (_ui.StationMode && _d.CookGate(() =>
-        {
-            Rebuild();
-            Flash(new HashSet<string> { ticket.OrderId });
-            ShowToast("⏳ " + ticket.TableName + ": " + KitchenMsgTexts.ShareClosed);
-        })) return;
+        // In station mode the gate may hold the read back; it is marked once the cook's PIN unlocks.
+        if (_ui.StationMode && _d.CookGate(() => MarkKitchenMsgRead(ticket, m))) return;
         // Instant echo (4.34D): «read it» reads instantly on this screen too —
         // the watcher and `_ui` know the truth before the server confirms.
         var now = _d.Now();

@@ -301,7 +301,7 @@ public sealed partial class KdsBoard : IAsyncDisposable
         _unconfirmedBumps.Clear();
         _canonUnknownOrders.Clear();
         // Only these fields carry over. Every other UI field returns to its default.
-        Set(new KdsUi { Settings = _ui.Settings, SoundOn = _ui.SoundOn, LocationFilter = _ui.LocationFilter, StationIds = _ui.StationIds, LockedPresetId = _ui.LockedPresetId, LockedPresetName = _ui.LockedPresetName, Mode = _ui.Mode, ExpoFilter = _ui.ExpoFilter });
+        Set(new KdsUi { Settings = _ui.Settings, SoundOn = _ui.SoundOn, LocationFilter = _ui.LocationFilter, StationIds = _ui.StationIds, LockedPresetId = _ui.LockedPresetId, LockedPresetName = _ui.LockedPresetName, Mode = _ui.Mode, ExpoFilter = _ui.ExpoFilter, Sound = _ui.Sound, StationKnown = _ui.StationKnown, SchemeNoticeDismissed = _ui.SchemeNoticeDismissed });
     }
 
     // --- станция ---

@@ -5,12 +5,9 @@ namespace ValnoRen.Kitchen;
 
 /// <summary>Kitchen-notes panel micro-copy for the 45 locales — the 5 keys
 /// (<c>message</c> · <c>markRead</c> · <c>from</c> · <c>readError</c> · <c>reader</c>) with the
-/// <c>{who}</c> / <c>{t}</c> markers verbatim, plus <c>shareClosed</c>, in English for every locale.</summary>
+/// <c>{who}</c> / <c>{t}</c> markers verbatim.</summary>
 public sealed record KitchenMsgLabels(string Message, string MarkRead, string From, string ReadError, string Reader)
 {
-    /// <summary>Toast when the station's cook gate holds a read mark back.</summary>
-    public string ShareClosed { get; init; } = "Sharing is closed";
-
     static readonly Dictionary<string, KitchenMsgLabels> Locales = new(StringComparer.Ordinal)
     {
         ["en"] = new("Message", "Read", "from {who} · {t}", "Could not mark the message as read. Try again.", "Kitchen"),
