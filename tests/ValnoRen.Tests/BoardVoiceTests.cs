@@ -1,10 +1,6 @@
 using System.Text.Json.Nodes;
-using Garvora.Auth;
-using Garvora.Auth.Orders;
 using Garvora.Core.Models;
-using Garvora.Core.Platform;
 using Garvora.Core.Signal;
-using Garvora.Core.Support;
 using Garvora.Sync;
 using Garvora.Voice;
 using ValnoRen.Board;
@@ -15,86 +11,56 @@ using ValnoRen.Voice;
 namespace ValnoRen.Tests;
 
 /// <summary>
-/// Voice intents on a live board (wired as the host wires it, over the data folder), the
+/// Voice intents on the host's board (<see cref="KdsHostHarness"/>, over the data folder), the
 /// <c>order.update</c> bodies the board sends, and pending journal rows laid over ticket lines.
 /// </summary>
 [Collection("host")]
 public sealed class BoardVoiceTests : IAsyncLifetime
 {
-    private const string Owner = "chef@kitchen.test";
+    private const string Loc = KdsHostHarness.Loc, Domain = KdsHostHarness.Domain;
     private readonly DateTimeOffset _now = DateTimeOffset.UtcNow;
-    private readonly string _root = Path.Combine(Path.GetTempPath(), "kds-bv-" + Guid.NewGuid().ToString("N"));
-    private readonly string? _dataWas = Environment.GetEnvironmentVariable("VALNOREN_DATA");
     private readonly KdsHostHarness.UiThread _window = new();
     private readonly List<string> _spoken = [];
-    private SyncRuntime _sync = null!;
-    private KdsBoard _board = null!;
+    private KdsHostHarness _h = null!;
     private KdsVoiceHandler _voice = null!;
 
-    private KdsUi Ui => _board.Ui;
+    private KdsUi Ui => _h.Ui;
+
+    private SyncEngine Engine => _h.Host.Sync.Engine!;
 
     public async Task InitializeAsync()
     {
-        Environment.SetEnvironmentVariable("VALNOREN_DATA", _root);
-        var user = $"data/users/{Owner}/";
-        Put(user + "userprofile.json", """{"locations":{"L1":{"domainName":"harbor","name":"Harbor"}}}""");
-        Put(user + "menu-items.json", """
-            {"menu-items":{
-              "grill":{"id":"grill","type":"group","name":"Grill","sortOrder":1},
-              "cold":{"id":"cold","type":"group","name":"Cold bar","sortOrder":2},
-              "burger":{"id":"burger","type":"item","name":"Burger","categoryId":"grill"},
-              "fries":{"id":"fries","type":"item","name":"Fries","categoryId":"grill"},
-              "salad":{"id":"salad","type":"item","name":"Green salad","categoryId":"cold"},
-              "lemonade":{"id":"lemonade","type":"item","name":"Lemonade","categoryId":"cold"}}}
-            """);
-        // #12 waits 40 min (late), #14 came in 2 min ago, #9 was bumped 5 min ago.
-        Put(user + "orders.user.json", $$$"""
-            {"ord-a":{"locationId":"L1","orderNumber":12,"status":"in_progress","itemIds":[{"id":"burger","qty":2},{"id":"salad"},{"id":"fries","s":"cancelled"}],"updatedAt":"{{{Iso(40)}}}"},
-             "ord-b":{"locationId":"L1","orderNumber":14,"status":"new","itemIds":[{"id":"burger"},{"id":"lemonade"}],"updatedAt":"{{{Iso(2)}}}"},
-             "ord-c":{"locationId":"L1","orderNumber":9,"status":"ready","itemIds":[{"id":"fries","s":"ready"}],"updatedAt":"{{{Iso(5)}}}"}}
-            """);
-        Order("ord-a", 12, "in_progress", 40, """[{"lineId":"a1","itemId":"burger","quantity":2,"workflowStatus":"new"},{"lineId":"a2","itemId":"salad","workflowStatus":"preparing"},{"lineId":"a3","itemId":"fries","workflowStatus":"cancelled"}]""");
-        Order("ord-b", 14, "new", 2, """[{"lineId":"b1","itemId":"burger","workflowStatus":"new"},{"lineId":"b2","itemId":"lemonade","workflowStatus":"new"}]""");
-        Order("ord-c", 9, "ready", 5, $$"""[{"lineId":"c1","itemId":"fries","workflowStatus":"ready","readyAt":"{{Iso(5)}}"}]""");
-
-        var log = new FileCoreLog(Path.Combine(_root, "kds.log"));
-        var auth = GarvoraAuthApp.Create("Kds", null, log);
-        await auth.Gateway.SignInAsync(Owner, "any");
-        // The engine drains when a signal is submitted; rows put straight into the journal wait.
-        _sync = new SyncRuntime("kds", AppDataLayout.Default(), auth.Storage, auth.Sessions, "1.0.0",
-            null, null, null, null, null, null, null, 600_000, signals => signals);
-        var account = KdsAccount.Of(auth.Sessions);
-        var live = OrdersRepository.CreateLiveList(auth.Storage, account, new SessionOrdersListAuth(auth.Sessions), auth.Cache, auth.Http, log);
-        _board = await _window.Run(async () =>
+        _h = await _window.Run(() => KdsHostHarness.StartAsync(h =>
         {
-            var board = new KdsBoard(new KdsBoardDeps
-            {
-                Orders = new OrdersRepository(auth.Storage, account, live),
-                Locations = new LocationsRepository(auth.Storage, account, auth.StaffScope),
-                Menu = new KitchenMenuRepository(auth.Storage, account),
-                Settings = new KdsSettingsRepository(auth.Storage, account),
-                Sink = _sync.Signals,
-                Prefs = new KdsPrefs(PrefsPath),
-                Engine = _sync.Engine,
-                MySub = auth.Sessions.CurrentUserSubAsync,
-                CloudWsEnabled = () => auth.Sessions.CloudWsEnabled,
-                Log = log,
-            });
-            await board.OnSignedInAsync();
-            return board;
-        });
-        _voice = new KdsVoiceHandler(_board, () => KdsVoiceWords.En, text => { _spoken.Add(text); return Task.CompletedTask; });
+            h.PutData("menu-items.json", JsonNode.Parse("""
+                {"menu-items":{
+                  "grill":{"id":"grill","type":"group","name":"Grill","sortOrder":1},
+                  "cold":{"id":"cold","type":"group","name":"Cold bar","sortOrder":2},
+                  "burger":{"id":"burger","type":"item","name":"Burger","categoryId":"grill"},
+                  "fries":{"id":"fries","type":"item","name":"Fries","categoryId":"grill"},
+                  "salad":{"id":"salad","type":"item","name":"Green salad","categoryId":"cold"},
+                  "lemonade":{"id":"lemonade","type":"item","name":"Lemonade","categoryId":"cold"}}}
+                """)!);
+            // #12 waits 40 min (late), #14 came in 2 min ago, #9 was bumped 5 min ago.
+            h.PutData("orders.user.json", JsonNode.Parse($$$"""
+                {"ord-a":{"locationId":"{{{Loc}}}","orderNumber":12,"status":"in_progress","itemIds":[{"id":"burger","qty":2},{"id":"salad"},{"id":"fries","s":"cancelled"}],"updatedAt":"{{{Iso(40)}}}"},
+                 "ord-b":{"locationId":"{{{Loc}}}","orderNumber":14,"status":"new","itemIds":[{"id":"burger"},{"id":"lemonade"}],"updatedAt":"{{{Iso(2)}}}"},
+                 "ord-c":{"locationId":"{{{Loc}}}","orderNumber":9,"status":"ready","itemIds":[{"id":"fries","s":"ready"}],"updatedAt":"{{{Iso(5)}}}"}}
+                """)!);
+            Order(h, "ord-a", 12, "in_progress", 40, """[{"lineId":"a1","itemId":"burger","quantity":2,"workflowStatus":"new"},{"lineId":"a2","itemId":"salad","workflowStatus":"preparing"},{"lineId":"a3","itemId":"fries","workflowStatus":"cancelled"}]""");
+            Order(h, "ord-b", 14, "new", 2, """[{"lineId":"b1","itemId":"burger","workflowStatus":"new"},{"lineId":"b2","itemId":"lemonade","workflowStatus":"new"}]""");
+            Order(h, "ord-c", 9, "ready", 5, $$"""[{"lineId":"c1","itemId":"fries","workflowStatus":"ready","readyAt":"{{Iso(5)}}"}]""");
+        }));
+        // The handler as KdsVoiceHost builds it, over the host's board.
+        _voice = new KdsVoiceHandler(_h.Board, KdsVoiceHost.Words, text => { _spoken.Add(text); return Task.CompletedTask; });
         await Until(() => Ui.Stations.Count == 2 && Ui.Recall.Count == 1 && Ui.Tickets.Count == 2
             && Ui.Tickets.All(t => !t.Loading && t.Items.All(i => i.CategoryId is not null)), "board loaded");
     }
 
     public async Task DisposeAsync()
     {
-        await _window.Run(async () => { await _board.DisposeAsync(); return 0; });
-        _sync.Dispose();
+        await _window.Run(async () => { await _h.DisposeAsync(); return 0; });
         _window.Dispose();
-        Environment.SetEnvironmentVariable("VALNOREN_DATA", _dataWas);
-        try { Directory.Delete(_root, true); } catch (IOException) { }
     }
 
     // ---- voice intents → board ----
@@ -107,7 +73,7 @@ public sealed class BoardVoiceTests : IAsyncLifetime
         Assert.IsType<VoiceOutcome.Failed>(await Say("bump", "item:pizza"));
         Assert.IsType<VoiceOutcome.NotSupported>(await Say("reprint"));
         Assert.Equal(["#12", "#14"], Ui.Tickets.Select(t => t.HeaderNo));
-        Assert.Equal(0, _sync.Journal!.Status().Pending);
+        Assert.Equal(0, Engine.Journal.Status().Pending);
     }
 
     [Fact]
@@ -117,7 +83,7 @@ public sealed class BoardVoiceTests : IAsyncLifetime
         Assert.IsType<VoiceOutcome.Ok>(await Say("recall"));
         await Until(() => State("9", "Fries") == KitchenState.Preparing && Ui.Recall.Count == 0, "#9 back on the rail");
         await Delivered(() => Stored("ord-c", "c1") == "preparing");
-        Assert.Equal("in_progress", (string?)Doc("ord-c")["status"]);
+        Assert.Equal("in_progress", (string?)_h.ReadOrder("ord-c")["status"]);
         Assert.IsType<VoiceOutcome.Failed>(await Say("recall"));
     }
 
@@ -130,7 +96,7 @@ public sealed class BoardVoiceTests : IAsyncLifetime
         await Say("toggle_hide_done");
         Assert.False(Ui.SoundOn);
         Assert.True(Ui.Settings.HideDoneOverride);
-        var saved = new KdsPrefs(PrefsPath).Load();
+        var saved = new KdsPrefs(_h.PrefsPath).Load();
         Assert.False(saved.SoundOn);
         Assert.True(saved.Settings.HideDoneOverride);
     }
@@ -138,7 +104,7 @@ public sealed class BoardVoiceTests : IAsyncLifetime
     [Fact]
     public async Task Voice_FilterStationLeavesOnlyTheNamedStation_UnknownFails_ClearShowsAll()
     {
-        await _window.Run(() => _board.ToggleStation("grill"));
+        await _window.Run(() => _h.Board.ToggleStation("grill"));
         Assert.IsType<VoiceOutcome.Ok>(await Say("filter_station", value: "cold"));
         Assert.Equal(["cold"], Ui.StationIds);
         Assert.Equal(["Green salad", "Lemonade"], Lines());
@@ -159,8 +125,8 @@ public sealed class BoardVoiceTests : IAsyncLifetime
         await Say("find_item", value: "fries");
         await Say("read_ticket");
         await Say("read_ticket", "order:14", "lemon");
-        Assert.Equal(["Late orders: 1", "Open orders: 2", "Burger: Order 12, Order 14", "fries: not found",
-            "Order 12: 2 Burger, Green salad, Fries", "Order 14: Lemonade"], _spoken);
+        Assert.Equal(["late: 1", "open orders: 2", "Burger: order 12, order 14", "fries: Not found",
+            "order 12: 2 Burger, Green salad, Fries", "order 14: Lemonade"], _spoken);
     }
 
     [Fact]
@@ -180,18 +146,7 @@ public sealed class BoardVoiceTests : IAsyncLifetime
         Assert.All(Ui.Tickets.Single(t => t.HeaderNo == "#14").Items, i => Assert.Equal(KitchenState.Preparing, i.State));
         Assert.Equal(KitchenState.Queued, State("12", "Burger"));
         await Delivered(() => Stored("ord-b", "b1") == "preparing" && Stored("ord-b", "b2") == "preparing");
-        Assert.Equal("in_progress", (string?)Doc("ord-b")["status"]);
-    }
-
-    [Fact]
-    public async Task Voice_BumpSendsTheTicketToRecallWithAnUndo()
-    {
-        Assert.IsType<VoiceOutcome.Ok>(await Say("bump", "order:14"));
-        Assert.Equal(["#12"], Ui.Tickets.Select(t => t.HeaderNo));
-        Assert.Equal("ord-b", Ui.BumpUndo?.OrderId);
-        Assert.Contains(Ui.Recall, r => r.HeaderNo == "#14");
-        await Delivered(() => Stored("ord-b", "b1") == "ready" && Stored("ord-b", "b2") == "ready");
-        Assert.Equal("ready", (string?)Doc("ord-b")["status"]);
+        Assert.Equal("in_progress", (string?)_h.ReadOrder("ord-b")["status"]);
     }
 
     // ---- order.update bodies ----
@@ -264,9 +219,9 @@ public sealed class BoardVoiceTests : IAsyncLifetime
         await Until(() => State("12", "Burger") == KitchenState.Ready && Ui.UnconfirmedOrderIds.Contains("ord-a"), "overlay shown");
         Assert.Equal("new", Stored("ord-a", "a1"));
 
-        _sync.Engine!.Kick();
+        Engine.Kick();
         await Delivered(() => Stored("ord-a", "a1") == "ready");
-        await _window.Run(_board.RefreshOrders);
+        await _window.Run(_h.Board.RefreshOrders);
         await Until(() => State("12", "Burger") == KitchenState.Ready && !Ui.UnconfirmedOrderIds.Contains("ord-a"), "canon shown");
     }
 
@@ -278,33 +233,25 @@ public sealed class BoardVoiceTests : IAsyncLifetime
         await Until(() => State("12", "Burger") == KitchenState.Ready, "overlay shown");
         Assert.Equal(KitchenState.Cancelled, State("12", "Fries"));
 
-        _sync.Engine!.Kick();
-        await Until(() => _sync.Journal!.Status().Rejected == 1 && State("12", "Burger") == KitchenState.Queued
+        Engine.Kick();
+        await Until(() => Engine.Journal.Status().Rejected == 1 && State("12", "Burger") == KitchenState.Queued
             && !Ui.UnconfirmedOrderIds.Contains("ord-a"), "refused row no longer laid over");
         Assert.Equal("new", Stored("ord-a", "a1"));
     }
 
     // ---- wiring ----
 
-    private string PrefsPath => Path.Combine(_root, "kds-prefs.json");
-
     private string Iso(int minutesAgo) => KdsSignalBodies.IsoMillis(_now.AddMinutes(-minutesAgo));
 
-    private void Put(string relative, string text)
+    private void Order(KdsHostHarness h, string id, int number, string status, int minutesAgo, string items)
     {
-        var path = Path.Combine(_root, relative);
-        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        File.WriteAllText(path, text);
+        Directory.CreateDirectory(Path.GetDirectoryName(h.OrderPath(id))!);
+        File.WriteAllText(h.OrderPath(id),
+            $$$"""{"orderId":"{{{id}}}","orderNumber":{{{number}}},"locationId":"{{{Loc}}}","createdAt":"{{{Iso(minutesAgo)}}}","updatedAt":"{{{Iso(minutesAgo)}}}","status":"{{{status}}}","items":{{{items}}} }""");
     }
 
-    private void Order(string id, int number, string status, int minutesAgo, string items) =>
-        Put($"orders/HARBOR/{id.ToUpperInvariant()}.order.json",
-            $$$"""{"orderId":"{{{id}}}","orderNumber":{{{number}}},"locationId":"L1","createdAt":"{{{Iso(minutesAgo)}}}","updatedAt":"{{{Iso(minutesAgo)}}}","status":"{{{status}}}","items":{{{items}}} }""");
-
-    private JsonNode Doc(string id) => JsonNode.Parse(File.ReadAllText(Path.Combine(_root, "orders", "HARBOR", id.ToUpperInvariant() + ".order.json")))!;
-
     private string? Stored(string id, string lineId) =>
-        (string?)Doc(id)["items"]!.AsArray().First(l => (string?)l!["lineId"] == lineId)!["workflowStatus"];
+        (string?)_h.ReadOrder(id)["items"]!.AsArray().First(l => (string?)l!["lineId"] == lineId)!["workflowStatus"];
 
     private KitchenState? State(string no, string name) =>
         Ui.Tickets.FirstOrDefault(t => t.HeaderNo == "#" + no)?.Items.FirstOrDefault(i => i.Name == name)?.State;
@@ -314,14 +261,22 @@ public sealed class BoardVoiceTests : IAsyncLifetime
     private Task<VoiceOutcome> Say(string? intent, string? target = null, string? value = null) =>
         _window.Run(() => _voice.HandleAsync(new VoiceCommand("app_intent", intent, target, value)));
 
-    /// <summary>A row as the board's sink journals it, put straight into the journal so the engine leaves it pending.</summary>
-    private Task Pend(params ItemChange[] changes) => _sync.Journal!.AppendAsync(SignalRoutes.Request(new SignalCommand(
-        new SignalTarget.Order("HARBOR", "ord-a", "update"), "order.update",
-        new JsonObject { ["itemChanges"] = new JsonArray(changes.Select(c => (JsonNode)KdsSignalBodies.ItemChangeJson(c)).ToArray()) },
-        null, "L1")), _now.ToUnixTimeMilliseconds());
+    /// <summary>
+    /// A row as the board's sink journals it, put straight into the journal just after the engine has looked at it:
+    /// the engine looks again after its six-second wait or when kicked, so the row stays pending until then.
+    /// </summary>
+    private async Task Pend(params ItemChange[] changes)
+    {
+        Engine.Kick();
+        await Task.Delay(300);
+        await Engine.Journal.AppendAsync(SignalRoutes.Request(new SignalCommand(
+            new SignalTarget.Order(Domain, "ord-a", "update"), "order.update",
+            new JsonObject { ["itemChanges"] = new JsonArray(changes.Select(c => (JsonNode)KdsSignalBodies.ItemChangeJson(c)).ToArray()) },
+            null, Loc)), _now.ToUnixTimeMilliseconds());
+    }
 
     /// <summary>Waits until the journal has delivered every row and the stored order shows it.</summary>
-    private Task Delivered(Func<bool> stored) => Until(() => _sync.Journal!.Status().Pending == 0 && stored(), "stored order updated");
+    private Task Delivered(Func<bool> stored) => Until(() => Engine.Journal.Status().Pending == 0 && stored(), "stored order updated");
 
     private static async Task Until(Func<bool> done, string what)
     {

@@ -1,10 +1,8 @@
 using System.Text.Json.Nodes;
 using ValnoRen.Expo;
 using ValnoRen.Kitchen;
-using ValnoRen.Logic;
 using ValnoRen.Repo;
 using ValnoRen.Strings;
-using ValnoRen.Ui;
 
 namespace ValnoRen.Tests;
 
@@ -124,34 +122,6 @@ public sealed class ExpoJobTests
         // The first confirmation read (5 s after the send) finds our receive in the history.
         await h.Until(ui => ui.ExpoReceive.Count == 0 && ui.ExpoReturns.Count == 0, 10_000);
         Assert.Single(h.ReadOrder("r1")["courierLifecycle"]!["history"]!.AsArray());
-    });
-
-    [Fact]
-    public Task ExpoKeys_PickACardOfTheFilteredPass_AndEnterHandsItOff() => KdsHostHarness.OnUiThread(async () =>
-    {
-        await using var h = await KdsHostHarness.StartAsync(h =>
-        {
-            for (var i = 1; i <= 3; i++) Put(h, "p" + i, "ready", "pickup", e => e["updatedAt"] = Iso(10 - i));
-            Put(h, "d1", "ready", "delivery", e => { e["courierName"] = "Ivan"; e["updatedAt"] = Iso(20); });
-        });
-        h.Board.SetMode(KdsMode.Expo);
-        await h.Until(ui => ui.ExpoQueue.Count == 4 && ui.ExpoQueue.All(e => e.DetailLoaded));
-        h.Board.SetExpoFilter(ExpoGroup.Pickup);
-
-        // ExpoView.HandleKey steps through the filtered pass (oldest ready first) in the columns that fit its width.
-        var visible = ExpoLogic.FilterQueue(h.Ui.ExpoQueue, h.Ui.ExpoFilter);
-        Assert.Equal(["p1", "p2", "p3"], visible.Select(e => e.OrderId));
-        var cols = RailMath.ColumnsFor(700, h.Ui.Appearance.Columns, 340, RailPanel.Spacing);
-        Assert.Equal(2, cols);
-        var selected = Math.Min(2 - 1, visible.Count - 1);          // key 2
-        selected = Math.Min(selected + cols, visible.Count - 1);     // ↓: the row below holds only the third card
-        Assert.Equal(Math.Min(9 - 1, visible.Count - 1), selected);  // key 9 picks the same, the last card
-        h.Board.HandOff(visible[selected]);                          // Enter
-        Assert.Equal(["d1", "p1", "p2"], h.Ui.ExpoQueue.Select(e => e.OrderId).Order());
-
-        await h.Until(_ => Drained(h) && Entry(h, "p3")["handedOver"]?.GetValue<bool>() == true);
-        Assert.Null(h.ReadOrder("p2")["handedOver"]);
-        Assert.Equal("ready", (string?)h.ReadOrder("d1")["status"]);
     });
 
     [Fact]

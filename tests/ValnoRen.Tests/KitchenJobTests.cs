@@ -97,20 +97,20 @@ public sealed class KitchenJobTests
             h.PutOrder("pin", "in_progress", d => d["kitchenPinned"] = true, ("l1", "Pie", "preparing"));
         });
         var ui = await h.Until(ui => ui.Appearance.BumpRequiresConfirm && ui.Tickets.Count == 2 && ui.Tickets.All(t => !t.Loading));
-        // A pinned ticket is not bumped; its button explains why.
+        // A pinned ticket is not bumped.
         h.Board.BumpTicket(Ticket(ui, "pin"));
-        h.Board.PinnedBumpBlocked(Ticket(ui, "pin"));
-        Assert.Equal(KdsHost.Texts().PinnedBump, h.Ui.Toast);
-
         h.Board.BumpTicket(Ticket(ui, "o1"));
         Assert.Equal(["pin"], h.Ui.Tickets.Select(t => t.OrderId));
         Assert.Equal("o1", h.Ui.BumpUndo?.OrderId);
         await h.Until(_ => Stored(h, "o1", "l1") == "ready" && Stored(h, "o1", "l2") == "ready");
         Assert.Equal(("ready", "preparing"), ((string?)h.ReadOrder("o1")["status"], Stored(h, "pin", "l1")));
 
-        // Undo once the bump's first canon check has run (an undo before it reads as someone else's change);
-        // the undo window (8 s) is still open.
-        await Task.Delay((int)CanonConfirm.DefaultDelaysMs[0] + 500);
+        // Undo once the bump's first canon check has run (an undo before it reads as someone else's change): the re-read
+        // keeps the ticket bumped, in recall, and the undo window (8 s) is still open.
+        var after = await ReReadAsync(h);
+        Assert.Equal(["pin"], after.Tickets.Select(t => t.OrderId));
+        Assert.Equal("o1", Assert.Single(after.Recall).OrderId);
+        Assert.Null(after.Toast);
         Assert.NotNull(h.Ui.BumpUndo);
         h.Board.UndoBump();
         Assert.Null(h.Ui.BumpUndo);

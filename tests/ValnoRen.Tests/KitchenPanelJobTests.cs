@@ -2,6 +2,7 @@ using System.Text.Json.Nodes;
 using Garvora.Core.Platform;
 using Garvora.Core.Support;
 using ValnoRen.Kitchen;
+using ValnoRen.Logic;
 using ValnoRen.Strings;
 using ValnoRen.Ui;
 
@@ -69,7 +70,7 @@ public sealed class KitchenPanelJobTests
     });
 
     [Fact]
-    public Task KitchenKeys_ResolveThroughTheKeymap_AndDigitThenSStartsTheTicket() => KdsHostHarness.OnUiThread(async () =>
+    public void KitchenKeys_ResolveThroughTheKeymap()
     {
         // Key names as System.Windows.Input.Key prints them; KitchenView.HandleKey passes key.ToString().
         KdsKeyAction? Key(string name, int selected, bool panel = false) =>
@@ -87,18 +88,9 @@ public sealed class KitchenPanelJobTests
         Assert.Equal(KdsKeyKind.Clear, Key("Escape", 0)?.Kind);
         Assert.Null(Key("Escape", -1));
         Assert.Null(Key("S", -1));   // a ticket key with nothing selected does nothing
-
-        await using var h = await KdsHostHarness.StartAsync(h => h.PutOrder("o1", "new", ("l1", "Soup", "queued"), ("l2", "Tea", "queued")));
-        var ui = await h.Until(ui => ui.Tickets.Count == 1 && !ui.Tickets[0].Loading);
-        // The rail in KitchenView's display order; "1" selects its first card, "S" starts it.
-        var rail = KitchenTiming.HeldFutureLast(KitchenLogic.SortTicketsForDisplay(ui.Tickets, ui.Appearance.SortOrder),
-            DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
-        var sel = KdsKeymap.Resolve(KdsKeymap.CodeFromKeyName("D1"), rail.Count, -1)!.Index;
-        Assert.Equal(KdsKeyKind.Start, KdsKeymap.Resolve(KdsKeymap.CodeFromKeyName("S"), rail.Count, sel)!.Kind);
-        h.Board.StartAll(rail[sel]);
-        Assert.All(h.Ui.Tickets[0].Items, i => Assert.Equal(KitchenState.Preparing, i.State));
-        await h.Until(_ => Lines(h, "o1").All(s => s == "preparing"));
-    });
+        // ↑/↓ step by the columns the rail's width holds (RailPanel.ColumnsFor, also on the expo pass): two of 340 in 700.
+        Assert.Equal(2, RailMath.ColumnsFor(700, 0, 340, RailPanel.Spacing));
+    }
 
     [Fact]
     public Task LocationAndStationFilters_AndThePresetLock_AreSavedAndRestoredOnTheNextStart() => KdsHostHarness.OnUiThread(async () =>

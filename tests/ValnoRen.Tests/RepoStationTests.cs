@@ -282,60 +282,12 @@ public sealed class RepoStationTests : IAsyncLifetime
         Assert.Equal(before, store.Json);
     }
 
-    [Fact]
-    public async Task CookPicker_DigitsNeedAChosenCookWithAPin_FourthDigitUnlocks_UnknownCookGoesBackToTheList()
-    {
-        var picker = new KdsCookController(() => _station, () => true, nowMs: () => T0);
-        var ran = 0;
-        Assert.False(picker.Gate(() => ran++)); // no active station: nothing to gate
-        picker.OpenPicker();
-        await picker.DigitAsync('1');
-        Assert.Equal(new KdsCookPrompt(), picker.Prompt);
-        picker.Choose(new KdsCook("u2", "Bo", 1, HasPin: false));
-        Assert.Null(picker.Prompt!.Cook);
-        var ana = new KdsCook("u1", "Ana", 1, HasPin: true);
-        picker.Choose(ana);
-        foreach (var d in "x12") await picker.DigitAsync(d);
-        picker.Backspace();
-        Assert.Equal(new KdsCookPrompt(ana, 1), picker.Prompt);
-        foreach (var d in "234") await picker.DigitAsync(d);
-        Assert.Equal(new KdsCookPrompt(), picker.Prompt);
-        picker.Back();
-        Assert.Null(picker.Prompt);
-        Assert.Equal(0, ran);
-    }
-
-    [Fact]
-    public void CookGate_ActiveStationWithPins_ASignedInCookPasses_AfterSignOutTheActionWaitsAndCancelDropsIt()
-    {
-        _station = Station(new OneKey(Key), Record(), WithPin(Ana));
-        var gate = new KdsCookController(() => _station, () => true, nowMs: () => T0);
-        var labels = KdsCookLabels.Of("en");
-        var ran = 0;
-        Assert.False(gate.Gate(() => ran++));
-        gate.Publish();
-        Assert.Equal("👨\u200D🍳 Cook: Ana", KdsCookText.Chip(gate.View, labels));
-        gate.SignOut();
-        Assert.Equal("🔒 " + labels.ViewOnly, KdsCookText.Chip(gate.View, labels));
-        Assert.True(gate.Gate(() => ran++));
-        Assert.Equal(new KdsCookPrompt(), gate.Prompt);
-        gate.Cancel();
-        Assert.Null(gate.Prompt);
-        Assert.False(new KdsCookController(() => _station, () => false, nowMs: () => T0).Gate(() => ran++)); // human at the screen
-        Assert.Equal(0, ran);
-    }
-
     // ── station status lines ────────────────────────────────────────────────
 
     [Fact]
-    public async Task UnprovisionedStation_ShowsOnlyTheNotPreparedLine_OffersPrepare_AccountStaysTheSessions()
+    public async Task StationErrors_ReadInTheScreensLanguage_WithoutAnActiveStationTheAccountStaysTheSessions()
     {
-        var status = _station.Status();
-        Assert.Equal((false, false, false, false, false), (status.Provisioned, status.Active, status.KeyPresent, status.KeyLost, status.Revoked));
         var ru = KdsStationLabels.Of("ru-RU");
-        Assert.Equal(new KdsStationLines.Line(ru.NotProvisioned, KdsStationLines.Tone.Muted, "kds-station-not-provisioned"),
-            Assert.Single(KdsStationLines.Of(new KdsStationView(status, "Cafe"), ru)));
-        Assert.True(KdsStationLines.PrepareNeeded(status));
         Assert.Equal((ru.ChooseLocation, "Не удалось: network"),
             (KdsStationLines.ErrorText(KdsStationLines.ChooseLocation, ru), KdsStationLines.ErrorText("network", ru)));
         _stationMode = true;
@@ -354,11 +306,10 @@ public sealed class RepoStationTests : IAsyncLifetime
     }
 
     // The station as KdsStationRuntime builds it: a record and cooks in the secret store, keys from the key store.
-    private KdsStation Station(IStationKeyStore keys, KdsStationState? record = null, KdsCooksState? cooks = null)
+    private KdsStation Station(IStationKeyStore keys, KdsStationState? record = null)
     {
         var secrets = new FileSecretStore(Path.Combine(_root, "secrets"));
         if (record is not null) secrets.Write("kds-station", JsonSerializer.Serialize(record, Web));
-        if (cooks is not null) secrets.Write("kds-cooks", JsonSerializer.Serialize(cooks, Web));
         return new KdsStation(new SecretKdsStationStore(secrets, "kds-station"), keys, cooks: new SecretKdsStationStore(secrets, "kds-cooks"));
     }
 

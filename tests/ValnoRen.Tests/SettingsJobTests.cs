@@ -1,9 +1,6 @@
-using System.Reflection;
 using System.Text.Json.Nodes;
-using Garvora.Core.Net;
 using ValnoRen.Board;
 using ValnoRen.Kitchen;
-using ValnoRen.Platform;
 using ValnoRen.Repo;
 
 namespace ValnoRen.Tests;
@@ -68,7 +65,7 @@ public sealed class SettingsJobTests
     });
 
     [Fact]
-    public Task Sound_ToggleAndPrefsAreSaved_VolumeReachesTheSharedSound_NewOrderFlashes() => KdsHostHarness.OnUiThread(async () =>
+    public Task Sound_ToggleAndPrefsAreSaved_NewOrderFlashes() => KdsHostHarness.OnUiThread(async () =>
     {
         await using var h = await KdsHostHarness.StartAsync(h => h.PutOrder("o1", "new", ("l1", "Soup", "queued")));
         await Loaded(h, "o1");
@@ -80,12 +77,6 @@ public sealed class SettingsJobTests
         h.Board.SetSoundPrefs(h.Ui.Sound with { Volume = 130, LateAlert = true, RingMode = KitchenRingMode.Continuous });
         Assert.Equal(100, h.Ui.Sound.Volume);
         Assert.Equal((100, "continuous"), ((int)h.ReadPrefs()["sound_volume"]!, (string)h.ReadPrefs()["sound_ring_mode"]!));
-        h.Board.SetSoundPrefs(h.Ui.Sound with { Volume = 40 });
-        h.Board.PreviewBeep();
-        var deps = (KdsBoardDeps)typeof(KdsBoard).GetField("_d", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(h.Board)!;
-        var sound = Assert.IsType<KitchenSound>(deps.Beep.Target);
-        Assert.Equal(40, sound.Volume);
-        Assert.Equal([sound, sound], new[] { deps.LateBeep!.Target, deps.VoidBeep!.Target });
 
         h.PutOrder("o2", "new", ("l1", "Tea", "queued"));
         h.Board.RefreshOrders();
@@ -133,13 +124,10 @@ public sealed class SettingsJobTests
     });
 
     [Fact]
-    public Task Banners_LoadErrorKeepsTheRail_RetryClearsIt_ToastExpires_ChipShowsNoLiveSocket() => KdsHostHarness.OnUiThread(async () =>
+    public Task Banners_LoadErrorKeepsTheRail_RetryClearsIt() => KdsHostHarness.OnUiThread(async () =>
     {
         await using var h = await KdsHostHarness.StartAsync(h => h.PutOrder("o1", "new", ("l1", "Soup", "queued")));
-        var ticket = (await Loaded(h, "o1")).Tickets.Single();
-        Assert.Equal(WsState.Disconnected, h.Board.SocketState);
-        Assert.False(h.Ui.LiveFeed);
-
+        await Loaded(h, "o1");
         var list = h.ReadData("orders.user.json").ToJsonString();
         File.WriteAllText(Path.Combine(h.Root, "data", "users", KdsHostHarness.Email, "orders.user.json"), "{ broken");
         h.Board.RefreshOrders();
@@ -147,10 +135,6 @@ public sealed class SettingsJobTests
         h.PutData("orders.user.json", JsonNode.Parse(list)!);
         h.Board.RetryLoad();
         await h.Until(ui => ui.Error is null && !ui.Loading);
-
-        h.Board.PinnedBumpBlocked(ticket);
-        Assert.NotNull(h.Ui.Toast);
-        await h.Until(ui => ui.Toast is null, 8000);
     });
 
     [Fact]

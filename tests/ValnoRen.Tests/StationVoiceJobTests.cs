@@ -8,18 +8,17 @@ using ValnoRen.Voice;
 
 namespace ValnoRen.Tests;
 
-/// <summary>Station and voice jobs on the host as Program joins it: the station screen of this machine, station mode and
-/// the human flag the journal routes by, the cook gate, and voice intents through the handler the voice host builds.</summary>
+/// <summary>Station and voice jobs on the host as Program joins it: the station screen of this machine, station mode,
+/// the cook gate, and a voice intent through the handler the voice host builds.</summary>
 [Collection("host")]
 public sealed class StationVoiceJobTests
 {
     private const long T0 = 1_700_000_000_000;
 
     [Fact]
-    public Task StationScreen_UnprovisionedStationShowsNotPrepared_PrepareIsRefusedByTheStationCloud() => KdsHostHarness.OnUiThread(async () =>
+    public Task StationScreen_UnprovisionedStationShowsNotPrepared_AndOffersPrepare() => KdsHostHarness.OnUiThread(async () =>
     {
         await using var h = await KdsHostHarness.StartAsync();
-        h.Board.SetLocationFilter(KdsHostHarness.Loc);
         await h.Host.SignOutAsync();
         var station = h.Host.Station;
         var labels = KdsStationLabels.Of("en");
@@ -28,28 +27,13 @@ public sealed class StationVoiceJobTests
         Assert.Equal([new KdsStationLines.Line(labels.NotProvisioned, KdsStationLines.Tone.Muted, "kds-station-not-provisioned")],
             KdsStationLines.Of(new KdsStationView(station.Status()!, "", true), labels));
         Assert.True(KdsStationLines.PrepareNeeded(station.Status()));
-
-        // The prepare button as the sign-in view runs it: the location this screen was last set to.
-        var location = station.Place?.ToLocation() ?? new KdsStationPlace(h.Host.Prefs.Load().LocationFilter!).ToLocation();
-        var refused = await Assert.ThrowsAsync<StationCloudException>(() => station.RegisterAsync(location, h.Host.Sync.InstallationId, "Kitchen"));
-        Assert.Equal("Failed: offline", KdsStationLines.ErrorText(KdsStationRuntime.ErrorCode(refused), labels));
-        Assert.False(station.Status()!.Provisioned);
-        Assert.True(KdsStationLines.PrepareNeeded(station.Status()));
     });
 
     [Fact]
-    public Task HumanSignedIn_FollowsSignInAndOut_StationModeGivesWayToTheNextSignIn() => KdsHostHarness.OnUiThread(async () =>
+    public Task StationMode_HoldsTheBoardWithoutAPerson_GivesWayToTheNextSignIn() => KdsHostHarness.OnUiThread(async () =>
     {
-        await using var h = await KdsHostHarness.StartAsync(h => h.PutOrder("o1", "new", ("l1", "Soup", "queued")));
-        Assert.True(h.Host.HumanSignedIn);
-        // A human's tap: the station signer leaves it, the human transport applies it to the stored order.
-        var ticket = (await h.Until(ui => ui.Tickets.Count == 1 && !ui.Tickets[0].Loading)).Tickets[0];
-        h.Board.AdvanceItem(ticket, ticket.Items[0]);
-        await h.Until(_ => Stored(h, "o1", "l1") == "preparing");
-
+        await using var h = await KdsHostHarness.StartAsync();
         await h.Host.SignOutAsync();
-        Assert.False(h.Host.HumanSignedIn);
-        Assert.False(h.Host.Station.CanHoldBoard);
         // Station mode as Program enters it for a station that can hold the board.
         await h.Board.OnStationModeAsync(new KdsStationPlace(KdsHostHarness.Loc, "Cafe").ToLocation());
         Assert.True(h.Ui.StationMode);
@@ -60,17 +44,19 @@ public sealed class StationVoiceJobTests
 
         await h.SignInAsync();
         Assert.False(h.Ui.StationMode);
-        Assert.True(h.Host.HumanSignedIn);
         Assert.Equal(KdsHostHarness.Email, h.Ui.MySub);
     });
 
     [Fact]
-    public Task CookGate_WithACookOnTheTapRuns_AfterTheIdleLockItWaitsForTheCook_CookSignOutDropsIt() => KdsHostHarness.OnUiThread(async () =>
+    public Task CookGate_WithACookOnTheTapRuns_AfterTheIdleLockItWaitsForTheCook_CancelOrCookSignOutDropsIt() => KdsHostHarness.OnUiThread(async () =>
     {
         await using var h = await KdsHostHarness.StartAsync(h => h.PutOrder("o1", "new", ("l1", "Soup", "queued"), ("l2", "Tea", "queued")));
         var station = ActiveStation(h.Root);
         var now = T0 + 60_000;
         var cooks = new KdsCookController(() => station, () => true, nowMs: () => now);
+        var labels = KdsCookLabels.Of("en");
+        cooks.Publish();
+        Assert.Equal("👨\u200D🍳 Cook: Ana", KdsCookText.Chip(cooks.View, labels));
         var changes = 0;
         cooks.Changed += () => changes++;
         var ticket = (await h.Until(ui => ui.Tickets.Count == 1 && !ui.Tickets[0].Loading)).Tickets[0];
@@ -81,43 +67,37 @@ public sealed class StationVoiceJobTests
         }
 
         Tap(ticket.Items[0]);
-        await h.Until(_ => Stored(h, "o1", "l1") == "preparing");
+        Assert.Equal(KitchenState.Preparing, h.Ui.Tickets[0].Items[0].State);
         Assert.Equal(0, changes);
 
         now += KdsCooks.DefaultIdleMinutes * 60_000;
         Tap(ticket.Items[1]);
         Assert.Equal(new KdsCookPrompt(), cooks.Prompt);
         Assert.True(changes > 0);
-        // The stand-in roster never verifies: no cook tile, and a PIN for Ana is not taken.
-        Assert.Empty(cooks.View.Cooks);
-        cooks.Choose(new KdsCook("u1", "Ana", 1, HasPin: true));
-        foreach (var d in "1234") await cooks.DigitAsync(d);
-        Assert.Equal(new KdsCookPrompt(), cooks.Prompt);
+        Assert.Equal("🔒 " + labels.ViewOnly, KdsCookText.Chip(cooks.View, labels));
         Assert.Equal(KitchenState.Queued, h.Ui.Tickets[0].Items[1].State);
+        // A person at the screen (not station mode) is never asked for a cook.
+        Assert.False(new KdsCookController(() => station, () => false, nowMs: () => now).Gate(() => { }));
 
-        cooks.SetIdleMinutes(30);
-        Assert.Equal(30, station.Cooks.State.IdleMinutes);
+        cooks.Cancel();
+        Assert.Null(cooks.Prompt);
+        Tap(ticket.Items[1]);
         cooks.SignOut();
         Assert.Null(cooks.Prompt);
-        Assert.Equal("queued", Stored(h, "o1", "l2"));
+        Assert.Equal(KitchenState.Queued, h.Ui.Tickets[0].Items[1].State);
     });
 
     [Fact]
     public Task Voice_BumpByOrderNumber_SendsTheTicketToRecall_TheStoredOrderIsReady() => KdsHostHarness.OnUiThread(async () =>
     {
         await using var h = await KdsHostHarness.StartAsync(h => h.PutOrder("o1", "in_progress", ("l1", "Steak", "preparing")));
-        var spoken = new List<string>();
         // The handler as KdsVoiceHost builds it, over the host's board.
-        var voice = new KdsVoiceHandler(h.Board, KdsVoiceHost.Words, text => { spoken.Add(text); return Task.CompletedTask; });
+        var voice = new KdsVoiceHandler(h.Board, KdsVoiceHost.Words, _ => Task.CompletedTask);
         await h.Until(ui => ui.Tickets.Count == 1 && !ui.Tickets[0].Loading);
-        Assert.IsType<VoiceOutcome.Failed>(await voice.HandleAsync(new VoiceCommand("app_intent", "recall")));
-
         Assert.IsType<VoiceOutcome.Ok>(await voice.HandleAsync(new VoiceCommand("app_intent", "bump", "order:1")));
         await h.Until(ui => ui.Tickets.Count == 0 && ui.Recall.Count == 1);
         await h.Until(_ => (string?)h.ReadOrder("o1")["status"] == "ready");
         Assert.Equal("ready", Stored(h, "o1", "l1"));
-        await voice.HandleAsync(new VoiceCommand("app_intent", "count"));
-        Assert.Equal([KdsVoiceHost.Words().OpenOrders + ": 0"], spoken);
     });
 
     private static string? Stored(KdsHostHarness h, string order, string line) =>

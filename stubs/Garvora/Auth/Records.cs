@@ -29,12 +29,6 @@ namespace Garvora.Auth.Aws
     public class NotSignedInException() : Exception("not signed in");
 }
 
-namespace Garvora.Auth.Content
-{
-    /// <summary>Marker of the content namespace.</summary>
-    public static class ContentNamespace;
-}
-
 namespace Garvora.Auth.UI
 {
     /// <summary>Marker of the sign-in UI namespace.</summary>

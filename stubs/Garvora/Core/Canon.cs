@@ -35,7 +35,7 @@ public static class KdsStationSetSwitch
     }
 }
 
-public enum LocationCanonOutcome { Ok, Unavailable, Forbidden, Conflict }
+public enum LocationCanonOutcome { Ok, Unavailable, Forbidden }
 
 public sealed record LocationCanonResult(LocationCanonOutcome Outcome);
 
@@ -43,8 +43,8 @@ public sealed record LocationCanonResult(LocationCanonOutcome Outcome);
 /// Writes a per-location canon document. On this machine the API base is a <c>file:</c> URL of the data bucket folder
 /// (see <c>Brands.Local</c>); the document is <c>users/{owner}/{canon}.json</c> of the owner whose profile lists the
 /// location. The patch merges into it (JSON merge patch; arrays of objects with an <c>id</c> merge by id). Answers
-/// Unavailable when the folder or document is missing, Forbidden when no owner holds the location or the patch
-/// changes another location's entry, Conflict when the patch names entries the document no longer has.
+/// Unavailable when the folder or document is missing or the patch names entries the document no longer has,
+/// Forbidden when no owner holds the location or the patch changes another location's entry.
 /// Any other API base is Unavailable: no remote host is called.
 /// </summary>
 #pragma warning disable CS9113 // the HTTP client is never used: writes stay on this machine
@@ -97,7 +97,7 @@ public sealed class LocationCanonClient(HttpClient http)
                 var byId = current.OfType<JsonObject>().Where(o => o["id"] is not null).ToDictionary(o => o["id"]!.ToString());
                 foreach (JsonObject item in items.Cast<JsonObject>())
                 {
-                    if (!byId.TryGetValue(item["id"]!.ToString(), out var old)) return LocationCanonOutcome.Conflict;
+                    if (!byId.TryGetValue(item["id"]!.ToString(), out var old)) return LocationCanonOutcome.Unavailable;
                     bool foreign = (old["locationId"] ?? item["locationId"])?.ToString() is { } loc && loc != locationId;
                     if (foreign && !JsonNode.DeepEquals(old, item)) return LocationCanonOutcome.Forbidden;
                 }

@@ -31,17 +31,12 @@ public interface IStaffLocationScope
 
     /// <summary>The access known offline; null = unknown.</summary>
     Task<StaffLocationAccess?> PeekAsync(CancellationToken ct = default);
-
-    /// <summary>True when the last <see cref="ResolveAsync"/> failed.</summary>
-    bool LastResolveFailed { get; }
 }
 
 public static class StaffLocationScopes
 {
     public static StaffLocationsEmpty EmptyReason(IStaffLocationScope? scope, int count) =>
-        count > 0 || scope is null ? StaffLocationsEmpty.None
-        : scope.LastResolveFailed ? StaffLocationsEmpty.LoadFailed
-        : StaffLocationsEmpty.Empty;
+        count > 0 || scope is null ? StaffLocationsEmpty.None : StaffLocationsEmpty.Empty;
 }
 
 /// <summary>The staff location access could not be resolved.</summary>

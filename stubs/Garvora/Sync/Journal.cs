@@ -23,7 +23,6 @@ public sealed record CommandRecord
     public string? ReceiptJson { get; init; }
     public bool IsQuarantined { get; init; }
     public int Attempts { get; init; }
-    public long CreatedAtMs { get; init; }
     public long NextAttemptAtMs { get; init; }
 }
 
@@ -78,7 +77,7 @@ public sealed class CommandJournal
             rec = Signed(new CommandRecord
             {
                 Id = req.OperationId, Route = req.Route, Type = req.Type, EnvelopeJson = req.EnvelopeJson,
-                LocationId = req.LocationId, CreatedAtMs = nowMs,
+                LocationId = req.LocationId,
             }, nowMs);
             _rows.Add(rec);
             SaveLocked();
