@@ -1,7 +1,8 @@
 // Stand-in: the brand-signed station documents (trust bundle, device certificate, revocations, kitchen roster,
 // PIN packages, bridge time frames, station command signatures). Only the station cloud issues them, and the
-// station cloud is a stand-in that never registers a station, so every check refuses with the code's own
-// refusal (AutonomyException / StationRefusedException, code "unsupported"). Parsing helpers and Pin.IsFormat are real.
+// station cloud is a stand-in that never registers a station, so every signed document and signature is refused
+// with the code's own refusal (AutonomyException / StationRefusedException, code "unsupported"); no device is
+// revoked, and a PIN check refuses with "pin_mismatch". Parsing helpers and Pin.IsFormat are real.
 using System.Text.Json.Nodes;
 
 namespace Garvora.Sync.Autonomy;
