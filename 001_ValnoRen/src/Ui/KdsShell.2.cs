@@ -30,6 +30,7 @@ public sealed class KdsShell : Grid
     private readonly ContentControl _toast = new() { Focusable = false, IsHitTestVisible = false };
     /// <summary>The bump-undo bar at the bottom of the kitchen screen; clickable, unlike the toast.</summary>
     private readonly ContentControl _undo = new() { Focusable = false, VerticalAlignment = VerticalAlignment.Bottom };
+    private RecallEntry? _undoShown;
     private readonly ContentControl _dialog = new() { Focusable = false };
     /// <summary>The cook picker / PIN pad while the cook gate holds an action (station mode).</summary>
     private readonly ContentControl _cook = new() { Focusable = false };
@@ -213,9 +214,14 @@ public sealed class KdsShell : Grid
             _kitchen.Render(ui, pal, now);
         }
 
-        // While a bump can be undone the kitchen screen shows the undo bar at the bottom.
+        // While a bump can be undone the kitchen screen shows the undo bar at the bottom. It is rebuilt only when the
+        // pending bump changes, so its button outlives the renders in between (as the serving overlay does).
         var undo = ui.Mode == KdsMode.Kitchen ? ui.BumpUndo : null;
-        _undo.Content = undo is null ? null : Panels.BumpUndo(pal, undo, _board.UndoBump);
+        if (!ReferenceEquals(undo, _undoShown))
+        {
+            _undoShown = undo;
+            _undo.Content = undo is null ? null : Panels.BumpUndo(pal, undo, _board.UndoBump);
+        }
         // Kitchen toasts use red with white text, while expo toasts use the neutral alternate
         // surface; above a pending bump undo the kitchen toast rises to 24 + 24 + 48. A null Toast clears the overlay.
         _toast.Content = ui.Toast is { } t
