@@ -348,7 +348,7 @@ public sealed partial class KdsBoard : IAsyncDisposable
             outcome = patch is null ? LocationCanonOutcome.Unavailable
                 : (await write("kds-settings", location, patch, LocationCanonClient.NewOperationId())).Outcome;
         }
-        catch (Exception ex) when (ex is not OperationCanceledException)
+        catch (Exception ex)
         {
             _d.Log?.Warn("kds", $"смена набора станций: {ex.Message}");
             outcome = LocationCanonOutcome.Unavailable;
@@ -376,7 +376,7 @@ public sealed partial class KdsBoard : IAsyncDisposable
             _setOverride = null;
             if (file is not null) ApplyAccountSettings(file, fromNetwork: true);
         }
-        catch (Exception ex) when (ex is not OperationCanceledException)
+        catch (Exception ex)
         {
             // The override is also dropped on failure so it cannot pin the set indefinitely.
             _setOverride = null;

@@ -347,7 +347,7 @@ public sealed partial class KdsBoard : IAsyncDisposable
             outcome = patch is null ? LocationCanonOutcome.Unavailable
                 : (await write("kds-settings", loc, patch, LocationCanonClient.NewOperationId())).Outcome;
         }
-        catch (Exception ex) when (ex is not OperationCanceledException)
+        catch (Exception ex)
         {
             _d.Log?.Warn("kds", $"смена набора станций: {ex.Message}");
             outcome = LocationCanonOutcome.Unavailable;
@@ -370,7 +370,7 @@ public sealed partial class KdsBoard : IAsyncDisposable
             _setOverride = null;
             if (fresh is not null) ApplyAccountSettings(fresh, true);
         }
-        catch (Exception ex) when (ex is not OperationCanceledException)
+        catch (Exception ex)
         {
             // The set stays as chosen until the next settings read.
             _setOverride = null;
