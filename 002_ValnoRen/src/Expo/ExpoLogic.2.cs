@@ -49,7 +49,7 @@ public static class ExpoLogic {
             "glovo" => ExpoChannel.Glovo,
             "wolt" => ExpoChannel.Wolt,
             "yandexeda" => ExpoChannel.YandexEda,
-            _ when !string.IsNullOrWhiteSpace(courierName) => ExpoChannel.OwnDelivery,
+            _ when !string.IsNullOrWhiteSpace(courierName) => ExpoChannel.OwnCourier,
             _ => ExpoChannel.None,
         };
 
