@@ -99,6 +99,16 @@ public sealed class SettingsJobTests
         Assert.Single(h.Ui.VoidAlerts);
         h.Board.AckVoidAlert(alert.Id);
         Assert.Empty(h.Ui.VoidAlerts);
+
+        // A line without a line id that leaves a still-open order alerts as removed.
+        h.PutOrder("o2", "new", d => { foreach (var i in d["items"]!.AsArray()) i!.AsObject().Remove("lineId"); },
+            ("l1", "Soup", "queued"), ("l2", "Bread", "queued"));
+        h.Board.RefreshOrders();
+        await Loaded(h, "o2");
+        h.EditOrder("o2", d => d["items"]!.AsArray().RemoveAt(1));
+        h.Board.RefreshOrders();
+        var removed = Assert.Single((await h.Until(ui => ui.VoidAlerts.Count > 0)).VoidAlerts);
+        Assert.Equal(("o2", false, new VoidAlertLine("Bread", 1, 0)), (removed.OrderId, removed.WholeOrder, Assert.Single(removed.Lines)));
     });
 
     [Fact]

@@ -180,8 +180,8 @@ public static class KdsVoidAlerts
                 if (!curByKey.TryGetValue(i.Key, out var after))
                 {
                     // Vanished as a line — its remaining qty has to be gone
-                    if (i.LineId is { } lid && !keysAll.Contains(i.LineKey)
-                        && MovedElsewhere(lid, orderId, qPrev, qCur) + 1e-9 < i.Quantity)
+                    if (!keysAll.Contains(i.LineKey)
+                        && (i.LineId is not { } lid || MovedElsewhere(lid, orderId, qPrev, qCur) + 1e-9 < i.Quantity))
                         lines.Add(new VoidAlertLine(i.Name, i.Quantity, 0));
                     continue;
                 }
