@@ -1,6 +1,7 @@
+using System.Text.Json;
 using System.Text.Json.Nodes;
-using Garvora.Core.Canon;
-using Garvora.Core.Json;
+using Garvora.Core.Net;
+using Garvora.Core.Staff;
 using Garvora.Core.Support;
 using ValnoRen.Data;
 using ValnoRen.Expo;
@@ -13,397 +14,426 @@ namespace ValnoRen.Board;
 
 public sealed partial class KdsBoard : IAsyncDisposable
 {
-    /// <summary>Станционный процесс дотягивает документы открытых заказов и затем карточки станций.</summary>
-    private async Task StationCloudDocsAsync(IKdsStationFeed feed)
+    private const long WsCoalesceMs = 400L;
+    private const long WsTrailingReadMs = 3500L;
+    private const long FlashMs = 10000L;
+    private const long ToastMs = 5000L;
+    private const long PendingTtlMs = 60000L;
+    public const int StationTickMs = 10000;
+    public const long StationClockMs = 60000L;
+    public const long KitchenCardsTtlMs = 300000L;
+
+    private readonly KdsBoardDeps _d;
+    public KdsUi Ui => _ui; public event Action<KdsUi>? Changed;
+    public WsState SocketState => _d.Socket?.State ?? WsState.Closed;
+    public event Action<WsState>? SocketStateChanged;
+    private void Set(KdsUi next) { _ui = next; Changed?.Invoke(next); }
+    private void OnContext(Action a)
     {
-        // A cached detail is fetched again only when both stamps are present and the incoming one
-        // sorts later by ordinal order. If either stamp is empty, the cached copy is kept.
-        List<OrderSummary> need = _orders
-            .Where(o => IsOpenFor(o, null) || (_ui.Mode == KdsMode.Expo && ExpoLogic.NeedsExpoDetail(o)))
-            // у открытого пришёл более поздний отпечаток, чем уже в памяти
-            .Where(o => !_details.TryGetValue(o.OrderId, out OrderFile? have)
-                || ((o.UpdatedAt ?? "").Length > 0 && (have.UpdatedAt ?? "").Length > 0
-                    && string.CompareOrdinal(o.UpdatedAt ?? "", have.UpdatedAt ?? "") > 0))
-            .Where(o => !_detailFetching.Contains(o.OrderId))
-            .Take(50)
-            .ToList();
-        if (need.Count == 0) return;
-        List<string> ids = need.Select(o => o.OrderId).ToList();
-        // Marked ids are skipped by overlapping passes. The finally block unmarks them even when
-        // the read throws.
-        foreach (string id in ids) _detailFetching.Add(id);
-        try
+        // Runs inline when there is no captured context or the caller is already on it. Otherwise
+        // it posts, so UI state is only touched on the constructing thread.
+        if (_ctx == null || SynchronizationContext.Current == _ctx) a();
+        else _ctx.Post(_ => a(), null);
+    }
+
+    private readonly OrderActionsRepository _actions;
+    private readonly ExpoReceiveCommands _receiver;
+    private readonly SynchronizationContext? _ctx;
+
+    private KdsUi _ui;
+    private IReadOnlyList<OrderSummary> _orders = Array.Empty<OrderSummary>();
+    private readonly Dictionary<string, OrderFile> _details = new();
+    private readonly Dictionary<string, ItemKitchenMeta> _itemMeta = new();
+    private MenuIndex _menuIndex = MenuIndex.Empty;
+    private readonly HashSet<string> _detailFetching = new();
+    private readonly HashSet<string> _metaFetching = new();
+    private IReadOnlyDictionary<string, KcProduct> _kitchenProducts = new Dictionary<string, KcProduct>();
+    private long _kitchenProductsAt;
+    private bool _kitchenProductsLoading;
+    private readonly Dictionary<string, (KitchenCard, string, long)> _stationCards = new(StringComparer.Ordinal);
+    private readonly Dictionary<string, (string, long)> _pending = new();
+    private IReadOnlyDictionary<string, OrderOverlay.Patch> _journalPatches = new Dictionary<string, OrderOverlay.Patch>();
+    private IReadOnlySet<string>? _knownOpenIds;
+    private readonly HashSet<string> _hiddenExpoIds = new();
+    private IReadOnlySet<string>? _knownArrivedIds;
+    private IReadOnlySet<string>? _knownExpoIds;
+    private bool _expoAlarmArmed;
+    private bool _menuLoaded;
+    private bool _settingsLoaded;
+    private bool _presetsLoaded;
+    private bool _screenHidden;
+    private readonly KdsLineSeen _lineSeen = new(400);
+    private CatchUpState _catchUp = new(false, false);
+    private string? _lanBoundTo;
+    private bool _lanBound;
+    private string? _bridgeTag;
+    private IReadOnlySet<string>? _bridgeIncluded;
+    private readonly Dictionary<string, UnconfirmedBump> _unconfirmedBumps = new();
+    private readonly HashSet<string> _canonUnknownOrders = new();
+    private CancellationTokenSource? _live;
+    private IReadOnlyDictionary<string, KdsLiveDraftEntry> _liveDraftMap = new Dictionary<string, KdsLiveDraftEntry>(StringComparer.Ordinal);
+    private bool _liveDraftPruning;
+    private bool _wsSignal;
+    private readonly HashSet<string> _wsDirtyOrderIds = new();
+    private CancellationTokenSource? _wsTrailing;
+    private Task? _wsCoalescer;
+    private TaskCompletionSource<bool>? _wsWake;
+    private long _ordersAttemptAt;
+    private bool _ordersLastFailed;
+    private CancellationTokenSource? _pollNap;
+    private string? _stationFeedEtag;
+    private readonly Dictionary<string, string> _stationDocEtags = new(StringComparer.Ordinal);
+    private KdsStationFeed.Cloud _stationCloud;
+    private long _stationCloudRetryAt;
+    private bool _stationTicking;
+    private bool _settingsApplied;
+    private long _settingsFetchedAt;
+    private string? _stationSettingsEtag;
+    private IReadOnlyDictionary<string, StationOffReason> _stationOff = new Dictionary<string, StationOffReason>();
+    private (string, string)? _setOverride;
+    private bool _setSwitchBusy;
+    private readonly LanOrderDocReader _docReader;
+    private readonly Dictionary<string, (JsonObject, IReadOnlyDictionary<string, KcProduct>, KitchenCard)> _builtCards = new(StringComparer.Ordinal);
+
+    private readonly List<Task> _launched = new();
+    private void Launch(Func<Task> work)
+    {
+        var t = Guard(work);
+        // Finished tasks are pruned on every launch, so the list only holds work still running.
+        lock (_launched) { _launched.RemoveAll(t => t.IsCompleted); _launched.Add(t); }
+    }
+    private async Task Guard(Func<Task> work)
+    {
+        // Cancellation is expected on stop and is silent. Other errors are logged, so a background
+        // failure never goes unobserved.
+        try { await work(); }
+        catch (OperationCanceledException) { }
+        catch (Exception ex) { _d.Log?.Warn("kds", "board: " + ex.Message); }
+    }
+
+    /// <summary>Сколько фоновых работ ещё не отработало (нет в обойме — 0).</summary>
+    internal int ActiveWork { get { lock (_launched) { _launched.RemoveAll(t => t.IsCompleted); return _launched.Count; } } }
+    /// <summary>Ждёт, пока вся текущая фоновая работа стола отработает.</summary>
+    internal async Task IdleAsync()
+    {
+        // The loop runs again after each wait because the awaited work may launch more work. It
+        // returns only once a snapshot is empty.
+        while (true)
         {
-            // An etag is sent only for orders whose detail is in memory. Any other order gets an
-            // empty value, so the whole document comes back.
-            Dictionary<string, string> have = ids.ToDictionary(id => id, id => _details.ContainsKey(id) ? _stationDocEtags.GetValueOrDefault(id, "") : "",
-                StringComparer.Ordinal);
-            KdsStationRead res = await feed.ReadAsync(new Dictionary<string, string>(), have, default);
-            foreach ((string id, KdsStationDoc doc) in res.Orders)
-            {
-                if (doc.Data is JsonNode node)
+            Task[] snapshot;
+            lock (_launched) { _launched.RemoveAll(t => t.IsCompleted); snapshot = _launched.ToArray(); }
+            if (snapshot.Length == 0) return;
+            await Task.WhenAll(snapshot);
+        }
+    }
+
+    public KdsBoard(KdsBoardDeps deps)
+    {
+        _d = deps;
+        _ctx = SynchronizationContext.Current;
+        _actions = new OrderActionsRepository(deps.Sink, LocationOfDomain);
+        _receiver = new ExpoReceiveCommands(
+            cloudFetch: async (domain, orderId) => {
+                // Any cloud fetch error becomes null instead of failing the receive command.
+                try { return await _d.Orders.FetchReturnCanonAsync(domain, orderId); }
+                catch (Exception) { return null; }
+            },
+            commit: async (domain, orderId, cmd) => {
+                // With a sync engine the command goes through the journal and waits up to 4000 ms.
+                // Without one it is sent directly through the actions repository.
+                if (_d.Engine is { } journal)
                 {
-                    try
-                    {
-                        _details[id] = GarvoraJson.Deserialize<OrderFile>(node.ToJsonString());
-                        // The etag is stored only after the document parses. A failed parse
-                        // therefore never leaves an etag that would stop the next full download.
-                        if (doc.Etag is { } etag) _stationDocEtags[id] = etag;
-                        CanonSeen(id);
-                    }
-                    catch (Exception ex) { _d.Log?.Warn("kds", $"документ станции {id}: {ex.Message}"); }
+                    var location = LocationOfDomain(domain);
+                    return ExpoReturns.JournalRefusal(await CommandAwait.SubmitAndAwaitAsync(journal,
+                        ExpoReturns.Request(domain, orderId, cmd, location), 4000L));
                 }
-                else if (doc.Error == "not_found")
-                {
-                    // The etag is dropped but the cached detail is kept.
-                    _stationDocEtags.Remove(id);
-                }
-            }
-            EnsureItemMeta();
-        }
-        catch (KdsStationFeedException ex) { _d.Log?.Info("kds", $"документы станции: {ex.Status} {ex.Code}"); }
-        finally { foreach (string id in ids) _detailFetching.Remove(id); }
-
-        // Вышедшее из ленты напоминать станции незачем
-        HashSet<string> open = _orders.Select(o => o.OrderId).ToHashSet(StringComparer.Ordinal);
-        foreach (string id in _stationDocEtags.Keys.Where(k => !open.Contains(k)).ToList()) _stationDocEtags.Remove(id);
-
-        await StationCloudCardsAsync(feed);
-    }
-
-    private void StartLiveJobs(bool cloudWs)
-    {
-        _live = new CancellationTokenSource();
-        CancellationToken ct = _live.Token;
-        RefreshOrders();
-        LoadMenuIndex();
-        LoadAccountSettings();
-        if (cloudWs && _d.Socket is { } socket)
+                var result = await _actions.ReceiveReturnAsync(domain, orderId, ExpoReturns.Signal(cmd));
+                return ExpoReturns.RefusalOf(result.Success, result.Error);
+            });
+        var p = deps.Prefs.Load();
+        _ui = new KdsUi
         {
-            // Catch-up state is reset before connecting, so the socket's first events start from
-            // scratch.
-            _catchUp = new CatchUpState(false, false);
-            socket.Connect();
-            _wsCoalescer = Guard(() => WsCoalescerAsync(ct));
-        }
-        else if (!cloudWs) _d.Log?.Warn("kds", $"живой ленты на YC нет — доску держит опрос {30L} с");
-        Launch(() => PollAsync(ct));
-        Launch(() => StationClockAsync(ct));
-    }
-
-    private void StopLiveJobs()
-    {
-        _live?.Cancel();
-        _live = null;
-        _wsTrailing?.Cancel(); _wsTrailing = null;
-        _wsDirtyOrderIds.Clear();
-        _wsSignal = false;
-        // Completes a pending wake so nothing stays waiting on it.
-        _wsWake?.TrySetResult(false); _wsWake = null;
-        _pollNap = null;
-    }
-
-    /// <summary>Правка журнала: сначала сверяются неподтверждённые правки, затем LAN, затем накладки журнала.</summary>
-    private async Task OnJournalChangedAsync()
-    {
-        // Rejected changes are rolled back before the patches are rebuilt, so the board never
-        // overlays a change that was already refused.
-        await SettleUnconfirmedBumpsAsync();
-        if (_d.Lan is { } lan)
+            Mode = deps.Prefs.Mode,
+            Settings = p.Settings,
+            SoundOn = p.SoundOn,
+            LocationFilter = p.LocationFilter,
+            StationIds = p.StationIds,
+            StationKnown = p.StationKnown,
+            LockedPresetId = p.PresetId,
+            LockedPresetName = p.PresetName,
+        };
+        // Receive state callbacks can arrive off the UI thread, so they are marshalled before
+        // updating the UI.
+        _receiver.StatesChanged += states => OnContext(() => Set(_ui with { ExpoReceive = states }));
+        if (deps.Engine is { } engine)
+            engine.Journal.StatusChanged += _ => OnContext(() => Launch(OnJournalChangedAsync));
+        if (deps.Lan is { } lan)
         {
-            // A LAN failure is swallowed so the journal patches below still refresh.
-            try { await lan.OnJournalChangedAsync(); }
-            catch (Exception) { /* конверт дождётся следующей правки журнала */ }
+            lan.Changed += () => OnContext(OnLanChanged);
+            lan.KdsDraftReceived += (System.Text.Json.Nodes.JsonObject parse) => OnContext(() => OnLiveDraftFrame(parse));
         }
-        await RefreshJournalPatchesAsync();
-    }
-
-    /// <summary>Пока ячейка не подтвердила журнал у сервера, передний план смотрит в журнал: запись доезжает и в эфир — те же накладки, что после ответа канона.</summary>
-    private async Task RefreshJournalPatchesAsync()
-    {
-        if (_d.Engine is not { } engine) return;
-        IReadOnlyList<CommandRecord> commands;
-        try { commands = await engine.Journal.SnapshotAsync(); }
-        catch (Exception) { return; }
-        IReadOnlySet<string>? include = _ui.Source == KdsFeedSource.Bridge ? _bridgeIncluded : null;
-        _journalPatches = _d.Lan is { } lan ? lan.Patches(commands, include) : OrderOverlay.Pending(commands);
-        PublishUnconfirmed();
-        Rebuild();
-    }
-
-
-    // ---- замок ячейки: подтверждение канона ------------------------------------
-
-    private async Task SettleUnconfirmedBumpsAsync()
-    {
-        if (_d.Engine is not { } engine || _unconfirmedBumps.Count == 0) return;
-        // The list is copied first because the loop removes entries.
-        foreach (KeyValuePair<string, UnconfirmedBump> entry in _unconfirmedBumps.ToList())
+        _docReader = new LanOrderDocReader(bridgeDocs: BridgeDocsSnapshot,
+                                           now: _d.Now, cloudSlowMs: _d.CloudSlowMs, delay: _d.Delay);
+        _d.Orders.DocReader = _docReader.ReadAsync;
+        if (_d.Socket is { } s)
         {
-            (string key, UnconfirmedBump bump) = entry;
-            CommandRecord? current;
-            try { current = engine.Journal.Get(key); }
-            catch (Exception) { continue; }
-            // The record is gone from the journal, so the change counts as accepted. The bump is
-            // dropped and its transitions are confirmed in the background.
-            if (current is null) { _unconfirmedBumps.Remove(key); PublishUnconfirmed(); Launch(() => ConfirmTransitionsAsync(bump.Ticket, bump.Changes, bump.Previous)); continue; }
-            // A record that is still pending or accepted stays in the list until a later journal
-            // change.
-            if (current.State != CommandState.Rejected && !current.IsQuarantined) continue;
-            _unconfirmedBumps.Remove(key);
-            // Rollback: drop the pending item keys and restore the detail saved before the change.
-            foreach ((TicketItem item, string _) in bump.Changes) _pending.Remove(PendingKeyOf(bump.Ticket.OrderId, item));
-            _details[bump.Ticket.OrderId] = bump.Previous;
-            PublishUnconfirmed();
-            Rebuild();
-            ShowToast(_d.Texts.SaveError + (current.Code is { } code ? $" ({code})" : ""));
+            s.MessageReceived += m => OnContext(() => HandleWs(m));
+            s.StateChanged += st => OnContext(() => OnSocketState    (st));
+        }
+    }
+
+    // ---------------- переходы ---------------------------------------------
+
+    public async Task OnSignedInAsync()
+    {
+        LeaveStationMode();
+        StopLiveJobs();
+        string? sub = null;
+        // If the subject cannot be read, the board continues with a null MySub.
+        try { sub = await _d.MySub(); } catch (Exception) { }
+        Set(_ui with { MySub = sub });
+        bool wantCloudStream;
+        // If the setting cannot be read, the cloud stream is enabled by default.
+        try { wantCloudStream = _d.CloudWsEnabled(); }
+        catch (Exception) { wantCloudStream = true; }
+        StartLiveJobs(wantCloudStream);
+    }
+
+    public async Task OnSignedOutAsync()
+    {
+        _journalPatches = new Dictionary<string, OrderOverlay.Patch>();
+        _receiver.ClearAll();
+        StopLiveJobs();
+        if (_d.Socket is { } s) await s.DisconnectAsync();
+        _orders = Array.Empty<OrderSummary>();
+        _details.Clear(); _itemMeta.Clear(); _builtCards.Clear(); _stationCards.Clear();
+        _kitchenProducts = new Dictionary<string, KcProduct>(); _kitchenProductsAt = 0;
+        _pending.Clear();
+        _hiddenExpoIds.Clear(); _knownArrivedIds = null; _knownExpoIds = null; _expoAlarmArmed = false; _knownOpenIds = null;
+        _ordersLastFailed = false;
+        _menuLoaded = _settingsLoaded = _presetsLoaded = false;
+        _unconfirmedBumps.Clear();
+        _canonUnknownOrders.Clear();
+        _setOverride = null; _setSwitchBusy = false;
+        // Only preferences and view choices survive sign-out. All order, station and loading state
+        // starts fresh.
+        Set(new KdsUi { Settings = _ui.Settings, SoundOn = _ui.SoundOn, LocationFilter = _ui.LocationFilter,
+            StationIds = _ui.StationIds, LockedPresetId = _ui.LockedPresetId, LockedPresetName = _ui.LockedPresetName,
+            Mode = _ui.Mode, ExpoFilter = _ui.ExpoFilter });
+    }
+
+    public async Task OnStationModeAsync(LocationInfo place)
+    {
+        StopLiveJobs();
+        if (_d.Socket is { } s) await s.DisconnectAsync();
+        // Marks the signed-in orders feed as failed while station mode owns the data.
+        _ordersLastFailed = true;
+        Set(_ui with { StationMode = true, MySub = null, LiveFeed = false,
+            Locations = new Loaded<LocationInfo>(place), LocationsNotice = StaffLocationsEmpty.Ok,
+            LocationFilter = place.Id, Loading = false, Error = null });
+        // The board is seeded only when it is empty, so a fast start never replaces orders already
+        // shown. A stored station snapshot is preferred over the aged orders cache.
+        if (_orders.Count == 0)
+        {
             try
             {
-                if (current.IsQuarantined) await engine.Journal.DiscardQuarantinedAsync(key);
-                else await engine.Journal.AcknowledgeAsync(key);
+                if (_d.StationSnapshot is { } snapStore
+                        && await snapStore.PeekAsync() is (var viewDoc, var viewTag, var viewAt))
+                {
+                    _orders = OrdersRepository.ParseAggregate(viewDoc);
+                    _stationFeedEtag = viewTag;
+                    if (viewAt > 0) Set(_ui with { LastSyncAt = viewAt });
+                }
+                else
+                {
+                    var peek = await _d.Orders.PeekOrdersAgedAsync();
+                    if (peek is (var viewOrders, var agedAt))
+                    {
+                        _orders = viewOrders;
+                        if (agedAt > 0) Set(_ui with { LastSyncAt = agedAt });
+                    }
+                }
             }
-            catch (Exception) { /* попробуем на следующей правке журнала */ }
+            catch (Exception) { }
         }
-    }
 
-    private void CanonSeen(string orderId)
-    {
-        if (_canonUnknownOrders.Remove(orderId)) PublishUnconfirmed();
-    }
-
-    private void PublishUnconfirmed()
-    {
-        HashSet<string> ids = new(_unconfirmedBumps.Values.Select(b => b.Ticket.OrderId), StringComparer.Ordinal);
-        ids.UnionWith(_canonUnknownOrders);
-        // Patch keys are upper-case order ids, so the order id is upper-cased before the lookup.
-        ids.UnionWith(_orders.Select(o => o.OrderId).Where(id => _journalPatches.ContainsKey(id.ToUpperInvariant())));
-        Set(_ui with { UnconfirmedOrderIds = ids });
-    }
-
-    /// <summary>Словарь позиций сидит в кэше (действующий ETag меню — без запроса); первый запуск платит сетью в фоне — на доске бейджей хватает без меню.</summary>
-    private void LoadMenuIndex()
-    {
-        if (_menuLoaded) return;
-        // The flag is set before the async load so repeat calls do not start a second one. It is
-        // reset on failure so the next call retries.
-        _menuLoaded = true;
-        Launch(async () =>
-        {
-            string locale = _d.Locale();
-            try { if (await _d.Menu.PeekMenuIndexAsync(locale) is { } cached) { _menuIndex = cached; Rebuild(); } }
-            catch (Exception) { /* без кэша — сеть */ }
-            // The network index always replaces the cached one. Item meta is rebuilt only from the
-            // network index.
-            try { _menuIndex = await _d.Menu.FetchMenuIndexAsync(locale); EnsureItemMeta(); Rebuild(); }
-            catch (Exception ex) { _d.Log?.Warn("kds", $"fetchMenuIndex: {ex.Message}"); _menuLoaded = false; }
-        });
-    }
-
-    /// <summary>
-    /// Аккаунтные настройки рабочего места: эффективные секции раскладки, набор станций и цели печати.
-    /// </summary>
-    private void LoadAccountSettings()
-    {
-        if (_settingsLoaded) return;
-        _settingsLoaded = true;
-        Launch(async () =>
-        {
-            try { if (await _d.Settings.PeekAsync() is { } cached) ApplyAccountSettings(cached, false); }
-            catch (Exception) { /* без кэша — ждём сеть */ }
-            // An empty fetch also resets the flag, so a later call retries.
-            try { if (await _d.Settings.FetchAsync() is { } fresh) ApplyAccountSettings(fresh, true); else _settingsLoaded = false; }
-            catch (Exception ex) { _d.Log?.Warn("kds", $"fetch kds-settings.json: {ex.Message}"); _settingsLoaded = false; }
-        });
-    }
-
-    private void ApplyAccountSettings(KdsSettingsFile file, bool fromNetwork)
-    {
-        // Only network results mark presets as loaded and reset the fetch time. Cached results do
-        // neither.
-        if (fromNetwork) { _presetsLoaded = true; _settingsFetchedAt = _d.Now(); }
-        // A pending switch is written over every settings file. A read that arrives before the
-        // canon answers then cannot undo the chosen set.
-        if (_setOverride is { } ov) file = file with { StationSets = WithActiveSet(file.StationSets, ov.LocationId, ov.SetId) };
-        // Nothing changed, so the lock check and rebuild are skipped. Printer locations compare as
-        // a set, while presets and sets compare in order.
-        if (_settingsApplied && _ui.BaseAppearance == file.Appearance
-            && _ui.Presets.SequenceEqual(file.Stations)
-            && _ui.StationSets.SequenceEqual(file.StationSets)
-            && _ui.KdsPrinterLocations.SetEquals(file.KdsPrinterLocations))
-            return;
-        _settingsApplied = true;
-        Set(_ui with
-        {
-            BaseAppearance = file.Appearance, Appearance = file.Appearance,
-            Presets = file.Stations, StationSets = file.StationSets, KdsPrinterLocations = file.KdsPrinterLocations
-        });
-        ReconcileLock();
+        // Clearing the flag forces BindLan to bind again for the station location.
+        _lanBound = false; BindLan();
+        _live = new CancellationTokenSource();
+        var ct = _live.Token;
+        Launch(() => StationLoopAsync(ct));
+        Launch(() => StationClockAsync(ct));
         Rebuild();
     }
 
-    /// <summary>Часы станций: раз в минуту сверяются настройки и активность станций, чтобы смена окна или дня не ждала следующего витка опроса.</summary>
-    private async Task StationClockAsync(CancellationToken ct)
+    public void LeaveStationMode()
+    {
+        // Does nothing outside station mode. Otherwise it restores the saved location filter that
+        // station mode overrode.
+        if (!_ui.StationMode) return;
+        StopLiveJobs();
+        _ordersLastFailed = false;
+        Set(_ui with { StationMode = false, LocationFilter = _d.Prefs.Load().LocationFilter });
+    }
+
+    private async Task StationLoopAsync(CancellationToken ct)
     {
         while (!ct.IsCancellationRequested)
         {
-            try { await StationClockTickAsync(); }
-            catch (Exception ex) when (ex is not OperationCanceledException) { _d.Log?.Warn("kds", $"часы станций: {ex.Message}"); }
-            // ровно до смены минуты по часам станций, а не по монотонному таймеру: иначе часы доски уходят от сетки станций на секунды в час
-            long msec = _d.Now();
-            // Sleeps until 50 ms past the next whole minute of the station clock. For example, at
-            // msec = 1_234_567 the remainder is 34_567, so the wait is 60_000 − 34_567 + 50 =
-            // 25_483 ms. Just before the boundary the raw wait drops to about 51 ms, so the 1 s
-            // floor keeps one minute from ticking twice.
-            await _d.Delay(TimeSpan.FromMilliseconds(Math.Max(1000, 60000 - msec % 60000 + 50)), ct);
+            StationTick();
+            await _d.Delay(TimeSpan.FromMilliseconds(StationTickMs), ct);
         }
     }
 
-    internal async Task StationClockTickAsync()
+    private void StationTick()
     {
-        await RefreshAccountSettingsAsync();
-        IReadOnlyDictionary<string, StationOffReason> off = StationActivityNow().Off;
-        // Rebuild only when the set of stations that are off, or a reason, changed.
-        if (off.Count != _stationOff.Count || off.Any(kv => !_stationOff.TryGetValue(kv.Key, out StationOffReason was) || was != kv.Value))
-            Rebuild();
+        _ordersAttemptAt = _d.Now();
+        Launch(StationTickAsync);
     }
 
-    /// <summary>Документ `kds-settings` из ленты станции: изменился отпечаток — настройки применяются заново.</summary>
-    private void ApplyStationSettingsDoc(KdsStationRead res)
+    private async Task StationTickAsync()
     {
-        if (!res.Docs.TryGetValue("kds-settings", out KdsStationDoc? doc) || doc.Error is not null) return;
-        // The fetch time moves even on "not modified", so the minute clock skips its own fetch. A
-        // doc with an error leaves the time alone, and the clock fetches by itself.
-        _settingsFetchedAt = _d.Now();
-        if (doc.NotModified || doc.Data is null) return;                     // этот отпечаток обработан — аккаунт не менялся
-        _stationSettingsEtag = doc.Etag;
-        ApplyAccountSettings(KdsAppearanceParser.ParseFile(doc.Data.ToJsonString()), true);
-    }
-
-    /// <summary>Настройки аккаунта общие для всех устройств: заметили перемену — переменить и здесь (раскладка, станции вкладок, цели печати).</summary>
-    private async Task RefreshAccountSettingsAsync()
-    {
-        // Ticks come about 60 s apart, so a 60_000 limit could miss a tick by a few milliseconds
-        // and wait two minutes. 55 s leaves room for that jitter.
-        if (_d.Now() - _settingsFetchedAt < 55_000) return;                  // сверка реже фонового свода настроек (раз в минуту)
-        if (_ui.StationMode) return;
-        if (!_settingsLoaded) return;
-        if (await _d.Settings.FetchAsync() is { } fresh) ApplyAccountSettings(fresh, true);
-        else _settingsFetchedAt = _d.Now();                                  // свод упал — остаёмся: это фон, не аврал, следующая сверка позже
-    }
-    private StationActivity StationActivityNow() =>
-        StationSets.Activity(_ui.Presets, _ui.StationSets, KitchenLocationNow(), _d.LocalNow());
-
-    private string? KitchenLocationNow()
-    {
-        string? pinned = _ui.LockedPresetId is { } id ? _ui.Presets.FirstOrDefault(p => p.Id == id)?.LocationId : null;
-        // Priority is the locked preset's location, then the location filter, then the only
-        // location. A locked preset that is not found, or that has no location, falls through.
-        if (pinned is null && (pinned = _ui.LocationFilter ?? (_ui.Locations.Count == 1 ? _ui.Locations[0].Id : null)) is null)
-            return null;                                             // шире одного — горизонта нет
-        return pinned;
-    }
-
-    /// <summary>
-    /// Within the location, only the set with a matching id stays active. A null or unknown id
-    /// leaves none active, and other locations are untouched.
-    /// </summary>
-    internal static IReadOnlyList<KdsStationSet> WithActiveSet(IReadOnlyList<KdsStationSet> sets,
-        string? locationId, string? setId) =>
-        sets.Select(s => s.LocationId == locationId ? s with { Active = setId is not null && s.Id == setId } : s).ToList();
-
-    private KdsSetSwitch? SetSwitchNow(StationActivity activity)
-    {
-        if (_d.WriteLocationCanon is null || _ui.StationMode) return null;
-        string? loc = KitchenLocationNow();
-        if (loc is not { Length: > 0 }) return null;                           // набор пишется в привязанный к ячейке горизонт
-        List<KdsStationSet> sets = _ui.StationSets.Where(s => s.LocationId == loc).ToList();
-        if (sets.Count == 0) return null;                                     // в горизонте нет набора — выбора нет
-        List<string> combo = _ui.Presets.Where(p => activity.Off.ContainsKey(p.Id)).Select(p => p.Name).ToList();
-        return new KdsSetSwitch(loc, sets, sets.FirstOrDefault(s => s.Active)?.Id, combo, _setSwitchBusy);
-    }
-
-    public void SwitchStationSet(string? setId) => Launch(() => SwitchStationSetAsync(setId));
-
-    internal async Task SwitchStationSetAsync(string? setId)
-    {
-        // The Busy flag stops a second switch from starting while one is being written.
-        if (_ui.SetSwitch is not { Busy: false } sw || _d.WriteLocationCanon is not { } write) return;
-        if (setId == sw.ActiveId) return;                                       // выбран тот же — ни сети, ни тоста
-        if (setId is not null && sw.Sets.All(s => s.Id != setId)) return;        // чужой набор отвергнут ещё до записи
-        string loc = sw.LocationId;
-        string? name = setId is null ? null : sw.Sets.First(s => s.Id == setId).Name;
-        // The override keeps settings reads made during the write from reverting the set on
-        // screen.
-        _setOverride = (loc, setId);
-        _setSwitchBusy = true;
-        Set(_ui with { StationSets = WithActiveSet(_ui.StationSets, loc, setId) });
-        Rebuild();                                                              // табло встает сразу — ответ канона придет следом
-        LocationCanonOutcome outcome;
+        // Ticks are launched and not awaited, so a slow read can still be running when the next
+        // one starts. This flag makes an overlapping tick return at once, and the finally block
+        // always clears it.
+        if (_stationTicking) return;
+        _stationTicking = true;
         try
         {
-            (KdsSettingsFile, System.Text.Json.Nodes.JsonObject?)? doc = await _d.Settings.FetchRootAsync();
-            // A missing root or stationSets gives a null patch, which is reported as Unavailable.
-            System.Text.Json.Nodes.JsonObject? patch = KdsStationSetSwitch.Patch(doc?.Item2?["stationSets"], loc, setId);
-            outcome = patch is null ? LocationCanonOutcome.Unavailable
-                : (await write("kds-settings", loc, patch, LocationCanonClient.NewOperationId())).Outcome;
-        }
-        catch (Exception ex)
+        var lanSnap = BridgeSnapshot();
+        var stationLive = StationActiveSafe();
+        var feedSrc = KdsStationFeed.SourceOf(lanSnap is not null, lanSnap?.Meta.Stale ?? false,
+                                              stationLive, _stationCloud, _orders.Count > 0);
+        if (feedSrc == KdsStationFeed.Source.Bridge)
         {
-            _d.Log?.Warn("kds", $"смена набора станций: {ex.Message}");
-            outcome = LocationCanonOutcome.Unavailable;
+            ApplyBridgeFeed(_ui.Locations, meta: null, stationMode: true);
         }
-        _setSwitchBusy = false;
-        if (outcome != LocationCanonOutcome.Ok)
+        else if (feedSrc == KdsStationFeed.Source.CloudStation)
         {
-            _setOverride = null;
-            // Restores the set that was active before the switch, taken from the snapshot.
-            Set(_ui with { StationSets = WithActiveSet(_ui.StationSets, loc, sw.ActiveId) });
-            Rebuild();
-            ShowToast(outcome == LocationCanonOutcome.Forbidden ? _d.Texts.StationSetForbidden : _d.Texts.StationSetFailed);
-            return;
+            // If the cloud read fails, the board falls back to the bridge snapshot instead of
+            // keeping stale orders.
+            if (!await ApplyStationCloudAsync() && lanSnap is not null)
+                ApplyBridgeFeed(_ui.Locations, meta: null, stationMode: true);
         }
-        ShowToast(name is null ? _d.Texts.StationSetOff : _d.Texts.StationSetOn(name));
+        else
+        {
+            // Cloud is tried only while the station is active and any retry delay has passed. If
+            // it fails or is skipped, the bridge snapshot is used when one exists.
+            var cloudApplied = stationLive && !(_d.Now() < _stationCloudRetryAt);
+            if (cloudApplied)
+                cloudApplied = await ApplyStationCloudAsync();
+            if (!cloudApplied && lanSnap is not null)
+                ApplyBridgeFeed(_ui.Locations, meta: null, stationMode: true);
+        }
+
+        EnsureDetails();
+        Launch(RefreshJournalPatchesAsync);
+        }
+        finally { _stationTicking = false; }
+    }
+
+    private bool StationActiveSafe()
+    {
+        // Any failure in the activity check counts as inactive.
+        try { return _d.StationFeed is not null && _d.StationActive(); }
+        catch (Exception) { return false; }
+    }
+
+    private async Task<bool> ApplyStationCloudAsync()
+    {
+        var feed = _d.StationFeed;
+        if (feed is null || !_ui.StationMode) return false;
+        string? etag = _stationFeedEtag;
+        // The stored etag is only sent when the current orders came from the cloud. If the list
+        // was loaded from the bridge or a snapshot, an empty etag forces a full document, so a
+        // NotModified reply never keeps non-cloud data on screen.
+        string openEtag = etag is not null && _orders.Count > 0 && _ui.Source == KdsFeedSource.Cloud
+            ? etag : "";
+        var depsN = new Dictionary<string, string>
+        {
+            ["orders-open"] = openEtag,
+        };
+        // Settings ride along with the orders read at most about once per 55 s. The shorter 60 s
+        // clock tick always finds them due.
+        bool wantSettings = _d.Now() - _settingsFetchedAt >= 55_000L;
+        if (wantSettings) depsN["kds-settings"] = _stationSettingsEtag ?? "";
+        KdsStationRead read;
         try
         {
-            KdsSettingsFile? fresh = await _d.Settings.FetchAsync();
-            // The override is cleared before applying, so the server's file is shown as it is.
-            _setOverride = null;
-            if (fresh is not null) ApplyAccountSettings(fresh, true);
+            read = await feed.ReadAsync(depsN);
         }
-        catch (Exception ex)
+        catch (KdsStationFeedException e)
         {
-            // The set stays as chosen until the next settings read.
-            _setOverride = null;
-            _d.Log?.Warn("kds", $"перечитка kds-settings после смены набора: {ex.Message}");
+            // A disabled code or a 503 means the station feed is switched off. Any other failure
+            // counts as down.
+            _stationCloud = e.Code == "kds_station_disabled" || e.Status == 503
+                ? KdsStationFeed.Cloud.Disabled
+                : KdsStationFeed.Cloud.Down;
+            // Retry-After from the server wins, so 12 seconds gives now + 12000 ms. Otherwise the
+            // wait is 300000 ms when disabled, 30000 ms when there was no HTTP response (status
+            // 0), and 60000 ms for other errors.
+            _stationCloudRetryAt = _d.Now() + (e.RetryAfterSec > 0 ? e.RetryAfterSec * 1000L
+                : _stationCloud == KdsStationFeed.Cloud.Disabled ? KitchenCardsTtlMs : e.Status == 0 ? 30_000L : 60_000L);
+            _d.Log?.Info("kds", $"облако станции: {e.Status} {e.Code}");
+            return false;
         }
+        // The read awaited, so station mode may have been left meanwhile. Applying the result then
+        // would overwrite the signed-in board.
+        if (!_ui.StationMode) return false;
+        if (wantSettings) ApplyStationSettingsDoc(read);
+        if (!read.Docs.TryGetValue("orders-open", out var openDoc) || openDoc.Error is not null)
+        {
+            _stationCloud = KdsStationFeed.Cloud.Down;
+            _stationCloudRetryAt = _d.Now() + 60_000L;
+            return false;
+        }
+        _stationCloud = KdsStationFeed.Cloud.Up;
+        _stationCloudRetryAt = 0;
+        var now = _d.Now();
+        // An unchanged feed keeps the current orders and only refreshes the sync time and the
+        // per-order documents.
+        if (openDoc.NotModified)
+        {
+            Set(_ui with { Loading = false, Error = null, LastSyncAt = now });
+            await StationCloudDocsAsync(feed);
+            return true;
+        }
+        var arr = openDoc.Data?["orders"] as JsonArray;
+        // A missing orders array returns false but leaves the feed state marked Up.
+        if (arr is null) return false;
+        string payload = LanFeedFallback.Aggregate(arr.OfType<JsonObject>().ToList());
+        IReadOnlyList<OrderSummary> built;
+        try { built = OrdersRepository.ParseAggregate(payload); }
+        catch (Exception e)
+        {
+            _d.Log?.Warn("kds", "лента облака станции: " + e.Message);
+            return false;
+        }
+        // New tickets are detected before _orders is replaced, so the comparison runs against the
+        // previous list.
+        DetectNewTickets(built.Where(o => IsOpenFor(o, _ui.Locations)).Select(o => o.OrderId).ToHashSet());
+        _orders = built;
+        _stationFeedEtag = openDoc.Etag;
+        bool wasBridge = _ui.Source == KdsFeedSource.Bridge;
+        _bridgeTag = null;
+        _bridgeIncluded = null;
+        Set(_ui with { Loading = false, Error = null, LastSyncAt = now,
+                       Source = KdsFeedSource.Cloud, BridgeName = null,
+                       BridgeCloudReachable = false });
+        // Switching from bridge to cloud can change which journal patches apply, so they are
+        // reloaded.
+        if (wasBridge)
+            Launch(RefreshJournalPatchesAsync);
+        if (_d.StationSnapshot is { } station)
+        {
+            // A failed snapshot save is only logged. The new orders are already applied.
+            try { await station.SaveAsync(openDoc.Etag, payload); }
+            catch (Exception e)
+            { _d.Log?.Warn("kds", "снимок станции: " + e.Message); }
+        }
+        ReconcileLock();
+        await StationCloudDocsAsync(feed);
         Rebuild();
-    }
-
-    // ---- данные ----
-    /// <summary>Ручное обновление и обновление после записи.</summary>
-    public void RefreshOrders()
-    {
-        if (_ui.StationMode) { StationTick(); return; }
-        Launch(LoadOrdersAsync);
-    }
-
-    /// <summary>Экран скрыт: при возврате доска обновит заказы.</summary>
-    public void OnScreenHidden() => _screenHidden = true;
-
-    /// <summary>Вернулись на экран после скрытия — заказы обновляются, если живые работы запущены.</summary>
-    public void OnScreenVisible()
-    {
-        bool wasHidden = _screenHidden;
-        _screenHidden = false;
-        // Refreshes only after a real hide and only while live jobs run.
-        if (wasHidden && _live is not null) RefreshOrders();
-    }
-
-    /// <summary>Кнопка «Повторить» на экране ошибки.</summary>
-    public void RetryLoad()
-    {
-        if (_ui.StationMode) { StationTick(); return; }
-        Set(_ui with { Loading = true, Error = null });
-        RefreshOrders();
+        return true;
     }
 }
