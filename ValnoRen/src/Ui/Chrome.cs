@@ -243,7 +243,7 @@ public static class Chrome
     {
         UIElement body = Kit.Text(title, c.TextPrimary, 20, FontWeights.Bold, wrap: true);
         StackPanel panel = new();
-        panel.Children.Add((UIElement)body);
+        panel.Children.Add(body);
         if (message is not null)
         {
             panel.Children.Add(Kit.Margin(Kit.Text(message, c.TextMuted, 14, null, wrap: true), 0, 8, 0, 0));

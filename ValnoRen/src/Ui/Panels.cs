@@ -115,7 +115,7 @@ public static class Panels
                         () => onRecall(e), new Thickness(12, 5, 12, 5),
                         minHeight: KitchenLogic.MinHitTargetDip), 6, 0, 0, 0)),
                 c.SurfaceAlt, 8, viewing ? c.Sky : c.Border, 1, new Thickness(12, 5, 6, 5));
-            return (UIElement)row;
+            return row;
         })));
         if (ui.RecallView is { } view)
         {
