@@ -52,8 +52,8 @@ public static class ToneWav
                 samples.Add((short)(val * short.MaxValue));
             }
         }
-        using var ms2 = new System.IO.MemoryStream();
-        using var w = new System.IO.BinaryWriter(ms2);
+        using var stream = new System.IO.MemoryStream();
+        using var w = new System.IO.BinaryWriter(stream);
         var dataLen = samples.Count * 2;
         w.Write("RIFF"u8);
         // The RIFF size covers everything after this field: 36 header bytes plus the data.
@@ -68,6 +68,6 @@ public static class ToneWav
         w.Write(dataLen);
         foreach (var s in samples) w.Write(s);
         w.Flush();
-        return ms2.ToArray();
+        return stream.ToArray();
     }
 }

@@ -117,10 +117,10 @@ public static class Chrome
         // when no set is active.
         if (ui.StationOff is { } reason)
         {
-            string messageKey = reason == StationOffReason.Schedule && ui.StationOffSchedule is { } schedule
+            string message = reason == StationOffReason.Schedule && ui.StationOffSchedule is { } schedule
                 ? KdsStrings.StationClosedSchedule(StationSets.ScheduleLabel(schedule, KdsStrings.ScheduleDays.Split(' '), KdsStrings.ScheduleEveryDay))
                 : KdsStrings.StationClosedSet(ui.ActiveSetName ?? string.Empty);
-            return Banner(c, "⏸", messageKey, KdsStrings.StationClosedTail, c.TextMuted, "kds-station-closed");
+            return Banner(c, "⏸", message, KdsStrings.StationClosedTail, c.TextMuted, "kds-station-closed");
         }
         if (ui.Source == KdsFeedSource.Bridge && ui.Error is null)
         {

@@ -115,7 +115,7 @@ public static class ExpoCards
         var col = new StackPanel();
         // The top margin is set only once the column already holds a child, so the first band has
         // no gap above it. The element's other margins are kept.
-        void ne(UIElement el, double top = 8) { if (col.Children.Count > 0 && el is FrameworkElement fe) fe.Margin = new Thickness(fe.Margin.Left, top, fe.Margin.Right, fe.Margin.Bottom); col.Children.Add(el); }
+        void append(UIElement el, double top = 8) { if (col.Children.Count > 0 && el is FrameworkElement fe) fe.Margin = new Thickness(fe.Margin.Left, top, fe.Margin.Right, fe.Margin.Bottom); col.Children.Add(el); }
 
         // Band 0 — channel chip + the big handoff number + the order-type icon.
         var band0 = new DockPanel { LastChildFill = false };
@@ -132,10 +132,10 @@ public static class ExpoCards
         var icon = Kit.Text($"{GroupIcon(e.Group)} {GroupLabel(e.Group)}", c.TextMuted, c.Sp(12));
         DockPanel.SetDock(icon, Dock.Right);
         band0.Children.Add(icon);
-        ne(band0);
+        append(band0);
 
         // Band 1 — the customer line. Hall → waiting + table; pickup → guest name.
-        ne(e.Group switch
+        append(e.Group switch
         {
             ExpoGroup.Courier => CourierBlock(c, e, nowMs, tickers),
             ExpoGroup.Pickup => WaitingLine(c, "🙋", e.CustomerName ?? KdsStrings.OrderTypePickup, "expo-guest"),
@@ -148,20 +148,20 @@ public static class ExpoCards
 
         var chips = Kit.HandoffChips(c, e.HandoffExtras, e.OrderId, true);
         if (chips != null)
-            ne(chips);
+            append(chips);
 
         // Band 1a — guest allergy.
-        string alCode = GarvoraLanguage.Current;
-        AllergyView alRead = KdsGuestAllergy.View(
+        string locale = GarvoraLanguage.Current;
+        AllergyView allergy = KdsGuestAllergy.View(
             e.GuestAllergy, ap.DishAllergensMode, []);
-        if (alRead.Band)
+        if (allergy.Band)
         {
-            string bandText = ("⚠ " + KdsStrings.InfoAllergyBand + (alRead.BandCodes.Count > 0
-                ? ": " + KdsGuestAllergy.Names(alRead.BandCodes.ToArray(), alCode) : ""))
+            string bandText = ("⚠ " + KdsStrings.InfoAllergyBand + (allergy.BandCodes.Count > 0
+                ? ": " + KdsGuestAllergy.Names(allergy.BandCodes.ToArray(), locale) : ""))
                 .ToUpper(CultureInfo.CurrentCulture)
-                + (alRead.BandNote is { } n1 ? (alRead.BandCodes.Count > 0 ? " · " : ": ")
-                    + KdsStrings.InfoAllergyNoteQuoted(n1) : "");
-            ne(Kit.Box(Kit.Text(bandText, Colors.White, c.Sp(14),
+                + (allergy.BandNote is { } note ? (allergy.BandCodes.Count > 0 ? " · " : ": ")
+                    + KdsStrings.InfoAllergyNoteQuoted(note) : "");
+            append(Kit.Box(Kit.Text(bandText, Colors.White, c.Sp(14),
                     FontWeights.ExtraBold, wrap: true), c.Late, 8,
                 padding: new Thickness(10, 6, 10, 6)).TestId("expo-guest-allergy-" + e.OrderId));
         }
@@ -184,24 +184,24 @@ public static class ExpoCards
                 tb.MaxHeight = double.IsPositiveInfinity(tb.MaxHeight) ? collapsed : double.PositiveInfinity;
                 ev.Handled = true;
             };
-            ne(tb);
+            append(tb);
         }
 
         // Band 1c — per-item allergy hits.
         foreach (var m in e.AllergyMatches)
         {
             var hit = Kit.Box(Kit.Text(("⚠ " + KdsStrings.InfoAllergyContains + ": "
-                + KdsGuestAllergy.Names(m.Codes.ToArray(), alCode)).ToUpper(CultureInfo.CurrentCulture)
+                + KdsGuestAllergy.Names(m.Codes.ToArray(), locale)).ToUpper(CultureInfo.CurrentCulture)
                 + " · " + m.Text, Colors.White, c.Sp(12), FontWeights.ExtraBold, wrap: true),
                 c.Late, 4, padding: new Thickness(6, 2, 6, 2))
                 .TestId("expo-allergy-match-" + e.OrderId + "-" + m.ItemId);
             hit.HorizontalAlignment = HorizontalAlignment.Left;
-            ne(hit, 4);
+            append(hit, 4);
         }
 
         // Band 2 — wait time since the order was ready.
         var band2 = new DockPanel { LastChildFill = false };
-        var ageText = Kit.Text(age is { } f2 ? $"{KdsStrings.ReadyAgo} {KitchenLogic.FormatDuration(f2)}" : "—",
+        var ageText = Kit.Text(age is { } ageMs ? $"{KdsStrings.ReadyAgo} {KitchenLogic.FormatDuration(ageMs)}" : "—",
             late ? c.Late : warn ? c.Warn : c.TextFaint, c.Sp(12),
             (late || warn) ? FontWeights.Bold : FontWeights.Normal).TestId("expo-age");
         DockPanel.SetDock(ageText, Dock.Right);
@@ -216,7 +216,7 @@ public static class ExpoCards
             DockPanel.SetDock(tb, Dock.Left);
             band2.Children.Add(tb);
         }
-        ne(band2);
+        append(band2);
 
         // Footer — the hand-off control plus the return control.
         var footer = new Grid();
@@ -238,7 +238,7 @@ public static class ExpoCards
         var action = Action(c, HandOffLabel(e.Handoff), c.Accent, Colors.White, "expo-handoff-" + e.OrderId, onHandOff);
         Grid.SetColumn(action, 1);
         footer.Children.Add(action);
-        ne(footer);
+        append(footer);
 
         // A selected card always gets a sky ring, 3 wide.
         var card = Kit.Box(col, surface, TicketCardView.RadiusOf(ap.CardRadius),

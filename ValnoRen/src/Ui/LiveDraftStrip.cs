@@ -55,10 +55,10 @@ public static class LiveDraftStrip
             card.Opacity = 0.6;   // visibly tentative — never mistaken for a real ticket
             cards.Add(card);
         }
-        var row2 = Kit.Flow(cards);
-        row2.Margin = new Thickness(0, 8, 0, 0);
+        var strip = Kit.Flow(cards);
+        strip.Margin = new Thickness(0, 8, 0, 0);
         // Gives screen readers one name for the whole strip, because the cards carry no heading.
-        AutomationProperties.SetName(row2, t.StripLabel);
-        return row2.TestId("kds-live-drafts");
+        AutomationProperties.SetName(strip, t.StripLabel);
+        return strip.TestId("kds-live-drafts");
     }
 }

@@ -693,11 +693,11 @@ public sealed partial class TicketCardView : UiaBorder
         {
             // Deadline minus now, in the same unit as the timestamps. For example, deadline 600000
             // and now 660000 give -60000.
-            var micros = _etaDeadline - nowMs;
+            var remainingMs = _etaDeadline - nowMs;
             // Zero counts as overdue, so the ⏰ form appears at the exact deadline.
-            _eta.Text = (micros <= 0 ? "⏰ +" : "⏳ ") + KdsGuestAllergy.FormatEta(micros, KdsStrings.MinutesSuffix);
+            _eta.Text = (remainingMs <= 0 ? "⏰ +" : "⏳ ") + KdsGuestAllergy.FormatEta(remainingMs, KdsStrings.MinutesSuffix);
             // Red once overdue, else the neutral dark box
-            _etaBox.Background = Kit.Brush(micros <= 0 ? _c.Late : Color.FromArgb(0x47, 0, 0, 0));
+            _etaBox.Background = Kit.Brush(remainingMs <= 0 ? _c.Late : Color.FromArgb(0x47, 0, 0, 0));
         }
         ApplyUrgency(nowMs: nowMs);
     }
