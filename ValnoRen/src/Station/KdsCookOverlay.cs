@@ -65,7 +65,7 @@ public sealed class KdsCookOverlay : UiaGrid
                 var item = cook;
                 var button = Kit.Margin(Kit.Flat(tile, current ? c.Accent : c.SurfaceAlt,
                     c.Border, 12, "kds-cook-tile", () => ctl.Choose(item),
-                    padding: new Thickness(16, 14, 16, 14), minWidth: 140, minHeight: 48), right: 10, bottom: 10);
+                    padding: new Thickness(16, 14, 16, 14), minWidth: 140, minHeight: Kit.MinTouch), right: 10, bottom: 10);
                 // Cooks without a PIN are listed but cannot be chosen; the hint below explains how
                 // to set one.
                 button.IsEnabled = cook.HasPin;
@@ -177,7 +177,7 @@ public sealed class KdsCookOverlay : UiaGrid
     private static Button Button(KdsPalette c, string text, bool primary, string testId, Action onClick) =>
         Kit.Margin(Kit.Flat(Kit.Text(text, primary ? c.Bg : c.TextPrimary, 15, FontWeights.SemiBold),
             primary ? c.Accent : c.SurfaceAlt, c.Border, 10, testId, onClick, new Thickness(14, 10, 14, 10),
-            minWidth: 48, minHeight: 48), right: 8, bottom: 8);
+            minWidth: Kit.MinTouch, minHeight: Kit.MinTouch), right: 8, bottom: 8);
 
     /// <summary>Кнопка в верхней панели доски: кто готовит; при обязательном входе без смены —
     /// предупреждающий цвет.</summary>

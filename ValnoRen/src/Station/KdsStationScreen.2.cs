@@ -74,7 +74,7 @@ public sealed class KdsStationScreen : UiaGrid
     private static Button Button(KdsPalette c, string text, bool primary, string testId, Action onClick)
         => Kit.Margin(Kit.Flat(Kit.Text(text, primary ? c.Bg : c.TextPrimary, 15, FontWeights.SemiBold),
                 primary ? c.Accent : c.SurfaceAlt, c.Border, 10, testId, onClick,
-                new Thickness(16, 10, 16, 10), minWidth: 48, minHeight: 48), 0, 0, 10, 0);
+                new Thickness(16, 10, 16, 10), minWidth: Kit.MinTouch, minHeight: Kit.MinTouch), 0, 0, 10, 0);
 
     /// <summary>Значок в углу экрана входа: открывает экран станции тем же тапом.</summary>
     public static Button Chip(KdsPalette c, KdsStationLabels labels, KdsStationStatus? status, Action onClick)

@@ -68,13 +68,13 @@ public static class Chrome
                 }
                 menu.IsOpen = true;
             },
-            minWidth: 48,
-            minHeight: 48);
+            minWidth: Kit.MinTouch,
+            minHeight: Kit.MinTouch);
         return b;
 
         System.Windows.Controls.MenuItem Item(string label, string? id, string testId)
         {
-            System.Windows.Controls.MenuItem item = new() { Header = label, MinHeight = 48, IsChecked = ui.LocationFilter == id };
+            System.Windows.Controls.MenuItem item = new() { Header = label, MinHeight = Kit.MinTouch, IsChecked = ui.LocationFilter == id };
             System.Windows.Controls.MenuItem result = item.TestId(testId);
             // A null id means "all locations". The null-forgiving operator only hides the warning,
             // so onPick must accept null.
@@ -205,7 +205,7 @@ public static class Chrome
             Kit.Text("📍", c.TextPrimary, 48),
             Kit.Gap(0, 12), noticeText,
             Kit.Gap(0, 16),
-            Kit.Flat(Kit.Text(KdsStrings.Retry, c.TextPrimary, 16, FontWeights.Bold), bg: c.SurfaceAlt, border: c.Border, radius: 12, testId: retryId, onClick: onRetry, padding: new Thickness(28, 8, 28, 8), minWidth: 160, minHeight: 48));
+            Kit.Flat(Kit.Text(KdsStrings.Retry, c.TextPrimary, 16, FontWeights.Bold), bg: c.SurfaceAlt, border: c.Border, radius: 12, testId: retryId, onClick: onRetry, padding: new Thickness(28, 8, 28, 8), minWidth: 160, minHeight: Kit.MinTouch));
     }
 
     public static FrameworkElement Error(KdsPalette c, string error, string testId, string retryId, Action onRetry)
@@ -225,7 +225,7 @@ public static class Chrome
             hint,
             Kit.Gap(0, 4), detail,
             Kit.Gap(0, 16),
-            Kit.Flat(Kit.Text(KdsStrings.Retry, c.TextPrimary, 16, FontWeights.Bold), bg: c.SurfaceAlt, border: c.Border, radius: 12, testId: retryId, onClick: onRetry, padding: new Thickness(28, 8, 28, 8), minWidth: 160, minHeight: 48)
+            Kit.Flat(Kit.Text(KdsStrings.Retry, c.TextPrimary, 16, FontWeights.Bold), bg: c.SurfaceAlt, border: c.Border, radius: 12, testId: retryId, onClick: onRetry, padding: new Thickness(28, 8, 28, 8), minWidth: 160, minHeight: Kit.MinTouch)
         );
     }
 
@@ -255,10 +255,10 @@ public static class Chrome
         buttons.ColumnDefinitions.Add(new ColumnDefinition());
 
         Button cancel = Kit.Flat(Kit.Text(KdsStrings.Cancel, c.TextPrimary, 16, FontWeights.Bold), bg: c.SurfaceAlt,
-            border: null, radius: 12, testId: testId + "-cancel", onClick: onDismiss, minWidth: 48, minHeight: 48);
+            border: null, radius: 12, testId: testId + "-cancel", onClick: onDismiss, minWidth: Kit.MinTouch, minHeight: Kit.MinTouch);
         cancel.IsCancel = true;
         Button confirm = Kit.Flat(Kit.Text(confirmLabel, Colors.White, 16, FontWeights.Bold), bg: confirmColor,
-            border: null, radius: 12, testId: testId + "-confirm", onClick: onConfirm, minWidth: 48, minHeight: 48);
+            border: null, radius: 12, testId: testId + "-confirm", onClick: onConfirm, minWidth: Kit.MinTouch, minHeight: Kit.MinTouch);
         // Column 1 is the 12-pixel gap, so confirm sits in column 2 and cancel stays in the
         // default column 0.
         Grid.SetColumn(confirm, 2);
@@ -307,7 +307,7 @@ public static class Chrome
 
         body.Children.Add(Kit.Margin(Kit.Text(KdsStrings.WinStationSetHint, c.TextFaint, 12, wrap: true), 0, 10, 0, 0));
         Button cancel = Kit.Flat(Kit.Text(KdsStrings.Cancel, c.TextPrimary, 16, FontWeights.Bold), bg: c.SurfaceAlt,
-            border: null, radius: 12, testId: "kds-station-set-cancel", onClick: onDismiss, minWidth: 48, minHeight: 48);
+            border: null, radius: 12, testId: "kds-station-set-cancel", onClick: onDismiss, minWidth: Kit.MinTouch, minHeight: Kit.MinTouch);
         cancel.IsCancel = true;
         cancel.HorizontalAlignment = HorizontalAlignment.Stretch;
         cancel.Margin = new Thickness(0, 16, 0, 0);
@@ -337,8 +337,8 @@ public static class Chrome
                     if (current) onDismiss();
                     else onPick(setId);
                 },
-                minWidth: 48,
-                minHeight: 48);
+                minWidth: Kit.MinTouch,
+                minHeight: Kit.MinTouch);
             option.HorizontalContentAlignment = HorizontalAlignment.Left;
             option.HorizontalAlignment = HorizontalAlignment.Stretch;
             option.Margin = new Thickness(0, 8, 0, 0);

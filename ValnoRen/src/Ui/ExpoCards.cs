@@ -87,7 +87,7 @@ public static class ExpoCards
     static Button Action(KdsPalette c, string label, Color bg, Color fg, string testId, Action onClick)
         => Kit.Flat(Kit.Text(label, fg, c.Sp(15), FontWeights.Bold), bg, null,
             10, testId, onClick, new Thickness(12, 4, 12, 4),
-            minWidth: 48, minHeight: 48);
+            minWidth: Kit.MinTouch, minHeight: Kit.MinTouch);
 
     /// <summary>The expo card. Three bands and a footer identify the order at
     /// a walking glance without reading business fields.</summary>

@@ -217,7 +217,7 @@ public sealed class ExpoView : Grid
                      active ? c.Sky : count > 0 ? c.TextPrimary : c.TextFaint, 14, FontWeights.Medium),
             active ? KdsPalette.Alpha(c.Sky, 0.2) : c.Surface,
             border: active ? c.Sky : c.Border, radius: 10, testId: testId, onClick,
-            padding: new Thickness(12, 8, 12, 8), minWidth: 48, minHeight: 48);
+            padding: new Thickness(12, 8, 12, 8), minWidth: Kit.MinTouch, minHeight: Kit.MinTouch);
         btn.Margin = new Thickness(0, 0, 8, 0);
         return btn;
     }

@@ -22,7 +22,7 @@ public static class KitchenSoundPanel
         var prefs = ui.Sound;
 
         // Two independent checkboxes (both may be on).
-        var chime = new CheckBox { IsChecked = prefs.NewChime, Content = Kit.Text(t.NewChime, c.TextPrimary), VerticalAlignment = VerticalAlignment.Center, MinHeight = 48, VerticalContentAlignment = VerticalAlignment.Center }.TestId("kds-sound-new-chime");
+        var chime = new CheckBox { IsChecked = prefs.NewChime, Content = Kit.Text(t.NewChime, c.TextPrimary), VerticalAlignment = VerticalAlignment.Center, MinHeight = Kit.MinTouch, VerticalContentAlignment = VerticalAlignment.Center }.TestId("kds-sound-new-chime");
         // Click fires only on user interaction, so setting IsChecked above saves nothing.
         chime.Click += delegate
         {
@@ -30,7 +30,7 @@ public static class KitchenSoundPanel
             // the panel was built are kept.
             board.SetSoundPrefs(board.Ui.Sound with { NewChime = chime.IsChecked == true });
         };
-        var late   = new CheckBox { IsChecked = prefs.LateAlert, Content = Kit.Text(t.LateAlert, c.TextPrimary), VerticalAlignment = VerticalAlignment.Center, MinHeight = 48, VerticalContentAlignment = VerticalAlignment.Center }.TestId("kds-sound-late-alert");
+        var late   = new CheckBox { IsChecked = prefs.LateAlert, Content = Kit.Text(t.LateAlert, c.TextPrimary), VerticalAlignment = VerticalAlignment.Center, MinHeight = Kit.MinTouch, VerticalContentAlignment = VerticalAlignment.Center }.TestId("kds-sound-late-alert");
         late.Click += delegate
         {
             board.SetSoundPrefs(board.Ui.Sound with { LateAlert = late.IsChecked == true });

@@ -56,7 +56,7 @@ public sealed class ModePickerView : UiaGrid
         var b = Kit.Flat(Kit.Column(
             Kit.Text($"{icon}  {title}", c.TextPrimary, 22, FontWeights.Bold),
             Kit.Margin(Kit.Text(desc, c.TextMuted, 14, italic: true), 0, 6, 0, 0)), c.Surface, c.Border,
-            14, testId, onClick, new Thickness(20), 48, 48, title);
+            14, testId, onClick, new Thickness(20), Kit.MinTouch, Kit.MinTouch, title);
         b.HorizontalContentAlignment = HorizontalAlignment.Left;
         b.Width = 520;
         b.MaxWidth = 520;

@@ -292,7 +292,7 @@ public static class Panels
             .TestId(isOut ? $"kds-stop-list-stopped-row-{r.Id}" : $"kds-stop-list-row-{r.Id}");
         // Each row is at least 48 high, so the row stays a full touch target even with one short
         // line of text.
-        box.MinHeight = 48;
+        box.MinHeight = KitchenLogic.MinHitTargetDip;
         box.Margin = new Thickness(0, 6, 0, 0);
         return box;
     }
@@ -455,7 +455,7 @@ public static class Panels
             if (!dragging) Apply();
         };
         var systemChip = Kit.Chip(c, KdsStrings.BrightnessSystem, sys, "kds-brightness-system",
-            () => board.UpdateSettings(board.Ui.Settings with { Brightness = -1f }));
+            () => board.UpdateSettings(board.Ui.Settings with { Brightness = KitchenLogic.BrightnessSystem }));
         // Put the % readout at the far right, out of the way of the controls.
         var row = new DockPanel { Margin = new Thickness(0, 8, 0, 0) };
         var controls = Kit.Row(Kit.Text(KdsStrings.Brightness, c.TextMuted), Kit.Gap(8, 8),

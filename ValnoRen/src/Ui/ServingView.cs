@@ -144,7 +144,7 @@ public static class ServingView
 
         var close = Kit.Flat(Kit.Text(t.Close, c.TextPrimary, 16, FontWeights.Bold), c.SurfaceAlt,
             radius: 12, testId: "kds-serving-close", onClick: onClose,
-            minWidth: 48, minHeight: 48);
+            minWidth: Kit.MinTouch, minHeight: Kit.MinTouch);
         // IsCancel lets Esc activate the close button while focus is inside the panel.
         close.IsCancel = true; // Esc closes via the button
         close.Margin = new Thickness(0, 14, 0, 0);

@@ -353,14 +353,14 @@ public sealed partial class TicketCardView : UiaBorder
             if (actionable > 0)
             {
                 var startAll = Kit.Flat(Kit.Text(KdsStrings.StartAll, Colors.Black, 15, FontWeights.Bold), c.Warn, null, 10,
-                    "kds-start-" + ticket.OrderId, () => _host.StartAll(ticket), null, 48, TicketActionHeight);
+                    "kds-start-" + ticket.OrderId, () => _host.StartAll(ticket), null, Kit.MinTouch, TicketActionHeight);
                 row.Children.Add(startAll);
             }
             var bump = Kit.Flat(
                 Kit.Text(ticket.Pinned ? "📌 " + KdsStrings.BumpTicket : KdsStrings.BumpTicket,
                     Colors.White, 15, FontWeights.Bold),
                 ticket.Pinned ? c.Border : c.Accent, null, 10,
-                "kds-bump-" + ticket.OrderId, RequestBump, null, 48, TicketActionHeight);
+                "kds-bump-" + ticket.OrderId, RequestBump, null, Kit.MinTouch, TicketActionHeight);
             // Without start-all there is a single 2* column, so bump sits in column 0 and takes
             // the full width.
             Grid.SetColumn(bump, actionable > 0 ? 2 : 0);
@@ -566,7 +566,7 @@ public sealed partial class TicketCardView : UiaBorder
                     // Rebinds the same ticket, so the OrderId check in Bind keeps
                     // _expandedCourses, and the whole card is rebuilt with the new fold state.
                     Bind(ticket, _settings, _ap, _c, _flashing, _unconfirmed, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
-                }, new(rowPadX, 6, rowPadX, 6), 0, 48, text);
+                }, new(rowPadX, 6, rowPadX, 6), 0, Kit.MinTouch, text);
             fold.HorizontalContentAlignment = HorizontalAlignment.Left;
             row = fold;
         }
@@ -932,7 +932,7 @@ public sealed partial class TicketCardView : UiaBorder
         if (actionable)
         {
             var button = Kit.Flat(card, tintValue, null, 0, "kds-item-" + ticket.OrderId + "-" + item.Key,
-                () => _host.ItemTap(ticket, item), new(rowPadX, rowPadY, rowPadX, rowPadY), 0, 48, item.Name);
+                () => _host.ItemTap(ticket, item), new(rowPadX, rowPadY, rowPadX, rowPadY), 0, Kit.MinTouch, item.Name);
             button.HorizontalContentAlignment = HorizontalAlignment.Stretch;
             content = button;
         }
