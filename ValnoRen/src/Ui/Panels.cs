@@ -259,7 +259,7 @@ public static class Panels
             0, 12, 0, 0));
         // Only in-sale rows are filtered by the query, capped at 100. Stopped rows are always
         // listed in full, whatever is typed.
-        var inSale = KdsStopList.Search(ui.StopRows.Where(r => !r.Out).ToList(), query, 100);
+        var inSale = KdsStopList.Search(ui.StopRows.Where(r => !r.Out).ToList(), query, KdsStopList.RowLimit);
         if (inSale.Count == 0)
             stack.Children.Add(Kit.Margin(Kit.Text(KdsStrings.StopListNothing, c.TextFaint, 13), 0, 4, 0, 0));
         foreach (var r in inSale)
