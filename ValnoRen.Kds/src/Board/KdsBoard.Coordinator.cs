@@ -42,7 +42,7 @@ public sealed partial class KdsBoard : System.IAsyncDisposable
             ActiveSetName = activity.Set?.Name,
             SetSwitch = SetSwitchNow(activity),
             StationOff = stationOff,
-            // Why the door is closed (4.18): the weekly schedule vs a manual
+            // Why the door is closed: the weekly schedule vs a manual
             // off-switch — so the screen words the reopen action honestly
             // ("reopens at HH:MM" vs "Switch on").
             StationOffSchedule = stationOff == Kitchen.StationOffReason.Schedule ? lockedPreset?.Schedule : null,
@@ -191,7 +191,7 @@ public sealed partial class KdsBoard : System.IAsyncDisposable
         // no anchor sorts last through long.MaxValue.
         var tickets = preview.Select(t => Kitchen.Upcoming.WithFiredNow(t, firedNow))
             .OrderBy(t => t.AgeAnchorMs ?? long.MaxValue).ToList();
-        // «**All to prepare**» (6.3C6): aggregates every item now in «being
+        // «**All to prepare**»: aggregates every item now in «being
         // prepared» across the **filtered** ticket set — orders the filter
         // keeps out don't contribute.
         var allDayEntries = new Dictionary<string, Kitchen.AllDayEntry>();
@@ -267,7 +267,7 @@ public sealed partial class KdsBoard : System.IAsyncDisposable
             ExpoQueue = expoQueue,
             ExpoReturns = expoReturns,
         });
-        // Kitchen pings the floor (4.34C): fresh kitchen→waiter messages
+        // Kitchen pings the floor: fresh kitchen→waiter messages
         // flash + toast on this board. (Expo is not a floor-bound client.)
         if (_ui.Mode != KdsMode.Expo) DetectKitchenMsgs(tickets);
         RefreshLiveDrafts();
@@ -303,7 +303,7 @@ public sealed partial class KdsBoard : System.IAsyncDisposable
     }
 
     /// <summary>Fresh kitchen→waiter messages flash their orders on the
-    /// board (4.34C); the newest one is shown as a toast.</summary>
+    /// board; the newest one is shown as a toast.</summary>
     private void DetectKitchenMsgs(IReadOnlyList<Kitchen.Ticket> tickets)
     {
         // The watcher decides what counts as fresh, so a message flashes only once across
@@ -320,7 +320,7 @@ public sealed partial class KdsBoard : System.IAsyncDisposable
     }
 
     /// <summary>Marks an unread kitchen→waiter message «<paramref name="m"/>»
-    /// on this chain as read (4.34D): in station mode through the kitchen's
+    /// on this chain as read: in station mode through the kitchen's
     /// own gate, echoed on this screen at once, then posted with this
     /// station's name as the reader (the generic «kitchen» when no preset is
     /// locked).</summary>
@@ -330,7 +330,7 @@ public sealed partial class KdsBoard : System.IAsyncDisposable
         if (!m.Unread || _ui.KitchenMsgPending.Contains(m.Id)) return;
         // In station mode the gate may hold the read back; it is marked once the cook's PIN unlocks.
         if (_ui.StationMode && _d.CookGate(() => MarkKitchenMsgRead(ticket, m))) return;
-        // Instant echo (4.34D): «read it» reads instantly on this screen too —
+        // Instant echo: «read it» reads instantly on this screen too —
         // the watcher and `_ui` know the truth before the server confirms.
         var now = _d.Now();
         // UTC with milliseconds and a literal Z, under the invariant culture, so the stamp does
@@ -365,7 +365,7 @@ public sealed partial class KdsBoard : System.IAsyncDisposable
         if (!r.Success) _d.Log?.Warn("kds", $"order.update {orderId}: {r.Error}");
     }
 
-    /// <summary>M6: the first four item names of an order, with each line's
+    /// <summary>The first four item names of an order, with each line's
     /// real unit count before its name — `3× Burger`, just `Burger` for a
     /// single. The decimal quantity word survives (`2.5 kg Mixed grill`).
     /// Catalogue removals show the «deleted item» text.
@@ -380,7 +380,7 @@ public sealed partial class KdsBoard : System.IAsyncDisposable
     private string CompositionText(ItemIdRef r)
     {
         var name = _menuIndex.Items.TryGetValue(r.Id, out var item) ? item.Name : _d.Texts.DeletedItem;
-        // M6: every count reads as a unit count (`3× Burger`, just `Burger`
+        // Every count reads as a unit count (`3× Burger`, just `Burger`
         // for a single); only a genuinely fractional word survives (`2.5 kg`).
         return r.Qty > 1 ? Kitchen.LineFlags.FormatQty(r.Qty) + "× " + name : name;
     }
