@@ -165,7 +165,7 @@ public sealed partial class KdsBoard : IAsyncDisposable
         });
     }
 
-    /// <summary>Тикет призыва над свежей деталью — общий для призыва коридора и линий §8.</summary>
+    /// <summary>Тикет призыва над свежей деталью — общий для призыва коридора и линий.</summary>
     private Ticket RecallTicketOf(RecallEntry entry, OrderFile detail) => new()
     {
         OrderId = entry.OrderId, LocationId = entry.LocationId, Domain = DomainFor(entry.LocationId),
