@@ -290,7 +290,7 @@ public sealed partial class KdsBoard : IAsyncDisposable
                 return;
             }
             // Re-read the menu once the write has had time to land.
-            RefreshMenuForStop(8000);
+            RefreshMenuForStop(StopRefreshMs);
         });
     }
 

@@ -25,7 +25,7 @@ public sealed partial class KdsBoard : IAsyncDisposable
         Launch(async () =>
         {
             // The undo offer stays visible for 8 seconds unless it is cancelled.
-            try { await _d.Delay(TimeSpan.FromMilliseconds(8000), cts.Token); }
+            try { await _d.Delay(TimeSpan.FromMilliseconds(BumpUndoMs), cts.Token); }
             catch (OperationCanceledException) { return; }
             // The field is cleared only if it still holds this entry, so an older timer cannot
             // clear a newer undo.

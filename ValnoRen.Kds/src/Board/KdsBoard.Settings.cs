@@ -254,7 +254,7 @@ public sealed partial class KdsBoard : IAsyncDisposable
             // msec = 1_234_567 the remainder is 34_567, so the wait is 60_000 − 34_567 + 50 =
             // 25_483 ms. Just before the boundary the raw wait drops to about 51 ms, so the 1 s
             // floor keeps one minute from ticking twice.
-            await _d.Delay(TimeSpan.FromMilliseconds(Math.Max(1000, 60000 - msec % 60000 + 50)), ct);
+            await _d.Delay(TimeSpan.FromMilliseconds(Math.Max(1000, StationClockMs - msec % StationClockMs + 50)), ct);
         }
     }
 

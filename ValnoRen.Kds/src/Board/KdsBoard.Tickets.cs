@@ -112,7 +112,7 @@ public sealed partial class KdsBoard
             // A pending tap is dropped once the fetched status already matches it (the echo has
             // arrived) or once it is older than 60_000 ms, so a tap that never lands stops masking
             // the real stage after a minute.
-            if (mine == state || now - pending.At > 60_000) { _pending.Remove(key); continue; }
+            if (mine == state || now - pending.At > PendingTtlMs) { _pending.Remove(key); continue; }
             state = mine;
             pendingState = mine;
             break;
