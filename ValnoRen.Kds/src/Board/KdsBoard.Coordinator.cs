@@ -21,7 +21,7 @@ public sealed partial class KdsBoard : System.IAsyncDisposable
     /// </summary>
     internal void Rebuild()
     {
-        var searchFilter = _ui.LocationFilter;
+        var locationFilter = _ui.LocationFilter;
         // The preset the user logged in to.
         var lockedId = _ui.LockedPresetId;
         // A locked id with no matching preset leaves lockedPreset null, which takes the middle
@@ -93,7 +93,7 @@ public sealed partial class KdsBoard : System.IAsyncDisposable
         {
             // The location filter drops the order before any detail or overlay work is done for
             // it.
-            if (searchFilter is not null && order.LocationId != searchFilter) continue;
+            if (locationFilter is not null && order.LocationId != locationFilter) continue;
             _details.TryGetValue(order.OrderId, out var detail);
             // Local kitchen actions the server hasn't reflected yet stay
             // applied to the card.
@@ -242,13 +242,13 @@ public sealed partial class KdsBoard : System.IAsyncDisposable
         var prepCounters = Kitchen.KitchenCards.Counters(prepLines, cards, _d.Locale());
         // Expo (pass board): every order awaiting its final placement, within
         // the location filter. In Expo mode this IS Cooking; elsewhere empty.
-        var expoQueue = _ui.Mode == KdsMode.Expo ? BuildExpoQueue(searchFilter) : System.Array.Empty<ExpoEntry>();
+        var expoQueue = _ui.Mode == KdsMode.Expo ? BuildExpoQueue(locationFilter) : System.Array.Empty<ExpoEntry>();
         // Expo returns queue: every order currently in expo's custody, whether
         // ready on the shelf or already placed — not narrowed by station.
         var custody = _d.Orders.Custody;
         // An order with no custody record is passed with the default value.
         var expoReturns = _ui.Mode == KdsMode.Expo
-            ? Expo.ExpoReturns.Entries(_orders.Select(o => (o, custody.GetValueOrDefault(o.OrderId))), DomainFor, searchFilter)
+            ? Expo.ExpoReturns.Entries(_orders.Select(o => (o, custody.GetValueOrDefault(o.OrderId))), DomainFor, locationFilter)
             : System.Array.Empty<Expo.ExpoReturnEntry>();
         // A RecallView whose order still has a detail gets fresh lines; otherwise the old view is
         // kept as it is.
@@ -256,7 +256,7 @@ public sealed partial class KdsBoard : System.IAsyncDisposable
         {
             Tickets = tickets,
             VoidAlerts = TrackVoidAlerts(tickets),
-            Recall = RecallEntries(searchFilter, recall),
+            Recall = RecallEntries(locationFilter, recall),
             RecallView = _ui.RecallView is { } rv && _details.TryGetValue(rv.OrderId, out var rvFile)
                 ? rv with { Lines = RecallLinesOf(rv.OrderId, rvFile) } : _ui.RecallView,
             AllDay = allDay,

@@ -107,8 +107,8 @@ public sealed partial class KdsBoard
             // call.
             slow.Cancel();
         }
-        IReadOnlyList<OrderSummary> o;
-        try { o = await fetch; }
+        IReadOnlyList<OrderSummary> orders;
+        try { orders = await fetch; }
         catch (Exception e)
         {
             _d.Log?.Warn("kds", "fetchOrders: " + e.Message);
@@ -122,9 +122,9 @@ public sealed partial class KdsBoard
         _d.Lan?.OnNetworkAvailable(30_000);
 
         // This runs before _orders is replaced, so DetectNewTickets still sees the previous list.
-        var newIds = o.Where(o => IsOpenFor(o, locs)).Select(o => o.OrderId).ToHashSet();
+        var newIds = orders.Where(o => IsOpenFor(o, locs)).Select(o => o.OrderId).ToHashSet();
         DetectNewTickets(newIds);
-        _orders = o;
+        _orders = orders;
         _ordersLastFailed = false;
         // Облако доехало — тег и набор операций ленты моста больше не действуют.
         var wasBridge = _ui.Source == KdsFeedSource.Bridge;
@@ -215,23 +215,23 @@ public sealed partial class KdsBoard
         // stamp the bridge feed is always applied, even without force.
         if (!force && !bridging && ts <= _ui.LastSyncAt) return false; // облако не хуже
 
-        IReadOnlyList<OrderSummary> o;
+        IReadOnlyList<OrderSummary> orders;
         string aggregate;
         try
         {
             // On a parse failure this returns false, so a failing cloud load still shows its
             // error.
             aggregate = LanFeedFallback.Aggregate(snap.Orders);
-            o = OrdersRepository.ParseAggregate(aggregate);
+            orders = OrdersRepository.ParseAggregate(aggregate);
         }
         catch (Exception e)
         {
             _d.Log?.Warn("kds", $"bridge feed: {e.Message}");
             return false;
         }
-        var newIds = o.Where(o => IsOpenFor(o, locs)).Select(o => o.OrderId).ToHashSet();
+        var newIds = orders.Where(o => IsOpenFor(o, locs)).Select(o => o.OrderId).ToHashSet();
         DetectNewTickets(newIds);
-        _orders = o;
+        _orders = orders;
         _bridgeTag = snap.Tag;
         _bridgeIncluded = snap.Meta.IncludedOperationIds;
         Set(_ui with

@@ -260,10 +260,10 @@ public sealed partial class KdsBoard : IAsyncDisposable
                 // The item's full combo member list is preferred. Without it, only the members
                 // changed here are passed on.
                 var chKeys = item.ComboMemberKeys.Count > 0 ? item.ComboMemberKeys : line.Members.Select(p => p.Key).ToList();
-                var chAsof = line.Members.ToDictionary(p => p.Key, p => p.Value);
+                var memberStates = line.Members.ToDictionary(p => p.Key, p => p.Value);
                 if (old is not null)
                 {
-                    var applied = ComboMembers.Apply(old, chKeys, chAsof);
+                    var applied = ComboMembers.Apply(old, chKeys, memberStates);
                     var (l, c) = ComboMembers.LegacyFlagsOf(applied.WorkflowStatus);
                     items[item.Index] = old with
                     {

@@ -318,8 +318,8 @@ public sealed partial class KdsBoard : IAsyncDisposable
         if (loc is not { Length: > 0 }) return null;                           // набор пишется в привязанный к ячейке горизонт
         List<KdsStationSet> sets = _ui.StationSets.Where(s => s.LocationId == loc).ToList();
         if (sets.Count == 0) return null;                                     // в горизонте нет набора — выбора нет
-        List<string> combo = _ui.Presets.Where(p => activity.Off.ContainsKey(p.Id)).Select(p => p.Name).ToList();
-        return new KdsSetSwitch(loc, sets, sets.FirstOrDefault(s => s.Active)?.Id, combo, _setSwitchBusy);
+        List<string> offNow = _ui.Presets.Where(p => activity.Off.ContainsKey(p.Id)).Select(p => p.Name).ToList();
+        return new KdsSetSwitch(loc, sets, sets.FirstOrDefault(s => s.Active)?.Id, offNow, _setSwitchBusy);
     }
 
     public void SwitchStationSet(string? setId) => Launch(() => SwitchStationSetAsync(setId));
