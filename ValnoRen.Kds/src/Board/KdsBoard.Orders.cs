@@ -122,8 +122,7 @@ public sealed partial class KdsBoard
         _d.Lan?.OnNetworkAvailable(30_000);
 
         // This runs before _orders is replaced, so DetectNewTickets still sees the previous list.
-        var newIds = orders.Where(o => IsOpenFor(o, locs)).Select(o => o.OrderId).ToHashSet();
-        DetectNewTickets(newIds);
+        DetectNewTickets(orders.Where(o => IsOpenFor(o, locs)).Select(o => o.OrderId).ToHashSet());
         _orders = orders;
         _ordersLastFailed = false;
         // Облако доехало — тег и набор операций ленты моста больше не действуют.
@@ -229,8 +228,7 @@ public sealed partial class KdsBoard
             _d.Log?.Warn("kds", $"bridge feed: {e.Message}");
             return false;
         }
-        var newIds = orders.Where(o => IsOpenFor(o, locs)).Select(o => o.OrderId).ToHashSet();
-        DetectNewTickets(newIds);
+        DetectNewTickets(orders.Where(o => IsOpenFor(o, locs)).Select(o => o.OrderId).ToHashSet());
         _orders = orders;
         _bridgeTag = snap.Tag;
         _bridgeIncluded = snap.Meta.IncludedOperationIds;

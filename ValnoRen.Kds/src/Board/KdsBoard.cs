@@ -146,8 +146,7 @@ public sealed partial class KdsBoard : IAsyncDisposable
                         4_000);
                     return ExpoReturns.JournalRefusal(result);
                 }
-                var signal = ExpoReturns.Signal(cmd);
-                var r = await _actions.ReceiveReturnAsync(domain, orderId, signal);
+                var r = await _actions.ReceiveReturnAsync(domain, orderId, ExpoReturns.Signal(cmd));
                 return ExpoReturns.RefusalOf(r.Success, r.Error);
             });
 
