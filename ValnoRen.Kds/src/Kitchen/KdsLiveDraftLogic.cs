@@ -2,7 +2,7 @@ using System.Text.Json.Nodes;
 
 namespace ValnoRen.Kitchen;
 
-// Applies one server kds:draft frame to the draft map (spec R2). Pure data
+// Applies one server kds:draft frame to the draft map. Pure data
 // transform: the caller keeps ownership of the map, the clock and re-rendering.
 public static partial class KdsLiveDraftLogic {
     // Default age after which a draft that never got its clear is dropped, and
@@ -10,7 +10,7 @@ public static partial class KdsLiveDraftLogic {
     public const long TtlMs = 120_000;
     public const string WsEvent = "kds:draft";
 
-    // Server caps (spec R10).
+    // Server caps.
     private const int MaxLines = 60;
     private const int MaxOpts = 12;
 
@@ -97,13 +97,13 @@ public static partial class KdsLiveDraftLogic {
             : map.Where(kv => now - kv.Value.ReceivedAt <= ttlMs).ToDictionary(kv => kv.Key, kv => kv.Value, StringComparer.Ordinal);
 
     // Live-effective mode of a draft's venue: the setpoint, gated by the
-    // location allow-list (empty = all locations) (spec R22/R25/R27).
+    // location allow-list (empty = all locations).
     public static ValnoRen.Data.KdsLiveDraftMode ModeFor(ValnoRen.Data.KdsAppearance ap, string locationId)
         => ap.LiveDraft == ValnoRen.Data.KdsLiveDraftMode.Off || string.IsNullOrEmpty(locationId)
             || ap.LiveDraftLocations.Count > 0 && !ap.LiveDraftLocations.Contains(locationId)
             ? ValnoRen.Data.KdsLiveDraftMode.Off : ap.LiveDraft;
 
-    // R12/R25: a screen picks up drafts from its own venue only.
+    // A screen picks up drafts from its own venue only.
     public static IReadOnlyList<KdsLiveDraftEntry> ForScreen(
         IReadOnlyDictionary<string, KdsLiveDraftEntry> map, string? locationFilter,
         IReadOnlySet<string>? workLocations, ValnoRen.Data.KdsAppearance ap)
@@ -113,7 +113,7 @@ public static partial class KdsLiveDraftLogic {
             .Where(e => ModeFor(ap, e.Draft.LocationId) != ValnoRen.Data.KdsLiveDraftMode.Off)
             .OrderBy(e => e.ReceivedAt)];
 
-    // Renderer-agnostic draft → DTO mapping (R14): the item display name is
+    // Renderer-agnostic draft → DTO mapping: the item display name is
     // resolved against whatever menu the terminal holds and ids never reach the
     // UI; lines this terminal does not keep are omitted (different station).
     // Without a menu item or wire name the deleted-item text is shown.
@@ -144,7 +144,7 @@ public static partial class KdsLiveDraftLogic {
             ? q.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture)
             : ((long)q).ToString(System.Globalization.CultureInfo.InvariantCulture);
 
-    // R21 value-change detect: line views compare by key, name, qty, note and opts.
+    // Value-change detect: line views compare by key, name, qty, note and opts.
     internal static readonly IEqualityComparer<KdsLiveDraftLineView> LineViewComparer = new LineViewEq();
     private sealed class LineViewEq : IEqualityComparer<KdsLiveDraftLineView>
     {

@@ -148,7 +148,7 @@ public static class KdsTicketActions
   }
 
   /// <summary>
-  /// §2.3 course firing — the canonical line course, null/<=0 → 1.
+  /// Course firing — the canonical line course, null/<=0 → 1.
   /// </summary>
   public static int CourseOf(OrderItem item) => item.Course is int c && c > 0 ? c : 1;
 

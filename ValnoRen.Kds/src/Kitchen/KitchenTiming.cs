@@ -4,7 +4,7 @@ using System.Text.Json.Nodes;
 namespace ValnoRen.Kitchen;
 
 /// <summary>
-/// Course-hold timing (KDS-11). A ticket with a scheduledFor slot is HELD until
+/// Course-hold timing. A ticket with a scheduledFor slot is HELD until
 /// its release time: the deadline minus the ticket's prep time and the hold lead.
 /// </summary>
 public static class KitchenTiming

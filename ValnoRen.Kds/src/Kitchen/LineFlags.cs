@@ -88,7 +88,7 @@ public static class LineFlags
 
     public static long? OrderAnchorMs(string? placedAt, string? createdAt) => KitchenLogic.ParseIsoMillis(placedAt) ?? KitchenLogic.ParseIsoMillis(createdAt);
 
-    /// draft → submit lateness, graced. KDS-18.
+    /// draft → submit lateness, graced.
     public static long? LineAddedLateMs(long? orderAnchor, string? addedAt)
     {
         if (KitchenLogic.ParseIsoMillis(addedAt) is not { } a) return null;
@@ -135,14 +135,14 @@ public static class LineFlags
         return best;
     }
 
-    /// KDS-14. Rush tickets lead; the rest keep their order.
+    /// Rush tickets lead; the rest keep their order.
     public static IReadOnlyList<Ticket> RushFirst(IReadOnlyList<Ticket> tickets) =>
         tickets.Any(t => t.Rush) ? tickets.Where(t => t.Rush).Concat(tickets.Where(t => !t.Rush)).ToList() : tickets;
 
-    /// KDS-17 (T5-6): die Priorität, die der Küche übergeben wird. 0 = keine Kennzeichnung.
+    /// Die Priorität, die der Küche übergeben wird. 0 = keine Kennzeichnung.
     public static int NormalizeKitchenPriority(int? value) => value is >= 1 and <= 3 ? value.Value : 0;
 
-    /// KDS-17 (T5-6): priorisierte Tickets stehen vorn (1 vor 2 vor 3), bei gleichem Rang Rush vor
+    /// Priorisierte Tickets stehen vorn (1 vor 2 vor 3), bei gleichem Rang Rush vor
     /// nicht-Rush; ungekennzeichnete Rush-Tickets stehen vor den übrigen.
     public static IReadOnlyList<Ticket> PriorityFirst(IReadOnlyList<Ticket> tickets)
     {
