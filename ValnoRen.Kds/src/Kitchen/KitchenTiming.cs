@@ -76,7 +76,7 @@ public static class KitchenTiming
         map.TryGetValue(course > 0 ? course : 1, out var v) ? v : null;
 
     public static bool IsKitchenReprintFresh(long? atMs, long nowMs) =>
-        atMs != null && atMs.Value <= nowMs + 60_000L && nowMs - atMs.Value <= (long)KitchenReprintFreshMin * 60_000L;
+        atMs != null && atMs.Value <= nowMs + 60_000L && nowMs - atMs.Value <= KitchenReprintFreshMin * 60_000L;
 
     public static string FormatKitchenClock(long ms, TimeZoneInfo? zone = null) =>
         TimeZoneInfo.ConvertTime(DateTimeOffset.FromUnixTimeMilliseconds(ms), zone ?? TimeZoneInfo.Local).ToString("HH:mm", CultureInfo.InvariantCulture);

@@ -74,7 +74,7 @@ public static class StationFilter
         // Adds the device to the scope when the preset list lacks it, so its own categories count
         // as covered.
         var scope = presets.Any(p => p.Id == device.Id)
-            ? (IReadOnlyList<KdsStationPreset>)presets
+            ? presets
             : presets.Append(device).ToList();
         var gap = UncoveredCategories(scope, universe.ToList(), device.LocationId);
 
