@@ -30,8 +30,7 @@ public static class Upcoming
         if (!tickets.Any(t => KitchenTiming.IsHeldFuture(t, nowMs))) return tickets;
         // Entries uses the same predicate, so for one nowMs the two calls split the tickets with
         // no overlap or gap.
-        IReadOnlyList<Ticket> rail = tickets.Where(t => !KitchenTiming.IsHeldFuture(t, nowMs)).ToList();
-        return rail;
+        return tickets.Where(t => !KitchenTiming.IsHeldFuture(t, nowMs)).ToList();
     }
 
     /// <summary>
