@@ -44,13 +44,13 @@ public static class KdsCourses
         var members = map[k];
         // With expandedOnCard null, `!= true` holds, so every held group collapses in the
         // Collapsed view.
-        var rest = k.Held && view == KdsHeldCoursesView.Collapsed
+        var collapsed = k.Held && view == KdsHeldCoursesView.Collapsed
           && expandedOnCard?.Contains(k.Floor) != true;
         // The count skips cancelled lines but members still include them. A collapsed group keeps
         // its count while carrying no members.
-        return new KdsCourseGroup<T>(k.Floor, k.Held, rest,
+        return new KdsCourseGroup<T>(k.Floor, k.Held, collapsed,
           members.Count(i => state(i) != KitchenState.Cancelled),
-          rest ? [] : members,
+          collapsed ? [] : members,
           k.Held);
       })];
   }

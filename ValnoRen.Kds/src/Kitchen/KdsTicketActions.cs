@@ -2,7 +2,6 @@ using System.Globalization;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using ValnoRen.Data;
-using FlagsRef = ValnoRen.Data.KitchenReprintRef;
 
 namespace ValnoRen.Kitchen;
 
@@ -97,7 +96,7 @@ public static class KdsTicketActions
   /// Next kitchenReprint ref: {n: (previous n when at least 1, else 0) + 1, at: iso seconds,
   /// by: who (trimmed, capped at 60, null when empty)}.
   /// </summary>
-  public static FlagsRef NextReprint(FlagsRef? prev, string? by, long nowMs) => new()
+  public static KitchenReprintRef NextReprint(KitchenReprintRef? prev, string? by, long nowMs) => new()
   {
     N = (int)(prev?.N >= 1 ? prev.N.Value : 0) + 1,
     At = IsoSeconds(nowMs),

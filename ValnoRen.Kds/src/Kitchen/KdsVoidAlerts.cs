@@ -106,14 +106,14 @@ public static class KdsVoidAlerts
         Dictionary<string, Dictionary<string, double>> before,
         Dictionary<string, Dictionary<string, double>> after)
     {
-        double Q(Dictionary<string, Dictionary<string, double>> m) =>
+        double QtyElsewhere(Dictionary<string, Dictionary<string, double>> m) =>
             m.TryGetValue(BaseLineId(lineId), out var kids)
                 ? kids.Where(kv => kv.Key != orderId).Sum(kv => kv.Value)
                 : 0;
 
         // Only growth elsewhere counts. If other orders held 1 before and 3 after, 2 moved away,
         // while a shrink elsewhere floors at 0 rather than going negative.
-        return Math.Max(0, Q(after) - Q(before));
+        return Math.Max(0, QtyElsewhere(after) - QtyElsewhere(before));
     }
 
     private static readonly HashSet<string> VoidOrderStatuses = new() { "cancelled", "rejected" };
@@ -143,7 +143,7 @@ public static class KdsVoidAlerts
             if (prevItems.Count == 0)
                 continue;
 
-            if (!cur.TryGetValue(orderId, out var now0))
+            if (!cur.TryGetValue(orderId, out var curTicket))
             {
                 // Left the kitchen's active window — ambiguous alone. Ask for
                 // its status: only a cancelled/rejected order counts as voided.
@@ -163,17 +163,17 @@ public static class KdsVoidAlerts
 
             // Snapshot stores loading tickets with no items. Diffing against that would flag every
             // line as removed.
-            if (now0.Items.Count == 0)
+            if (curTicket.Items.Count == 0)
                 continue; // order payloads weren't loaded — would false-alert
 
             // Superseded siblings are hidden from the board but still count as
             // present, or a quiet alter would re-alert as "removed"
-            var curByKey = now0.Items
+            var curByKey = curTicket.Items
                 .GroupBy(i => i.Key)
                 .ToDictionary(g => g.Key, g => g.First());
             // A line whose Key changed but whose LineKey is still on the order is treated as
             // present and never alerts as vanished.
-            var keysAll = now0.Items.Select(i => i.LineKey).ToHashSet();
+            var keysAll = curTicket.Items.Select(i => i.LineKey).ToHashSet();
             var lines = new List<VoidAlertLine>();
             foreach (var i in prevItems)
             {

@@ -42,7 +42,7 @@ public static class StationSets {
         var now = at.Hour * 60 + at.Minute;
         var weekday = IsoWeekday(at);
 
-        bool DayOk(int g) => schedule.Days.Count == 0 || schedule.Days.Contains(g);
+        bool DayOk(int day) => schedule.Days.Count == 0 || schedule.Days.Contains(day);
 
         // Plain window: To is exclusive, so 09:00–17:00 is closed at 17:00 exactly.
         if (fromMinutes < toMinutes) return DayOk(weekday) && now >= fromMinutes && now < toMinutes;
