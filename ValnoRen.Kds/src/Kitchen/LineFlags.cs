@@ -165,7 +165,7 @@ public static class LineFlags
         return (new CatchUpState(Was: connected, Lost: state.Lost), false);
     }
 
-    static long PollIntervalFor(bool live) => live ? PollIntervalMs : PollIntervalMs;
+    static long PollIntervalFor(bool live) => live ? LivePollIntervalMs : PollIntervalMs;
 
     public static long PollDelayMs(bool live, long sinceAttemptMs) =>
         Math.Clamp(PollIntervalFor(live) - Math.Max(sinceAttemptMs, 0L), PollSlackMs, PollIntervalFor(live));
