@@ -2,7 +2,7 @@ using Garvora.Core.Json;
 
 namespace ValnoRen.Data;
 
-/// <summary> Glovo order refs — the poller (Stage 16 §16.1 D2) matches Glovo -> Shop with these alone. </summary>
+/// <summary> Glovo order refs — the poller matches Glovo -> Shop with these alone. </summary>
 public sealed record GlovoRef : WireModel
 {
     /// <summary>

@@ -17,7 +17,7 @@ public sealed record KdsAppearance
     /// <summary>Accent color as a packed uint — pure data.</summary>
     public uint Accent { get; init; }
 
-    /// <summary>0 (<see cref="ColumnsAuto"/>) = let the grid fit the container; otherwise a fixed column count (§6.7).</summary>
+    /// <summary>0 (<see cref="ColumnsAuto"/>) = let the grid fit the container; otherwise a fixed column count.</summary>
     public int Columns { get; init; }
 
     public KdsDensity Density { get; init; }

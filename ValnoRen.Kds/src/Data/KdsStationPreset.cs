@@ -1,16 +1,16 @@
 namespace ValnoRen.Data;
 
 /// <summary>
-/// A named station preset (§5) as the kitchen UI needs it: which categories to show and, optionally,
+/// A named station preset as the kitchen UI needs it: which categories to show and, optionally,
 /// which location's orders it's POS-scoped to (per-restaurant policy can force this). The manager fills
-/// the CategoryIds/LocationId knobs its preset editor exposes (§9.1); a preset set with no
+/// the CategoryIds/LocationId knobs its preset editor exposes; a preset set with no
 /// ManagerManaged:Preset:* entries is the single "Normal" fallback, synthesized by the plugin.
 /// </summary>
 public sealed record KdsStationPreset(string Id, string Name, IReadOnlyList<string> CategoryIds,
     string? LocationId = null, string? CreatedAt = null, bool Fallback = false)
 {
     /// <summary>
-    /// The manager's per-preset appearance overlay (§9.10): a sparse row over the operator's
+    /// The manager's per-preset appearance overlay: a sparse row over the operator's
     /// whole-restaurant presentation, applied (and reverted) around this preset's board.
     /// <c>null</c> reads as empty, matching <c>KdsPreferences.PresetAppearanceFor</c>.
     /// </summary>

@@ -4,7 +4,7 @@ using System.Text.Json.Nodes;
 namespace ValnoRen.Data;
 
 /// <summary>
-/// Serializable representation of <c>orders/{id}.json</c> on the shop Drive (Stage 15.3e+). Wire format stays
+/// Serializable representation of <c>orders/{id}.json</c> on the shop Drive. Wire format stays
 /// canonical — only .NET member names use PascalCase, so OrderFile binds to the wire format in both
 /// directions and serializes identically to every other Garvora implementation.
 /// </summary>
