@@ -100,7 +100,7 @@ public static class KdsAppearanceParser
         switch (v.GetValueKind())
         {
             case JsonValueKind.String:
-                return v.GetValue<string>() == "auto" ? 0 : dflt;
+                return v.GetValue<string>() == "auto" ? KdsAppearance.ColumnsAuto : dflt;
             // Fractional or out-of-int-range numbers fail TryGetValue and fall back. Unlike
             // PosInt, 7 is not clamped to 6.
             case JsonValueKind.Number when v.TryGetValue<int>(out var n):
@@ -268,7 +268,7 @@ public static class KdsAppearanceParser
         int? cols = o["columns"] is JsonValue c
             ? c.GetValueKind() switch
             {
-                JsonValueKind.String => c.GetValue<string>() == "auto" ? 0 : null,
+                JsonValueKind.String => c.GetValue<string>() == "auto" ? KdsAppearance.ColumnsAuto : null,
                 JsonValueKind.Number when c.TryGetValue<int>(out var n) => (n is >= 1 and <= 6) ? n : null,
                 _ => null,
             }
