@@ -43,7 +43,7 @@ public static class ExpoReturns
     // ---- canon --------------------------------------------------------------
 
     private static string Str(JsonObject o, string key) =>
-        (o?[key] as JsonValue) is JsonValue v && v.GetValueKind() == System.Text.Json.JsonValueKind.String
+        o?[key] is JsonValue v && v.GetValueKind() == System.Text.Json.JsonValueKind.String
             ? v.GetValue<string>().Trim() : "";
 
     /// <summary>
