@@ -38,8 +38,7 @@ public sealed class ExpoReceiveCommands
         // Publishes a new dictionary each time, so a snapshot a subscriber holds never changes
         // under it.
         States = _entries.ToDictionary(p => p.Key, p => p.Value.State);
-        var snapshot = States;
-        StatesChanged?.Invoke(snapshot);
+        StatesChanged?.Invoke(States);
     }
 
     private bool Set(string orderId, Entry e, ExpoReceivePhase phase, string code = null)
