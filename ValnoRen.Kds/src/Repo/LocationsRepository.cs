@@ -55,7 +55,7 @@ public sealed class LocationsRepository
             FetchOneAsync(bucket, owner, p.Key, p.Value, ct))).ConfigureAwait(false);
     }
 
-    /// <summary>Почему список точек пуст — единый ответ (§95).</summary>
+    /// <summary>Почему список точек пуст — единый ответ.</summary>
     public StaffLocationsEmpty EmptyReason(int count) => StaffLocationScopes.EmptyReason(_scope, count);
 
     private async Task<LocationInfo> FetchOneAsync(string bucket, string owner, string id, UserProfileLocation? meta, CancellationToken ct)

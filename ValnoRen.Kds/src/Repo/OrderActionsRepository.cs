@@ -102,7 +102,7 @@ public sealed class OrderActionsRepository
     private Task<SignalResult> WriteUpdateAsync(string domainFolder, string orderId, JsonObject payload, CancellationToken ct) =>
         _sink.SubmitAsync(new SignalCommand(new SignalTarget.Order(domainFolder, orderId, "update"), "order.update", payload, null, LocationOf(domainFolder)), ct);
 
-    /// <summary><c>order.update</c>{itemChanges:[…], status?} — батч изменений корзины одним запросом (§15). Пустой список — успех без отправки.</summary>
+    /// <summary><c>order.update</c>{itemChanges:[…], status?} — батч изменений корзины одним запросом. Пустой список — успех без отправки.</summary>
     public Task<SignalResult> UpdateItemsBatchAsync(string domainFolder, string orderId, IReadOnlyList<ItemChange> changes, string? orderStatus = null, CancellationToken ct = default)
     {
         // An empty batch reports success without touching the sink.
@@ -114,7 +114,7 @@ public sealed class OrderActionsRepository
         return WriteUpdateAsync(domainFolder, orderId, payload, ct);
     }
 
-    /// <summary><c>order.update</c>{handedOver, handedOverAt} — выдача заказа (§64).</summary>
+    /// <summary><c>order.update</c>{handedOver, handedOverAt} — выдача заказа.</summary>
     public Task<SignalResult> MarkHandedOverAsync(string domainFolder, string orderId, CancellationToken ct = default) =>
         WriteUpdateAsync(domainFolder, orderId, new JsonObject { ["handedOver"] = true, ["handedOverAt"] = NowIso() }, ct);
 
@@ -133,7 +133,7 @@ public sealed class OrderActionsRepository
         return WriteUpdateAsync(domainFolder, orderId, (JsonObject)body.DeepClone(), ct);
     }
 
-    /// <summary><c>order.update</c>{status} — смена статуса заказа (§15). Для <c>paid</c> добавляется <c>paidAt</c>, для <c>cancelled</c> — <c>cancelledAt</c>.</summary>
+    /// <summary><c>order.update</c>{status} — смена статуса заказа. Для <c>paid</c> добавляется <c>paidAt</c>, для <c>cancelled</c> — <c>cancelledAt</c>.</summary>
     public Task<SignalResult> SetOrderStatusAsync(string domainFolder, string orderId, string status, CancellationToken ct = default)
     {
         var body = new JsonObject { ["status"] = status };

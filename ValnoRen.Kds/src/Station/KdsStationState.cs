@@ -10,14 +10,14 @@ namespace ValnoRen.Station;
 /// certificate-key binding are the checks. Immutable, replaced wholesale.
 ///
 /// This is the &quot;station logs its last known KDS trust state&quot;
-/// surface of security-issue PRE-KDS-007: refused or degraded
+/// surface: refused or degraded
 /// decisions are recorded here, and the device surfaces them in local
 /// settings without acting as authority.
 /// </summary>
 public sealed record KdsStationState
 {
     /// <summary>
-    /// Explicit version field. PRE-KDS-023-P1 RV-H1: read-side gates must fail
+    /// Explicit version field. Read-side gates must fail
     /// closed on missing/wrong version instead of trusting constructor defaults.
     /// </summary>
     public int V { get; init; } = 1;
@@ -59,8 +59,8 @@ public sealed record KdsStationState
     public string LastError { get; init; } = "";
 
     /// <summary>
-    /// Terminal authenticated no-cert refusal from trust resync (PRE-KDS-023-P1
-    /// RV-H5), persisted so a zero/invalid body cannot silently extend the old lease.
+    /// Terminal authenticated no-cert refusal from trust resync,
+    /// persisted so a zero/invalid body cannot silently extend the old lease.
     /// </summary>
     public bool Refused { get; init; }
 

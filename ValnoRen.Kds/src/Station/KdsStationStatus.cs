@@ -1,7 +1,7 @@
 namespace ValnoRen.Station;
 
 /// <summary>
-/// PRE-KDS-007: a STATUS VIEW of the station's current certificate/trust
+/// A STATUS VIEW of the station's current certificate/trust
 /// state — report only, never authority. It carries no secrets: booleans,
 /// the label, the imprinted scope, and sanitized diagnostics.
 ///
