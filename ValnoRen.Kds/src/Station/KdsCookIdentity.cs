@@ -9,7 +9,7 @@ public sealed record KdsCookView {
     /// <summary>
     /// Defaults to 10 minutes when left unset.
     /// </summary>
-    public int IdleMinutes { get; init; } = 10;
+    public int IdleMinutes { get; init; } = KdsCooks.DefaultIdleMinutes;
     /// <summary>
     /// True when cook identity is switched on but not required.
     /// </summary>

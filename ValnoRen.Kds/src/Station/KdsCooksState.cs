@@ -26,5 +26,5 @@ public sealed record KdsCooksState
     /// <summary>
     /// Idle timeout for the active cook session, in minutes; a fresh state starts at 10.
     /// </summary>
-    public int IdleMinutes { get; init; } = 10;
+    public int IdleMinutes { get; init; } = KdsCooks.DefaultIdleMinutes;
 }
