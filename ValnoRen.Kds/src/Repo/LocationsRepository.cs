@@ -47,11 +47,10 @@ public sealed class LocationsRepository
             // to StorageFailures to decide.
             return StorageFailures.EmptyWhenMissing<IReadOnlyList<LocationInfo>>(ex, Array.Empty<LocationInfo>());
         }
-        var scope = access;
         var locations = profile.Locations?.ToList() ?? new();
         // Every location is fetched in parallel and results keep the filtered order; one failing
         // profile never fails the whole list.
-        return await Task.WhenAll(scope.Filter(locations, static p => p.Key).Select(p =>
+        return await Task.WhenAll(access.Filter(locations, static p => p.Key).Select(p =>
             FetchOneAsync(bucket, owner, p.Key, p.Value, ct))).ConfigureAwait(false);
     }
 

@@ -105,8 +105,7 @@ public sealed class KdsCooks
             }
             // Сменная сессия живёт дальше, только пока её повар всё ещё в ростере в своём поколении
             // и у него есть пин: иначе вход был бы без самого входа.
-            var next = _st with { Roster = docs.Roster, RosterVersion = verified.Version, Pins = pins, Session = _st.Session is { } s && verified.Person(s.Sub)?.Generation == s.Generation && pins.ContainsKey(s.Sub) ? s : null };
-            Save(next);
+            Save(_st with { Roster = docs.Roster, RosterVersion = verified.Version, Pins = pins, Session = _st.Session is { } s && verified.Person(s.Sub)?.Generation == s.Generation && pins.ContainsKey(s.Sub) ? s : null });
         }
     }
 
