@@ -207,12 +207,12 @@ public sealed class KdsCooks
             }
             // The attempt counter works in whole seconds, so times from Blocked, NextAllowedOf and
             // LockedUntilOf are seconds, not milliseconds.
-            var scaled = now / 1000;
+            var nowSec = now / 1000;
             var counter = new PinCounter();
             counter.Restore(_st.Counter);
             // An active delay or lock is answered before the PIN is checked, so an attempt made
             // during a block neither tests the PIN nor counts.
-            if (counter.Blocked(scaled, sub) is { } blocked)
+            if (counter.Blocked(nowSec, sub) is { } blocked)
                 return blocked.Item1 == "locked" ? new KdsCookUnlock.Locked(blocked.Item2) : new KdsCookUnlock.Delayed(blocked.Item2);
             bool ok;
             try
@@ -224,7 +224,7 @@ public sealed class KdsCooks
             {
                 ok = false;
             }
-            var state = counter.Attempt(new PinAttempt(scaled, sub, ok));
+            var state = counter.Attempt(new PinAttempt(nowSec, sub, ok));
             if (state == "ok")
             {
                 var session = new KdsCookSession(sub, person.Generation, person.Name, now, now);
@@ -238,7 +238,7 @@ public sealed class KdsCooks
             var lockedUntil = counter.LockedUntilOf(sub);
             // A plain mismatch can still push the counter past its lock; LockedUntilOf in the
             // future is reported as Locked even when the state string is not "locked".
-            return state == "locked" || lockedUntil > scaled
+            return state == "locked" || lockedUntil > nowSec
                 ? new KdsCookUnlock.Locked(lockedUntil)
                 : new KdsCookUnlock.Mismatch();
         }
