@@ -8,7 +8,7 @@ using ValnoRen.Kitchen;
 namespace ValnoRen.Tests;
 
 /// <summary>
-/// Kitchen board jobs 1–7, each driven through the board method its control on the rail calls
+/// Kitchen board jobs, each driven through the board method its control on the rail calls
 /// (KitchenView / TicketCardView), checked on the board state and on the stored order documents.
 /// </summary>
 [Collection("host")]

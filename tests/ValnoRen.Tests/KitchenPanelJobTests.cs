@@ -9,7 +9,7 @@ using ValnoRen.Ui;
 namespace ValnoRen.Tests;
 
 /// <summary>
-/// Kitchen jobs 8–14 from the control that starts them (KitchenView, Panels, KdsShell, the key map) through the
+/// Kitchen jobs from the control that starts them (KitchenView, Panels, KdsShell, the key map) through the
 /// board method it calls, asserted on the board's state and on the stored documents.
 /// </summary>
 [Collection("host")]
