@@ -1,28 +1,24 @@
+using ValnoRen.Data;
+using System.Linq;
+
 namespace ValnoRen.Board;
 
-using System.Linq;
-using ValnoRen.Data;
-
 public sealed record KdsSetSwitch(
-    string? LocationId,
+    string LocationId,
     IReadOnlyList<KdsStationSet> Sets,
     string? ActiveId,
     IReadOnlyList<string> ClosedNames,
     bool Busy)
 {
     /// <summary>
-    /// List contents are compared in order, so the same sets in a different order are unequal.
+    /// Compares the lists element by element, since record equality would compare the list
+    /// references and treat equal contents as different.
     /// </summary>
-    public bool Equals(KdsSetSwitch? o) =>
-        o is not null
-        && LocationId == o.LocationId
-        && Sets.SequenceEqual(o.Sets)
-        && ActiveId == o.ActiveId
-        && ClosedNames.SequenceEqual(o.ClosedNames)
-        && Busy == o.Busy;
-
+    public bool Equals(KdsSetSwitch? o)
+        => o is not null && LocationId == o.LocationId && Sets.SequenceEqual(o.Sets)
+           && ActiveId == o.ActiveId && ClosedNames.SequenceEqual(o.ClosedNames) && Busy == o.Busy;
     /// <summary>
-    /// The lists are left out of the hash, which still agrees with Equals.
+    /// Leaves out the lists, so equal values still share a hash.
     /// </summary>
     public override int GetHashCode() => HashCode.Combine(LocationId, ActiveId, Busy);
 }

@@ -1,12 +1,13 @@
 using ValnoRen.Strings;
+
 namespace ValnoRen.Logic;
 
-/// <summary>Подписи: причина возврата и отказ сервера.</summary>
+/// <summary>
+/// Текстовые помощники жизненного цикла блюда.
+/// </summary>
 public static class Lifecycle
 {
-    /// <summary>
-    /// Codes are trimmed before matching; null or unknown codes get the generic reason.
-    /// </summary>
+    /// <summary>Причина возврата (wire-код) → человекочитаемый текст; неизвестный код — «Другое».</summary>
     public static string Reason(string? code) => code?.Trim() switch
     {
         "customer_unavailable" => KdsStrings.LifecycleReasonCustomerUnavailable,
@@ -17,11 +18,8 @@ public static class Lifecycle
         _ => KdsStrings.LifecycleReasonOther,
     };
 
-    /// <summary>
-    /// Reject codes are matched exactly, without trimming; two auth codes share the forbidden text
-    /// and anything else gets the generic text.
-    /// </summary>
-    public static string Reject(string? code) => code switch
+    /// <summary>Код ошибки <c>{error:code}</c> операции жизненного цикла → подсказка в диалоге; неизвестный код — общий текст.</summary>
+    public static string Reject(string code) => code switch
     {
         "stale_assignment" => KdsStrings.LifecycleRejStale,
         "order_closed" => KdsStrings.LifecycleRejClosed,

@@ -1,13 +1,12 @@
 using ValnoRen.Strings;
-
 namespace ValnoRen.Logic;
 
-/// <summary>
-/// Текстовые помощники жизненного цикла блюда.
-/// </summary>
+/// <summary>Подписи: причина возврата и отказ сервера.</summary>
 public static class Lifecycle
 {
-    /// <summary>Причина возврата (wire-код) → человекочитаемый текст; неизвестный код — «Другое».</summary>
+    /// <summary>
+    /// Codes are trimmed before matching; null or unknown codes get the generic reason.
+    /// </summary>
     public static string Reason(string? code) => code?.Trim() switch
     {
         "customer_unavailable" => KdsStrings.LifecycleReasonCustomerUnavailable,
@@ -18,8 +17,11 @@ public static class Lifecycle
         _ => KdsStrings.LifecycleReasonOther,
     };
 
-    /// <summary>Код ошибки <c>{error:code}</c> операции жизненного цикла → подсказка в диалоге; неизвестный код — общий текст.</summary>
-    public static string Reject(string code) => code switch
+    /// <summary>
+    /// Reject codes are matched exactly, without trimming; two auth codes share the forbidden text
+    /// and anything else gets the generic text.
+    /// </summary>
+    public static string Reject(string? code) => code switch
     {
         "stale_assignment" => KdsStrings.LifecycleRejStale,
         "order_closed" => KdsStrings.LifecycleRejClosed,
